@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.SignalR;
+
+namespace Server.Hubs {
+    public class TalvoLiaHub : Hub {
+        public TalvoLiaHub() : base() {
+
+        }
+
+        public async Task broadcastMessage(string Id, ulong MessageIndex, string message) {
+            if (Program.CurrentServer.Connections.ContainsKey(Id)) {
+                var callerId = Context.ConnectionId;
+                if (Program.CurrentServer.Echo) {
+                    await Clients.Group(Id).SendAsync("messageRelayed", Id, callerId, MessageIndex, message);
+                } else {
+                    await Clients.OthersInGroup(Id).SendAsync("messageRelayed", Id, callerId, MessageIndex, message);
+                }
+            }
+            if (Program.CurrentServer.Verbose)
+                Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} {Id} {MessageIndex} {message}");
+        }
+        public async Task sendMessageToClient(string Id, string ClientId, ulong MessageIndex, string message) {
+            if (Program.CurrentServer.Connections.ContainsKey(Id) && Program.CurrentServer.Connections[Id].CliendIds.Contains(ClientId)) {
+                var callerId = Context.ConnectionId;
+                await Clients.Client(ClientId).SendAsync("messageRelayed", Id, callerId, MessageIndex, message);
+            }
+            if (Program.CurrentServer.Verbose)
+                Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} {Id} {ClientId} {MessageIndex} {message}");
+        }
+        public async Task relayMessageToHost(string Id, string message) {
+            if (Program.CurrentServer.Connections.ContainsKey(Id)) {
+                var callerId = Context.ConnectionId;
+                if (Program.CurrentServer.Echo || Program.CurrentServer.Connections[Id].HostId != callerId)
+                    await Clients.Client(Program.CurrentServer.Connections[Id].HostId).SendAsync("messageRelayed", Id, callerId, 0, message);
+            }
+            if (Program.CurrentServer.Verbose)
+                Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} {Id} {"N"} {message}");
+        }
+
+        public async Task startAsHost(string ConnectionNumber) {
+            var Id = Context.ConnectionId;
+            string _StringId = string.IsNullOrEmpty(ConnectionNumber) ? Program.CurrentServer.GenerateId() : ConnectionNumber;
+            if (Program.CurrentServer.Connections == null)
+                Program.CurrentServer.Connections = new Dictionary<string, ConnectionInfo>();
+            Program.CurrentServer.Connections.Add(_StringId, new ConnectionInfo { HostId = Id, CliendIds = new List<string>() } );
+
+            await Groups.AddToGroupAsync(Id, _StringId);
+            await Clients.Client(Id).SendAsync("startedAsHost", _StringId);
+            Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} Host ON {Id} {_StringId}");
+
+        }
+        public async Task startAsClient(string ServerId) {
+            var Id = Context.ConnectionId;
+            if (Program.CurrentServer.Connections == null)
+                Program.CurrentServer.Connections = new Dictionary<string, ConnectionInfo>();
+            if (Program.CurrentServer.Connections.ContainsKey(ServerId)) {
+                Program.CurrentServer.Connections[ServerId].CliendIds.Add(Id);
+
+                await Groups.AddToGroupAsync(Id, ServerId);
+                await Clients.Client(Id).SendAsync("startedAsClient", ServerId);
+                await Clients.Client(Program.CurrentServer.Connections[ServerId].HostId.ToString()).SendAsync("messageRelayed", ServerId, "Client connected.");
+                Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} Client ON {Id} {ServerId}");
+            } else {
+                await Clients.Client(Id).SendAsync("messageRelayed", ServerId, "Host Unavailable.");
+                await Clients.Client(Id).SendAsync("disconnect");
+                Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} Client ERROR {Id} {ServerId}.");
+            }
+        }
+
+        public async Task killConnection(string ServerId) {
+            if (Program.CurrentServer.Connections != null && Program.CurrentServer.Connections.ContainsKey(ServerId)) {
+                await Clients.Client(Program.CurrentServer.Connections[ServerId].HostId).SendAsync("disconnect");
+            } else {
+                Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} Connection not found {ServerId}");
+            }
+        }
+
+        public override Task OnConnectedAsync() {
+            return base.OnConnectedAsync();
+        }
+
+        public override async Task OnDisconnectedAsync(Exception error) {
+
+            var _Id = Context.ConnectionId;
+            bool isHost = false;
+            string _StringId = null;
+
+            foreach (var _cc in Program.CurrentServer.Connections) {
+                if (_cc.Value.HostId == _Id) {
+                    isHost = true;
+                    _StringId = _cc.Key;
+                    break;
+                }
+                else {
+                    foreach (var ccc in _cc.Value.CliendIds) {
+                        if (ccc == _Id) {
+                            isHost = false;
+                            _StringId = _cc.Key;
+                            break;
+                        }
+                    }
+                }
+            }
+
+            if (_StringId != null) {
+                if (isHost) {
+                    foreach (var _ClientId in Program.CurrentServer.Connections[_StringId].CliendIds) {
+                        await Clients.Client(_ClientId).SendAsync("messageRelayed", _StringId, "Host disconnected.");
+                        await Clients.Client(_ClientId).SendAsync("disconnect");
+                        Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} Client OFF {_ClientId} {_StringId}");
+                    }
+                    Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} Host OFF {_Id} {_StringId}");
+                    Program.CurrentServer.Connections.Remove(_StringId);
+
+                } else {
+                    await Clients.Client(Program.CurrentServer.Connections[_StringId].HostId).SendAsync("messageRelayed", _StringId, "Client disconnected.");
+                    Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} Client OFF {_Id} {_StringId}");
+                    Program.CurrentServer.Connections[_StringId].CliendIds.Remove(_Id);
+                }
+            }
+            await base.OnDisconnectedAsync(error);
+        }
+    }
+}
