@@ -59,7 +59,7 @@ public partial class InstrumentHandler
             {
                 if (TryParse<bool>(adaptiveResponse.ToString(), out bool adaptive))
                 {
-                    deploymentStatus.DeploymentType = adaptive ? DeploymentStatusInfo.DeploymentTypes.AdaptiveSampling : DeploymentStatusInfo.DeploymentTypes.FixedInterval;
+                    deploymentStatus.DeploymentType = adaptive ? DeploymentStatusInfo.DeploymentTypes.Adaptive : DeploymentStatusInfo.DeploymentTypes.Regular;
                 }
             }
         }

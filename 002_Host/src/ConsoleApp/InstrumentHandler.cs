@@ -5,11 +5,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
-using CTD;
-using Host.CommandClasses;
-using Host.Common;
-using Host.Common.SerialPortLibrary;
-using Log;
 using MailKit;
 using MailKit.Net.Smtp;
 using MimeKit;
@@ -19,7 +14,6 @@ using NPOI.SS.Formula.Functions;
 using NPOI.SS.Formula.PTG;
 using NPOI.XWPF.UserModel;
 using SkiaSharp;
-using Utility = Host.Common.Utility;
 
 namespace Host
 {

@@ -1,9 +1,7 @@
-using LNP;
 using MailKit.Net.Smtp;
 using MailKit.Security;
 using Microsoft.AspNetCore.SignalR.Client;
 using MimeKit;
-using Mongoplex;
 using Newtonsoft.Json;
 using NPOI.SS.Formula.Functions;
 using NPOI.XSSF.UserModel;
@@ -84,7 +82,7 @@ namespace Host
 
             }
 
-            CartridgeHandlerMovementReport?.Invoke(this, new CartridgeHandlerMovementEventArgs { CartridgeHandlerMovement = new CartridgeHandlerMovementInfo { MovementStatus = move_result == CartridgeHandlerMoveResult.Success ? CartridgeHandlerMovementInfo.Status.Moved : CartridgeHandlerMovementInfo.Status.NotMoved } });
+            CartridgeHandlerMovementReport?.Invoke(this, new CartridgeHandlerMovementEventArgs { CartridgeHandlerMovement = new CartridgeHandlerMovementInfo { MovementStatus = move_result == CartridgeHandlerMoveResult.Success ? CartridgeHandlerMovementInfo.Status.CompletedSuccessfully : CartridgeHandlerMovementInfo.Status.CompletedUnsuccessfully } });
         }
 
 
@@ -193,7 +191,7 @@ namespace Host
 
             }
 
-            CartridgeHandlerMovementReport?.Invoke(this, new CartridgeHandlerMovementEventArgs { CartridgeHandlerMovement = new CartridgeHandlerMovementInfo { MovementStatus = move_result == CartridgeHandlerMoveResult.Success ? CartridgeHandlerMovementInfo.Status.Moved : CartridgeHandlerMovementInfo.Status.NotMoved } });
+            CartridgeHandlerMovementReport?.Invoke(this, new CartridgeHandlerMovementEventArgs { CartridgeHandlerMovement = new CartridgeHandlerMovementInfo { MovementStatus = move_result == CartridgeHandlerMoveResult.Success ? CartridgeHandlerMovementInfo.Status.CompletedSuccessfully : CartridgeHandlerMovementInfo.Status.CompletedUnsuccessfully } });
 
         }
 
@@ -242,7 +240,7 @@ namespace Host
             {
                 CartridgeHandlerMovement = new CartridgeHandlerMovementInfo
                 {
-                    MovementStatus = move_result == CartridgeHandlerMoveResult.Success ? CartridgeHandlerMovementInfo.Status.Moved : CartridgeHandlerMovementInfo.Status.NotMoved
+                    MovementStatus = move_result == CartridgeHandlerMoveResult.Success ? CartridgeHandlerMovementInfo.Status.CompletedSuccessfully : CartridgeHandlerMovementInfo.Status.CompletedUnsuccessfully
                 }
             });
         }
@@ -279,7 +277,7 @@ namespace Host
 
             }
 
-            SystemFlushReport?.Invoke(this, new SystemFlushEventArgs { SystemFlush = new SystemFlushInfo { SystemFlushStatus = move_result == SystemFlushResult.Success ? SystemFlushInfo.Status.Flushed : SystemFlushInfo.Status.NotFlushed } });
+            SystemFlushReport?.Invoke(this, new SystemFlushEventArgs { SystemFlush = new SystemFlushInfo { SystemFlushStatus = move_result == SystemFlushResult.Success ? SystemFlushInfo.Status.CompletedSuccessfully : SystemFlushInfo.Status.CompletedUnsuccessfully } });
         }
 
         /// <summary>
@@ -326,7 +324,7 @@ namespace Host
 
             }
 
-            ValveMovementReport?.Invoke(this, new ValveMovementEventArgs { ValveMovement = new ValveMovementInfo { MovementStatus = move_result == ValveMoveResult.Success ? ValveMovementInfo.Status.Moved : ValveMovementInfo.Status.NotMoved } });
+            ValveMovementReport?.Invoke(this, new ValveMovementEventArgs { ValveMovement = new ValveMovementInfo { MovementStatus = move_result == ValveMoveResult.Success ? ValveMovementInfo.Status.CompletedSuccessfully : ValveMovementInfo.Status.CompletedUnsuccessfully } });
 
         }
 
@@ -374,7 +372,7 @@ namespace Host
 
             }
 
-            ValveMovementReport?.Invoke(this, new ValveMovementEventArgs { ValveMovement = new ValveMovementInfo { MovementStatus = move_result == ValveMoveResult.Success ? ValveMovementInfo.Status.Moved : ValveMovementInfo.Status.NotMoved } });
+            ValveMovementReport?.Invoke(this, new ValveMovementEventArgs { ValveMovement = new ValveMovementInfo { MovementStatus = move_result == ValveMoveResult.Success ? ValveMovementInfo.Status.CompletedSuccessfully : ValveMovementInfo.Status.CompletedUnsuccessfully } });
 
         }
 
@@ -426,7 +424,7 @@ namespace Host
 
             }
 
-            ValveMovementReport?.Invoke(this, new ValveMovementEventArgs { ValveMovement = new ValveMovementInfo { MovementStatus = move_result == ValveMoveResult.Success ? ValveMovementInfo.Status.Moved : ValveMovementInfo.Status.NotMoved } });
+            ValveMovementReport?.Invoke(this, new ValveMovementEventArgs { ValveMovement = new ValveMovementInfo { MovementStatus = move_result == ValveMoveResult.Success ? ValveMovementInfo.Status.CompletedSuccessfully : ValveMovementInfo.Status.CompletedUnsuccessfully } });
 
         }
 

@@ -322,7 +322,7 @@ namespace Host
             {
                 ValveMovement = new ValveMovementInfo
                 {
-                    MovementStatus = ValveMoveResult == InstrumentHandler.ValveMoveResult.Success ? ValveMovementInfo.Status.Finished : ValveMovementInfo.Status.Failed
+                    MovementStatus = ValveMoveResult == InstrumentHandler.ValveMoveResult.Success ? ValveMovementInfo.Status.CompletedSuccessfully : ValveMovementInfo.Status.CompletedUnsuccessfully
                 }
             });
         }
@@ -342,7 +342,7 @@ namespace Host
             {
                 CartridgeHandlerMovement = new CartridgeHandlerMovementInfo
                 {
-                    MovementStatus = CartridgeHandlerMoveResult == InstrumentHandler.CartridgeHandlerMoveResult.Success ? CartridgeHandlerMovementInfo.Status.Finished : CartridgeHandlerMovementInfo.Status.Failed
+                    MovementStatus = CartridgeHandlerMoveResult == InstrumentHandler.CartridgeHandlerMoveResult.Success ? CartridgeHandlerMovementInfo.Status.CompletedSuccessfully : CartridgeHandlerMovementInfo.Status.CompletedUnsuccessfully
                 }
             });
         }
@@ -422,7 +422,7 @@ namespace Host
             {
                 SelectorValveMovement = new SelectorValveMovementInfo
                 {
-                    MovementStatus = SelectorValveMoveResult == InstrumentHandler.SelectorValveMoveResult.Success ? SelectorValveMovementInfo.Status.Finished : SelectorValveMovementInfo.Status.Failed
+                    MovementStatus = SelectorValveMoveResult == InstrumentHandler.SelectorValveMoveResult.Success ? SelectorValveMovementInfo.Status.CompletedSuccessfully : SelectorValveMovementInfo.Status.CompletedUnsuccessfully
                 }
             });
         }
@@ -468,7 +468,7 @@ namespace Host
             {
                 SelectorValveMovement = new SelectorValveMovementInfo
                 {
-                    MovementStatus = SelectorValveMoveResult == InstrumentHandler.SelectorValveMoveResult.Success ? SelectorValveMovementInfo.Status.Finished : SelectorValveMovementInfo.Status.Failed
+                    MovementStatus = SelectorValveMoveResult == InstrumentHandler.SelectorValveMoveResult.Success ? SelectorValveMovementInfo.Status.CompletedSuccessfully : SelectorValveMovementInfo.Status.CompletedUnsuccessfully
                 }
             });
         }
@@ -524,7 +524,7 @@ namespace Host
             {
                 ValveMovement = new ValveMovementInfo
                 {
-                    MovementStatus = ValveMoveResult == InstrumentHandler.ValveMoveResult.Success ? ValveMovementInfo.Status.Finished : ValveMovementInfo.Status.Failed
+                    MovementStatus = ValveMoveResult == InstrumentHandler.ValveMoveResult.Success ? ValveMovementInfo.Status.CompletedSuccessfully : ValveMovementInfo.Status.CompletedUnsuccessfully
                 }
             });
         }
@@ -573,7 +573,7 @@ namespace Host
             {
                 ValveMovement = new ValveMovementInfo
                 {
-                    MovementStatus = ValveMoveResult == InstrumentHandler.ValveMoveResult.Success ? ValveMovementInfo.Status.Finished : ValveMovementInfo.Status.Failed
+                    MovementStatus = ValveMoveResult == InstrumentHandler.ValveMoveResult.Success ? ValveMovementInfo.Status.CompletedSuccessfully : ValveMovementInfo.Status.CompletedUnsuccessfully
                 }
             });
         }
@@ -651,7 +651,7 @@ namespace Host
             {
                 ValveMovement = new ValveMovementInfo
                 {
-                    MovementStatus = ValveMoveResult == InstrumentHandler.ValveMoveResult.Success ? ValveMovementInfo.Status.Finished : ValveMovementInfo.Status.Failed
+                    MovementStatus = ValveMoveResult == InstrumentHandler.ValveMoveResult.Success ? ValveMovementInfo.Status.CompletedSuccessfully : ValveMovementInfo.Status.CompletedUnsuccessfully
                 }
             });
         }
@@ -919,7 +919,7 @@ namespace Host
             {
                 CartridgeHandlerMovement = new CartridgeHandlerMovementInfo
                 {
-                    MovementStatus = CartridgeHandlerMoveResult == InstrumentHandler.CartridgeHandlerMoveResult.Success ? CartridgeHandlerMovementInfo.Status.Finished : CartridgeHandlerMovementInfo.Status.Failed
+                    MovementStatus = CartridgeHandlerMoveResult == InstrumentHandler.CartridgeHandlerMoveResult.Success ? CartridgeHandlerMovementInfo.Status.CompletedSuccessfully : CartridgeHandlerMovementInfo.Status.CompletedUnsuccessfully
                 }
             });
         }

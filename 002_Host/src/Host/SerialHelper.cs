@@ -1,4 +1,3 @@
-using Helper;
 
 using Newtonsoft.Json;
 
@@ -118,7 +117,7 @@ namespace Host {
 				}
 			}
 
-			return _PortNames.OrderBy(_O => _O, new NaturalStringComparer()).ToArray();
+			return _PortNames.OrderBy(_O => _O, new Helper.NaturalStringComparer()).ToArray();
 		}
 
 		public SerialHelper(string PortName, int BaudRate, int Timeout) {
@@ -470,7 +469,7 @@ namespace Host {
 								}
 							} while (_Timer.Elapsed <= TimeSpan.FromMilliseconds(_Serial.ReadTimeout));
 							if (!_EndReceived)
-								Helper.Helper.Log("Exiting Due To Timeout, Not ETX");
+								Helper.Log("Exiting Due To Timeout, Not ETX");
 						}
 					} catch (TimeoutException ) {
 					}
@@ -537,10 +536,10 @@ namespace Host {
 					} catch {
 						_LogMessage = "Xmodem receive failed";
 					}
-					Helper.Helper.Log(_LogMessage + " - [" + devicePath + "].");
+					Helper.Log(_LogMessage + " - [" + devicePath + "].");
 				};
 				_Communicator.Aborted += (object s, AbortedEventArgs e) => {
-					Helper.Helper.Log("Xmodem receive aborted - [" + devicePath + "].");
+					Helper.Log("Xmodem receive aborted - [" + devicePath + "].");
 				};
 				_Port.Open();
 				_Communicator.Receive();
@@ -568,10 +567,10 @@ namespace Host {
 				_Communicator.Port = _Port;
 				_Communicator.Data = _Data;
 				_Communicator.Completed += (object s, CompletedEventArgs e) => {
-					Helper.Helper.Log("Xmodem transmit complete - [" + devicePath + "].");
+					Helper.Log("Xmodem transmit complete - [" + devicePath + "].");
 				};
 				_Communicator.Aborted += (object s, AbortedEventArgs e) => {
-					Helper.Helper.Log("Xmodem transmit aborted - [" + devicePath + "].");
+					Helper.Log("Xmodem transmit aborted - [" + devicePath + "].");
 				};
 				_Port.Open();
 				_Communicator.Send();

@@ -5,13 +5,12 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 
-using Helper;
 using System.Diagnostics.CodeAnalysis;
 using System.Reflection.Emit;
 
 namespace Host {
 	public static class Settings {
-		private static string FilePath => Path.Combine(Helper.Helper.UserDirectory, "Settings.txt");
+		private static string FilePath => Path.Combine(Helper.UserDirectory, "Settings.txt");
 
 		private static long _FileAccessBusy = 0;
 		private static Dictionary<string, string> Storage = new Dictionary<string, string>();
@@ -89,7 +88,7 @@ namespace Host {
 		}
 
 		public static string LastUsedCOMport {
-			get { return GetValue(nameof(LastUsedCOMport), Helper.Helper.CurrentPlatform == Helper.Platform.Windows ? "COM1" : "/dev/ttyS1"); }
+			get { return GetValue(nameof(LastUsedCOMport), Helper.CurrentPlatform == Helper.Platforms.Windows ? "COM1" : "/dev/ttyS1"); }
 			set { SetValue(nameof(LastUsedCOMport), value); }
 		}
 

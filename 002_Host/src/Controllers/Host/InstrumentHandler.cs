@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using System.IO;
 using System.Reflection;
 using Newtonsoft.Json.Linq;
-using static Host.MailProcessor;
 using System.Diagnostics;
 using NPOI.Util;
 
@@ -215,7 +214,7 @@ namespace Host
                     return;
                 }
                 //Create the data for the As Shipped Report in this format
-                SystemData.As_Shipped_Record Temp_As_Shipped_Record = SystemData.Create_Record_From_Device_Definition(UsersJob_Number: Job_Number);   // Creates an As-Shipped record from the device definition
+                SystemData.As_Shipped_Record Temp_As_Shipped_Record = SystemData.Create_Record_From_Device_Definition(jobNumber: Job_Number);   // Creates an As-Shipped record from the device definition
                 //Add the record to the As Shipped Records List
                 SystemData.As_Shipped_Record_List.Add(Temp_As_Shipped_Record);
                 //Attempt to update and save to the Local ExcelDB
@@ -577,7 +576,7 @@ namespace Host
                         Serial.DataReceived += Serial_DataReceived;
 
                         string text;
-                        if (TryGetStringResponseFromDevice($"output_file {path}", out text, forceUseSpinLock: true))
+                        if (TryGetStringResponseFromDevice($"output_file {path}", out text))
                         {
                             _RetBytes = Encoding.UTF8.GetBytes(text);
                         }
@@ -673,7 +672,7 @@ namespace Host
             }
             public string GetJson()
             {
-                string _ReturnValue = JsonSerializer.Serialize(this, SerializationOptions);
+                string _ReturnValue = JsonSerializer.Serialize(this, this.GetType(), SerializationOptions);
                 return _ReturnValue;
             }
             public void SetFromJson(string InfoJson)

@@ -9,7 +9,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
-using static Host.HostInfo;
 using static Host.InstrumentHandler;
 using static Host.InstrumentHandler.Info;
 using static Host.InstrumentHandler.SupportedInfo;
@@ -276,7 +275,7 @@ namespace Host
 
         public class ConnectionTypeInfo : Info
         {
-            public enum ConnectionTypes { USB, RS232, RS485, Unknown };
+            public enum ConnectionTypes { USB, RS232, RS485, Unknown, QNX };
 
             public ConnectionTypes ConnectionType { get; set; }
         }

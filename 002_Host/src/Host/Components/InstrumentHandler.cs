@@ -12,7 +12,7 @@ namespace Host
 {
 	public partial class InstrumentHandler
 	{
-        public bool ReadOffload(bool useCache, int eventDetails = 0, string exportDetails = null, string clientID = null)
+        public bool ReadOffload(bool useCache = false, int eventDetails = 0, string exportDetails = null, string clientID = null)
         {
             var result = false;
 
@@ -81,7 +81,7 @@ namespace Host
 
                                 if (string.Compare(type, "File", true) == 0 && name.EndsWith("_log.json") && eventDetails == 0)
                                 {
-                                    if (TryGetJsonResponseFromDevice($"output_file {deploymentDataPath}/{name}", out JsonElement deploymentLogJson, noWait: true))
+                                    if (TryGetJsonResponseFromDevice($"output_file {deploymentDataPath}/{name}", out JsonElement deploymentLogJson))
                                     {
                                         Dictionary<string, DeploymentStatusInfo.Messages.MessageTypes> logTypes = new()
                                         {
@@ -163,7 +163,7 @@ namespace Host
 
                                                             var procedureName = string.Empty;
 
-                                                            if (TryGetJsonElement(JsonPumping, "Procedure Name", out JsonElement JsonProcedureName, noErrors: true))
+                                                            if (TryGetJsonElement(JsonPumping, "Procedure Name", out JsonElement JsonProcedureName, SupressError: true))
                                                             {
                                                                 procedureName = JsonProcedureName.ToString();
 
@@ -175,11 +175,11 @@ namespace Host
                                                                 fileInfo.ExtraData.Add(extraData);
                                                             }
 
-                                                            if (TryGetJsonElement(JsonPumping, "Operations", out JsonElement JsonPumpOperations, noErrors: true))
+                                                            if (TryGetJsonElement(JsonPumping, "Operations", out JsonElement JsonPumpOperations, SupressError: true))
                                                             {
                                                                 foreach (JsonElement JsonOperation in JsonPumpOperations.EnumerateArray())
                                                                 {
-                                                                    if (TryGetJsonElement(JsonOperation, "Pump Operation", out JsonElement JsonPumpOperation, noErrors: true))
+                                                                    if (TryGetJsonElement(JsonOperation, "Pump Operation", out JsonElement JsonPumpOperation, SupressError: true))
                                                                     {
                                                                         foreach (JsonProperty outerProperty in JsonOperation.EnumerateObject())
                                                                         {
@@ -239,7 +239,7 @@ namespace Host
 
                                                     fileInfo.ExtraData.Add(extraData);
 
-                                                    if(TryGetJsonElement(JsonExtra, property.Name, out JsonElement JsonExtraData, noErrors: true))
+                                                    if(TryGetJsonElement(JsonExtra, property.Name, out JsonElement JsonExtraData, SupressError: true))
                                                     {
                                                         foreach (JsonElement JsonElement in JsonExtraData.EnumerateArray())
                                                         {
@@ -266,12 +266,12 @@ namespace Host
                                                         {
                                                             var procedureName = string.Empty;
 
-                                                            if (TryGetJsonElement(JsonPumping, "Procedure Name", out JsonElement JsonProcedureName, noErrors: true))
+                                                            if (TryGetJsonElement(JsonPumping, "Procedure Name", out JsonElement JsonProcedureName, SupressError: true))
                                                             {
                                                                 procedureName = JsonProcedureName.ToString();
                                                             }
 
-                                                            if (TryGetJsonElement(JsonPumping, "Operations", out JsonElement JsonPumpOperations, noErrors: true))
+                                                            if (TryGetJsonElement(JsonPumping, "Operations", out JsonElement JsonPumpOperations, SupressError: true))
                                                             {
                                                                 foreach (JsonElement JsonOperation in JsonPumpOperations.EnumerateArray())
                                                                 {
@@ -441,7 +441,7 @@ namespace Host
             return result;
         }
 
-        public bool ReadOffloadDatasets(bool useCache)
+        public bool ReadOffloadDatasets(bool useCache = false)
         {
             var result = false;
 

@@ -407,7 +407,7 @@ namespace Host
 
             RotatorMovesRequested = 0;
             RotatorCurrentMove = 0;
-            RotatorMovementReport?.Invoke(this, new RotatorMovementEventArgs() { RotatorMovement = new RotatorMovementInfo() { MovementStatus = PositionReached ? RotatorMovementInfo.Status.Success : RotatorMovementInfo.Status.Error } });
+            RotatorMovementReport?.Invoke(this, new RotatorMovementEventArgs() { RotatorMovement = new RotatorMovementInfo() { MovementStatus = PositionReached ? RotatorMovementInfo.Status.CompletedSuccessfully : RotatorMovementInfo.Status.CompletedUnsuccessfully } });
         }
 
         public void RotatorRequestCancelMove()
@@ -469,7 +469,7 @@ namespace Host
                     Port = Port,
                     LastKnownPort = LastKnownPort,
                     TotalSteps = TotalSteps,
-                    Direction = RotatorMovesRequested == 0 ? RotatorStatusInfo.Directions.None : (RotatorStatusInfo.Directions)Direction, // Set direction to None if there are no steps active.
+                    Direction = RotatorMovesRequested == 0 ? RotatorStatusInfo.Directions.Stationary : (RotatorStatusInfo.Directions)Direction, // Set direction to None if there are no steps active.
                     Window = Window,
                     Wall = Wall,
                     Switch = Switch,
@@ -569,7 +569,7 @@ namespace Host
 
             RotatorMovesRequested = 0;
             RotatorCurrentMove = 0;
-            RotatorMovementReport?.Invoke(this, new RotatorMovementEventArgs() { RotatorMovement = new RotatorMovementInfo() { MovementStatus = PositionReached ? RotatorMovementInfo.Status.Success : RotatorMovementInfo.Status.Error } });
+            RotatorMovementReport?.Invoke(this, new RotatorMovementEventArgs() { RotatorMovement = new RotatorMovementInfo() { MovementStatus = PositionReached ? RotatorMovementInfo.Status.CompletedSuccessfully : RotatorMovementInfo.Status.CompletedUnsuccessfully } });
 
         }
     }

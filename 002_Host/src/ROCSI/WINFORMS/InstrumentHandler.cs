@@ -217,7 +217,7 @@ namespace Host
                                 {
                                     Status = string.Join(", ", s.EnumerateArray().Select(_S => { return _S.ToString(); })),
                                     Port = _port,
-                                    Direction = s.ToString().Contains("Stationary") ? ValveStatusInfo.Directions.STATIONARY : (ValveStatusInfo.Directions)_direction,
+                                    Direction = s.ToString().Contains("Stationary") ? ValveStatusInfo.Directions.Stationary : (ValveStatusInfo.Directions)_direction,
                                     Switch = 1,
                                     AbsPosition = _absolutePosition,
                                     VDC = _vdc,

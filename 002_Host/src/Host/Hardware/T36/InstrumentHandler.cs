@@ -217,7 +217,7 @@ public partial class InstrumentHandler
 
         bool _Ok = false;
 
-        if (CheckPrompt() == true &&  TryGetJsonResponseFromDevice("system status sensors", out var _JSON, timeoutMs: 6000 * 2)
+        if (CheckPrompt() == true &&  TryGetJsonResponseFromDevice("system status sensors", out var _JSON, timeout: 6000 * 2)
             && TryGetJsonElement(_JSON, "System Status", out var _Status))
         {
             SystemStatusInfo _Info = new()
@@ -276,7 +276,7 @@ public partial class InstrumentHandler
 
             while (true)
             {
-                if (false == TryGetJsonResponseFromDevice("recovery_release ?", out var _RecoveryReleaseJSON, quiet: true))
+                if (false == TryGetJsonResponseFromDevice("recovery_release ?", out var _RecoveryReleaseJSON))
                 {
                     break;
                 }

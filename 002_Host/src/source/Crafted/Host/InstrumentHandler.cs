@@ -14,7 +14,7 @@ namespace Host
 {
     public partial class InstrumentHandler
     {
-        public class CardItemEventArgs : EventArgs
+        public partial class CardItemEventArgs : EventArgs
         {
             public List<string> Paths { get; set; }
         }

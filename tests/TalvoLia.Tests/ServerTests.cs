@@ -1,0 +1,49 @@
+namespace TalvoLia.Tests;
+
+public class ServerTests
+{
+    [Fact]
+    public async Task Relays_between_host_and_client_and_reports_disconnects()
+    {
+        int _Port = RunningProgram.FreePort();
+        using var _Server = new RunningProgram("Server", _Port.ToString(), Path.GetTempPath());
+        _Server.WaitForLine(_L => _L == "Server Running.");
+
+        await using var _Host = new RelayClient(_Port);
+        await _Host.Connection.InvokeAsync("startAsHost", "");
+        string _Number = RelayClient.WaitFor(_Host.Calls, "startedAsHost:").Split(':')[1];
+        Assert.Matches("^[0-9]+$", _Number);
+
+        var _Client = new RelayClient(_Port);
+        await _Client.Connection.InvokeAsync("startAsClient", _Number);
+        RelayClient.WaitFor(_Client.Calls, "startedAsClient:" + _Number);
+
+        await _Client.Connection.InvokeAsync("relayMessageToHost", _Number, "getports");
+        Assert.Equal("getports", RelayClient.WaitFor(_Host.Messages, "getports"));
+
+        await _Host.Connection.InvokeAsync("sendMessageToClient", _Number, _Client.Connection.ConnectionId, 1UL, "to one");
+        await _Host.Connection.InvokeAsync("broadcastMessage", _Number, 2UL, "to all");
+        Assert.Equal("to one", RelayClient.WaitFor(_Client.Messages, "to "));
+        Assert.Equal("to all", RelayClient.WaitFor(_Client.Messages, "to "));
+
+        await _Client.DisposeAsync();
+        _Server.WaitForLine(_L => _L.Contains("Client OFF"));
+        await _Host.Connection.StopAsync();
+        _Server.WaitForLine(_L => _L.Contains($"Host OFF") && _L.EndsWith(_Number));
+        Assert.True(_Server.Stop());
+    }
+
+    [Fact]
+    public async Task A_client_of_an_unknown_host_is_refused_and_disconnected()
+    {
+        int _Port = RunningProgram.FreePort();
+        using var _Server = new RunningProgram("Server", _Port.ToString(), Path.GetTempPath());
+        _Server.WaitForLine(_L => _L == "Server Running.");
+
+        await using var _Client = new RelayClient(_Port);
+        await _Client.Connection.InvokeAsync("startAsClient", "424242");
+        Assert.Equal("disconnect", RelayClient.WaitFor(_Client.Calls, ""));
+        _Server.WaitForLine(_L => _L.Contains("Client ERROR"));
+        Assert.True(_Server.Stop());
+    }
+}
