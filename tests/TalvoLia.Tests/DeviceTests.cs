@@ -5,7 +5,7 @@ namespace TalvoLia.Tests;
 /// <summary>The Host's instrument jobs, run by a client against the Device stand-in.</summary>
 public class DeviceTests
 {
-    private static async Task<HostSession> Connected(string type = "PPS")
+    internal static async Task<HostSession> Connected(string type = "PPS")
     {
         var _Session = new HostSession(type);
         _Session.Client.Connection.InvokeAsync("relayMessageToHost", _Session.Number, $"connect:[\"{_Session.DevicePath}\"]").Wait();

@@ -51,7 +51,7 @@ namespace Launcher {
 		}
 
 		internal static string LocalIPAddress { get => "localhost"; }
-		internal static string ApplicationDirectory { get => Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName); }
+		internal static string ApplicationDirectory { get => Path.GetDirectoryName(typeof(Helper).Assembly.Location); }
 		internal static string BaseDirectory { get => CurrentPlatform == Platforms.Mac ? ApplicationDirectory : Directory.GetParent(ApplicationDirectory).FullName; }
 		internal static string HostDirectory { get => Path.Combine(BaseDirectory, "Host"); }
 		internal static string ServerDirectory { get => Path.Combine(BaseDirectory, "Server"); }
@@ -63,6 +63,27 @@ namespace Launcher {
 
 		private static string _DotNetVersion = "net8.0";
 		private static Platforms? _CurrentPlatform = null;
+		private static FileStream _SingleInstanceLock = null;
+
+		// named mutexes are not shared between processes under Mono: a lock on a file is
+		internal static bool LockSingleInstance() {
+			if (_SingleInstanceLock == null) {
+				FileStream _Stream = new FileStream(Path.Combine(Path.GetTempPath(), "TalvoLiaSingleInstance.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+				try {
+					_Stream.Lock(0, 1);
+				}
+				catch (IOException) {
+					_Stream.Dispose();
+					return false;
+				}
+				_SingleInstanceLock = _Stream;
+			}
+			return true;
+		}
+
+		// Mono cannot hand a URL to the desktop itself: on Linux xdg-open is started with it
+		internal static string ShellFileName(string _Target) { return CurrentPlatform == Platforms.Linux || CurrentPlatform == Platforms.LinuxArm ? "xdg-open" : _Target; }
+		internal static string ShellArguments(string _Target) { return CurrentPlatform == Platforms.Linux || CurrentPlatform == Platforms.LinuxArm ? "\"" + _Target + "\"" : string.Empty; }
 
 		internal static string GetLenghtString(long _Length) {
 			string[] _Sizes = { "B ", "KB", "MB", "GB" };

@@ -197,6 +197,7 @@ namespace Launcher
 
             bool _Created;
             _SingleInstanceMutex = new Mutex(true, "TalvoLiaSingleInstance", out _Created);
+            _Created = Helper.LockSingleInstance() && _Created;
             if (!_proMode && !_Created)
             {
                 MessageBox.Show(("There is already one instance of TalvoLia running."), "TalvoLia", MessageBoxButtons.OK, type: MessageBoxType.Information);
@@ -343,7 +344,7 @@ namespace Launcher
             {
                 Process _process = new Process
                 {
-                    StartInfo = new ProcessStartInfo(_Host)
+                    StartInfo = new ProcessStartInfo(Helper.ShellFileName(_Host), Helper.ShellArguments(_Host))
                     {
                         UseShellExecute = true
                     }
@@ -360,7 +361,7 @@ namespace Launcher
                 {
                     Process _process = new Process
                     {
-                        StartInfo = new ProcessStartInfo(_Host)
+                        StartInfo = new ProcessStartInfo(Helper.ShellFileName(_Host), Helper.ShellArguments(_Host))
                         {
                             UseShellExecute = true
                         }
@@ -595,7 +596,7 @@ namespace Launcher
             {
                 Process _process = new Process
                 {
-                    StartInfo = new ProcessStartInfo(_URI.AbsoluteUri)
+                    StartInfo = new ProcessStartInfo(Helper.ShellFileName(_URI.AbsoluteUri), Helper.ShellArguments(_URI.AbsoluteUri))
                     {
                         UseShellExecute = true
                     }
@@ -647,7 +648,7 @@ namespace Launcher
                     string[] _Items = _Lines[0].Split(" ".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                     // expected name format: TalvoLia_[VERSION]_[PLATFORM]_[DATE]
                     string[] _Name = Path.GetFileNameWithoutExtension(_Items[0]).Split("_".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-                    e.Result = new object[] { "Check", _Success, _Silent, _Params, _Name[3], _Name[1], _Items[0], _Items[1].Trim() };
+                    e.Result = new object[] { "Check", _Success, _Silent, _Params, _Name[1], _Name[3], _Items[0], _Items[1].Trim() };
                 }
                 else
                 {
@@ -732,6 +733,7 @@ namespace Launcher
                     {
                         _Directory = System.IO.Path.GetDirectoryName(_File);
                         ZipFile.ExtractToDirectory(_File, _Directory);
+                        if (Helper.CurrentPlatform == Helper.Platforms.Linux) Process.Start("chmod", "u+x \"" + Path.Combine(_Directory, "TalvoLia.run") + "\"").WaitForExit(); // the zip loses the execute bit under Mono
                         Thread.Sleep(1000);
                         File.Delete(_File);
                     }
