@@ -61,7 +61,7 @@ sealed class DeviceConfig
     public const string DefinitionFile = "/config/device_definition.json";
     public static readonly string[] Types = { "PPS", "RAS", "SUPR", "ROCSI", "PST", "WTS-LV" };
 
-    public string Acronym, Name, SerialNumber, CoreVersion = "2.5.1", SupervisorVersion = "1.2.3", Revision = "3";
+    public string Acronym, Name, SerialNumber, CoreVersion = "2.5.1", SupervisorVersion = "1.2.3";
     public string ConnectionType = "USB", ConnectorBoard = "B", ProcessorBoard = "C", DriverBoard = "A";
     public bool Released = true;
     public int Pumps, ValvePorts, SelectorPorts, RotatorPorts, Cartridges;   // 0 = the type has no such mechanism
@@ -69,6 +69,8 @@ sealed class DeviceConfig
 
     /// <summary>"X.Y" of the core firmware version, as the definition reports it.</summary>
     public string Firmware => string.Join('.', CoreVersion.Split('.').Take(2));
+    /// <summary>The third part of the core firmware version.</summary>
+    public string Revision => CoreVersion.Split('.')[2];
     public Feature Feature(string name) => Features.FirstOrDefault(f => f.Name == name);
 
     public JsonObject DefinitionJson() => new()

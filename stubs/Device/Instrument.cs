@@ -22,6 +22,7 @@ sealed class Instrument
     public Clock Clock { get; } = new();
     public SdCard Card { get; }
     public Deployment Deployment { get; }
+    public Service Service { get; }
     public bool Asleep { get; private set; }
     public List<Subsystem> Subsystems { get; }
     readonly CommandTable commands = new();
@@ -34,6 +35,7 @@ sealed class Instrument
         Card = new SdCard(this, o.CardFolder);
         Deployment = new Deployment(this);
         Subsystems = new() { Card, Deployment, new Valve(this), new SelectorValve(this), new Rotator(this), new CartridgeHandler(this), new Pumps(this), new SystemFlush(this), new Fluids(this), new PressureSensor(this) };
+        Subsystems.Add(Service = new Service(this));
         RegisterCore(commands);
         foreach (var s in Subsystems) s.Register(commands);
         if (Card.ReadText(DeviceConfig.DefinitionFile) is string saved) Config.LoadFrom(saved);
@@ -97,7 +99,7 @@ sealed class Instrument
             Clock.Set(t2);
             return Reply.B(TimeJson());
         });
-        t.Add("version", _ => Reply.B(new JsonObject { ["T36 Version"] = Config.CoreVersion, ["Supervisor Version"] = Config.SupervisorVersion }));
+        t.Add("version", _ => Reply.A(new JsonObject { ["T36 Version"] = Config.CoreVersion, ["Supervisor Version"] = Config.SupervisorVersion }));
         t.Add("system serial_number", a =>
         {
             if (a.Length != 2) return Reply.Error("Usage: system serial_number <password> <serial>");

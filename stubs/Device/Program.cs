@@ -69,7 +69,8 @@ static class Program
             while (!stop.IsCancellationRequested)
             {
                 int n = pty.Read(buf, 100);
-                if (n > 0) session.Feed(buf.AsSpan(0, n)); else session.Idle();
+                if (n > 0) { if (!dev.Service.Booting) session.Feed(buf.AsSpan(0, n)); }
+                else { session.Idle(); dev.Service.Idle(pty.TakeBootRequest()); }
             }
         }
         if (o.CardFolder == null) try { Directory.Delete(dev.Card.Root, true); } catch (IOException) { }   // the temp card goes with the run

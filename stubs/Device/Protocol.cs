@@ -13,6 +13,7 @@ sealed class Reply
     const string STX = "\u0002", ETX = "\u0003", CRLF = "\r\n";
     public string Frame { get; private init; }
     public RawRequest Raw { get; private init; }
+    public Func<int, Action<byte[]>, bool> Sink { get; private init; }
     public string Summary { get; private init; }
 
     /// <summary>P: the prompt alone.</summary>
@@ -36,6 +37,9 @@ sealed class Reply
 
     /// <summary>Read exactly <paramref name="length"/> raw bytes, then answer with <paramref name="done"/>.</summary>
     public static Reply Expect(int length, int idleMs, Func<byte[], Reply> done) => new() { Raw = new RawRequest(length, idleMs, done), Summary = $"(reading {length} raw bytes)" };
+
+    /// <summary>No reply: the following bytes (and -1 on each idle tick) go to <paramref name="sink"/> until it returns true.</summary>
+    public static Reply Capture(Func<int, Action<byte[]>, bool> sink, string summary) => new() { Sink = sink, Summary = summary };
 
     public byte[] Bytes => Encoding.Latin1.GetBytes(Frame);
     static string Clean(string s) => s.Replace('\u0002', '?').Replace('\u0003', '?');
@@ -73,6 +77,7 @@ sealed class Session(Instrument dev, Action<byte[]> send)
     readonly List<byte> line = new();
     bool skipLf, swallowEol;
     RawRequest raw; List<byte> rawBuf; DateTime rawLast;
+    Func<int, Action<byte[]>, bool> sink;
 
     public void Feed(ReadOnlySpan<byte> bytes) { lock (dev) foreach (var b in bytes) Feed(b); }
 
@@ -87,6 +92,7 @@ sealed class Session(Instrument dev, Action<byte[]> send)
         }
         if (swallowEol) { swallowEol = false; if (b == '\r') { skipLf = true; return; } if (b == '\n') return; } // CRLF after a payload
         if (skipLf) { skipLf = false; if (b == '\n') return; }
+        if (sink != null) { if (sink(b, send)) sink = null; return; }
         if (dev.Asleep && b != 0x1A) return;                    // asleep: only ^Z wakes it
         switch (b)
         {
@@ -103,7 +109,8 @@ sealed class Session(Instrument dev, Action<byte[]> send)
         string text = Encoding.Latin1.GetString(line.ToArray());
         line.Clear();
         var r = dev.Handle(text);
-        if (r.Raw != null) { raw = r.Raw; rawBuf = new(r.Raw.Length); rawLast = DateTime.UtcNow; }
+        if (r.Sink != null) { sink = r.Sink; dev.Log("  > " + r.Summary); }
+        else if (r.Raw != null) { raw = r.Raw; rawBuf = new(r.Raw.Length); rawLast = DateTime.UtcNow; }
         else Send(r);
     }
 
@@ -111,7 +118,8 @@ sealed class Session(Instrument dev, Action<byte[]> send)
     public void Idle()
     {
         lock (dev)
-            if (raw != null && (DateTime.UtcNow - rawLast).TotalMilliseconds > raw.IdleMs)
+            if (sink != null && sink(-1, send)) sink = null;
+            else if (raw != null && (DateTime.UtcNow - rawLast).TotalMilliseconds > raw.IdleMs)
             {
                 string got = $"{rawBuf.Count} of {raw.Length} bytes";
                 dev.Log($"  input_file: payload stopped after {got}");

@@ -18,6 +18,8 @@ sealed class Pty : IDisposable
     [DllImport(Libc, SetLastError = true)] static extern int tcgetattr(int fd, byte[] termios);
     [DllImport(Libc, SetLastError = true)] static extern int tcsetattr(int fd, int action, byte[] termios);
     [DllImport(Libc)] static extern void cfmakeraw(byte[] termios);
+    [DllImport(Libc)] static extern uint cfgetospeed(byte[] termios);
+    [DllImport(Libc)] static extern int cfsetspeed(byte[] termios, uint speed);
     [DllImport(Libc, SetLastError = true)] static extern int tcflush(int fd, int queue);
     [DllImport(Libc, SetLastError = true)] static extern int ttyname_r(int fd, byte[] buf, nint len);
     [DllImport(Libc, SetLastError = true)] static extern int fcntl(int fd, int cmd, int arg);
@@ -55,6 +57,16 @@ sealed class Pty : IDisposable
         else if (fi.Exists || Directory.Exists(path)) throw new IOException($"{path} exists and is not a symlink");
         File.CreateSymbolicLink(path, SlavePath);
         LinkPath = path;
+    }
+
+    /// <summary>True (once) when the Host has set the port to 134 baud, the Teensy's request to reboot into its bootloader.</summary>
+    public bool TakeBootRequest()
+    {
+        const uint B134 = 4, B115200 = 0x1002;
+        var t = new byte[256];
+        if (tcgetattr(slave, t) != 0 || cfgetospeed(t) != B134) return false;
+        cfsetspeed(t, B115200);
+        return tcsetattr(slave, TCSANOW, t) == 0;
     }
 
     /// <summary>Waits up to <paramref name="timeoutMs"/> for bytes from the Host; 0 when none came.</summary>

@@ -14,7 +14,8 @@ public sealed class RunningProgram : IDisposable
 
     public RunningProgram(string assemblyName, string arguments, string dataHome)
     {
-        var _Info = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, assemblyName + ".dll")}\" {arguments}")
+        // the apphost, as the install starts it (the Host finds its refs/ next to its own executable)
+        var _Info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, assemblyName), arguments)
         {
             RedirectStandardInput = true,
             RedirectStandardOutput = true,

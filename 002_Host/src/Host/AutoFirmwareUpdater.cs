@@ -77,7 +77,7 @@ namespace Host
             else
             {
                 bool _DownloadDone;
-                string _URL = "http://firmware-updates.example:8082/external/update/firmware/";
+                string _URL = Settings.FirmwareUpdateURL;
                 string webServerURL = _URL + $"{FirmwareInfoDictionary[deviceId.Acronym].LatestFirmwareFileName}?NoCache=" + Guid.NewGuid();
 
                 WebClient webClient = new WebClient();
@@ -320,7 +320,7 @@ namespace Host
         {
             bool _Success = true;
 
-            string _URL = "http://firmware-updates.example:8082/external/update/firmware/";
+            string _URL = Settings.FirmwareUpdateURL;
             string webServerURL = _URL + $"{FirmwareVersionInfoFileName}?NoCache=" + Guid.NewGuid();
 
             bool _DownloadDone = false;
@@ -371,6 +371,7 @@ namespace Host
                 {
                     string userDirectory = Path.Combine(Helper.UserDirectory, "FirmwareUpdate");
                     Thread.Sleep(1000);
+                    Directory.CreateDirectory(userDirectory);
                     downloadPath = Path.Combine(userDirectory, FirmwareVersionInfoFileName);
 
                     if (File.Exists(downloadPath))

@@ -92,6 +92,16 @@ namespace Host {
 			set { SetValue(nameof(LastUsedCOMport), value); }
 		}
 
+		public static string FirmwareUpdateURL {
+			get { return GetValue(nameof(FirmwareUpdateURL), "http://firmware-updates.example:8082/external/update/firmware/"); }
+			set { SetValue(nameof(FirmwareUpdateURL), value); }
+		}
+
+		public static string QCRootPath {
+			get { return GetValue(nameof(QCRootPath), @"\\fileserver.example\QC"); }
+			set { SetValue(nameof(QCRootPath), value); }
+		}
+
 		public static bool DontShowAgain_EventsInThePast {
 			get { return string.Compare(GetValue(nameof(DontShowAgain_EventsInThePast), "false"), "true", true) == 0; }
 			set { SetValue(nameof(DontShowAgain_EventsInThePast), value ? "true" : "false"); }

@@ -61,8 +61,8 @@ namespace Host
                 }
             }
 
-            private static string File_Path { get; set; } = @"//fileserver.example/QC/ExcelDB/Test_DB.xlsx";
-            private static string User_View_File_Path { get; set; } = @"//fileserver.example/QC/ExcelDB/User_View.xlsx";
+            private static string File_Path => Path.Combine(QC_Root_Path, "ExcelDB", "Test_DB.xlsx");
+            private static string User_View_File_Path => Path.Combine(QC_Root_Path, "ExcelDB", "User_View.xlsx");
             private static string As_Shipped_List_Sheetname { get; set; } = "As_Shipped_List";
             private static string NSP_Sheetname { get; set; } = "NSP_List";
 
@@ -210,7 +210,7 @@ namespace Host
 
 
 
-        public static string QC_Root_Path { get; } = @"\\fileserver.example\QC";
+        public static string QC_Root_Path => Settings.QCRootPath;
         public static List<As_Shipped_Record> As_Shipped_Record_List;
         public static List<User_View_As_Shipped_Record> User_View_Record_List;
         public static List<New_Stack_Record> New_Stack_Record_List;
@@ -366,7 +366,7 @@ namespace Host
 
         public static bool Save_As_Shipped_Record_To_QC(As_Shipped_Record asShippedRecord)
         {
-            string parentDirectory = @"\\fileserver.example\QC";
+            string parentDirectory = QC_Root_Path;
 
             string folderName;
             if (asShippedRecord.Repair)

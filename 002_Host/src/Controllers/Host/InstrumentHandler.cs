@@ -576,7 +576,7 @@ namespace Host
                         Serial.DataReceived += Serial_DataReceived;
 
                         string text;
-                        if (TryGetStringResponseFromDevice($"output_file {path}", out text))
+                        if (TryGetStringResponseFromDevice($"output_file {path}", out text, false))
                         {
                             _RetBytes = Encoding.UTF8.GetBytes(text);
                         }
