@@ -56,7 +56,7 @@ sealed class Instrument
         if (words.Length == 0) return Reply.Prompt;
         Log($"[{DateTime.Now:HH:mm:ss.fff}] < {line.Trim()}");
         if (!commands.TryFind(words, out var handler, out var args)) return Reply.Error($"Unknown command: {line.Trim()}");
-        try { return handler(args); }
+        try { Deployment.Advance(); return handler(args); }
         catch (Exception ex) { Log("  ! " + ex); return Reply.Error(ex.Message); }
     }
 
@@ -71,6 +71,7 @@ sealed class Instrument
         void Put(string path, JsonNode j) { if (!onlyMissing || !Card.Exists(path)) { Card.WriteText(path, j.ToJsonString()); written.Add(path); } }
         Put(DeviceConfig.DefinitionFile, Config.DefinitionJson());
         foreach (var f in Config.Features) Put(f.ParameterFile, f.ParameterJson());
+        if (!Card.Exists(Schedule.ParametersFile)) Put(Schedule.ParametersFile, Deployment.Schedule.DefaultParameters());   // a schedule to start from
         return written;
     }
 
