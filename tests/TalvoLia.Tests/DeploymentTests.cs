@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using static TalvoLia.Tests.DeploymentTests;
 
 namespace TalvoLia.Tests;
 
@@ -7,7 +8,7 @@ namespace TalvoLia.Tests;
 /// The stand-in pumps one second per minute of pumping (volume / flow rate).</summary>
 public class DeploymentTests
 {
-    const string Deployment = "{\"description\":\"Lake run\",\"minEventCount\":1,\"maxEventCount\":24,\"numberOfEvents\":2}";
+    internal const string Deployment = "{\"description\":\"Lake run\",\"minEventCount\":1,\"maxEventCount\":24,\"numberOfEvents\":2}";
     const string Pps = "{\"text\":\"Sample\",\"values\":[{\"text\":\"Volume\",\"value\":%V},{\"text\":\"Flow Rate\",\"value\":100},{\"text\":\"Minimum Flow Rate\",\"value\":10},{\"text\":\"Time Limit\",\"value\":30}]},"
         + "{\"text\":\"Water Flush\",\"values\":[{\"text\":\"Volume\",\"value\":50},{\"text\":\"Flow Rate\",\"value\":100}]}";
     const string Wts = "{\"text\":\"Sample\",\"values\":[{\"text\":\"Volume\",\"value\":%V},{\"text\":\"Flow Rate\",\"value\":10000},{\"text\":\"Minimum Flow Rate\",\"value\":1000},{\"text\":\"Time Limit\",\"value\":30}]}";
@@ -21,12 +22,12 @@ public class DeploymentTests
         return "{\"events\":[" + string.Join(",", volumes.Select((_V, _I) => $"{{\"eventNumber\":{_I + 1},\"properties\":[{_Start},{sections.Replace("%V", _V.ToString())}]}}")) + "]}";
     }
 
-    static void Send(HostSession session, string message) => session.Client.Connection.InvokeAsync("relayMessageToHost", session.Number, message).Wait();
+    internal static void Send(HostSession session, string message) => session.Client.Connection.InvokeAsync("relayMessageToHost", session.Number, message).Wait();
 
-    static JsonElement Status(HostSession session, string message) => session.Ask(message, "DeploymentStatusRead", 60000).GetProperty("status");
+    internal static JsonElement Status(HostSession session, string message) => session.Ask(message, "DeploymentStatusRead", 60000).GetProperty("status");
 
     /// <summary>Polls the deployment status, as the UI does, until it reads <paramref name="status"/>.</summary>
-    static JsonElement PollUntil(HostSession session, string status)
+    internal static JsonElement PollUntil(HostSession session, string status)
     {
         for (var _Until = DateTime.Now.AddSeconds(40); DateTime.Now < _Until; Thread.Sleep(300))
         {
@@ -38,7 +39,7 @@ public class DeploymentTests
 
     static int Progress(JsonElement status, string label) => status.GetProperty("eventProgress").EnumerateArray().First(_P => _P.GetProperty("label").GetString() == label).GetProperty("progress").GetInt32();
 
-    static IEnumerable<string> Texts(JsonElement items, string property) => items.EnumerateArray().Select(_I => _I.GetProperty(property).GetString()!);
+    internal static IEnumerable<string> Texts(JsonElement items, string property) => items.EnumerateArray().Select(_I => _I.GetProperty(property).GetString()!);
 
     [Theory]
     [InlineData("PPS", Pps, new[] { 300, 400 })]
@@ -84,7 +85,7 @@ public class DeploymentTests
     public async Task Runs_a_deployment_through_prep_progress_cancel_event_end_and_done()
     {
         await using var _Session = await DeviceTests.Connected();
-        _Session.Ask($"WriteSchedule:[{Deployment},{Events(Pps, 2000, 300)}]", "SystemInitLogRead", 60000);
+        _Session.Ask($"WriteSchedule:[{Deployment},{Events(Pps, 2000, 600)}]", "SystemInitLogRead", 60000);
         Assert.Equal("PrepComplete", Status(_Session, "DeploymentPrep").GetProperty("status").GetString());
         Assert.Equal("NotDeployed", Status(_Session, "DeploymentCancelPrep").GetProperty("status").GetString());
 
@@ -109,6 +110,41 @@ public class DeploymentTests
         Assert.True(File.Exists(Path.Combine(_Archive, "event_2_summary.json")));
     }
 
+    [Fact]
+    public async Task Offloads_the_events_that_ran_and_their_archive()
+    {
+        await using var _Session = await DeviceTests.Connected();
+        string _One = Deployment.Replace("2}", "1}");
+        _Session.Ask($"WriteSchedule:[{_One},{Events(Pps, 300)}]", "SystemInitLogRead", 60000);
+        Assert.Equal("Completed", Status(_Session, $"DeploymentBegin:[{_One}]").GetProperty("status").GetString());
+
+        JsonElement _Offload = _Session.Ask("ReadOffload", "OffloadRead", 60000).GetProperty("offload");
+        Assert.Equal("Lake run", _Offload.GetProperty("info").GetProperty("description").GetString());
+        Assert.Contains("Event 1 completed", Texts(_Offload.GetProperty("log"), "message"));
+        JsonElement _File = Assert.Single(_Offload.GetProperty("files").EnumerateArray());
+        Assert.Equal("event_1_summary.json", _File.GetProperty("name").GetString());
+        Assert.Contains(_File.GetProperty("eventData").EnumerateArray(), _D => _D.GetProperty("description").GetString() == "Sample Volume" && _D.GetProperty("value").GetString() == "300");
+        Assert.Equal(4, _File.GetProperty("extraData").EnumerateArray().Single(_E => _E.GetProperty("description").GetString() == "Pumping Data").GetProperty("data").GetArrayLength());
+
+        JsonElement _Details = _Session.Ask("DownloadEventDetails:[1]", "EventDetailsRead").GetProperty("offload").GetProperty("files")[0].GetProperty("extraData");
+        Assert.Equal(new[] { "Water Flush Details", "Sample Details" }, Texts(_Details, "description"));
+        JsonElement _Export = _Session.Ask("ReadOffloadExport:[\"CSV\"]", "OffloadExportRead");
+        Assert.Equal("CSV", _Export.GetProperty("exportType").GetString());
+        Assert.Contains("Acronym, PPS", _Export.GetProperty("footer").GetString());
+
+        Send(_Session, "DeploymentDone");
+        _Session.Next("DeploymentStatusRead");
+        JsonElement _Sets = _Session.Ask("ReadOffloadDatasets", "OffloadDatasetsRead").GetProperty("datasets").GetProperty("entries");
+        Assert.Equal(new[] { "/deployment_data", "/deployment_data_archive/" + Path.GetFileName(Directory.GetDirectories(Path.Combine(_Session.CardFolder, "deployment_data_archive"))[0]) }, Texts(_Sets, "path"));
+        Assert.EndsWith("[1 event]", _Sets[1].GetProperty("description").GetString());
+        JsonElement _Archived = _Session.Ask($"SetOffloadPath:[\"{_Sets[1].GetProperty("path").GetString()}\"]", "OffloadRead", 60000).GetProperty("offload");
+        Assert.Equal("event_1_summary.json", Assert.Single(_Archived.GetProperty("files").EnumerateArray()).GetProperty("name").GetString());
+    }
+}
+
+/// <summary>H8 on its own, so that it runs beside the other deployment tests (the Host waits out the release by design).</summary>
+public class AdaptiveDeploymentTests
+{
     [Fact]
     public async Task Runs_an_adaptive_deployment_with_the_parameters_the_instrument_accepts_and_releases()
     {
@@ -144,36 +180,5 @@ public class DeploymentTests
         while (_Session.Next("RecoveryReleaseRead", 30000).GetProperty("release").GetProperty("statuses")[0].GetString() != "ReleaseCompleted") { }
         Assert.True(_Session.Next("ScheduleRead", 60000).GetProperty("deploymentParametersOnly").GetBoolean());
         Assert.Equal("Completed", _Session.Next("DeploymentStatusRead").GetProperty("status").GetProperty("status").GetString());
-    }
-
-    [Fact]
-    public async Task Offloads_the_events_that_ran_and_their_archive()
-    {
-        await using var _Session = await DeviceTests.Connected();
-        string _One = Deployment.Replace("2}", "1}");
-        _Session.Ask($"WriteSchedule:[{_One},{Events(Pps, 300)}]", "SystemInitLogRead", 60000);
-        Assert.Equal("Completed", Status(_Session, $"DeploymentBegin:[{_One}]").GetProperty("status").GetString());
-
-        JsonElement _Offload = _Session.Ask("ReadOffload", "OffloadRead", 60000).GetProperty("offload");
-        Assert.Equal("Lake run", _Offload.GetProperty("info").GetProperty("description").GetString());
-        Assert.Contains("Event 1 completed", Texts(_Offload.GetProperty("log"), "message"));
-        JsonElement _File = Assert.Single(_Offload.GetProperty("files").EnumerateArray());
-        Assert.Equal("event_1_summary.json", _File.GetProperty("name").GetString());
-        Assert.Contains(_File.GetProperty("eventData").EnumerateArray(), _D => _D.GetProperty("description").GetString() == "Sample Volume" && _D.GetProperty("value").GetString() == "300");
-        Assert.Equal(4, _File.GetProperty("extraData").EnumerateArray().Single(_E => _E.GetProperty("description").GetString() == "Pumping Data").GetProperty("data").GetArrayLength());
-
-        JsonElement _Details = _Session.Ask("DownloadEventDetails:[1]", "EventDetailsRead").GetProperty("offload").GetProperty("files")[0].GetProperty("extraData");
-        Assert.Equal(new[] { "Water Flush Details", "Sample Details" }, Texts(_Details, "description"));
-        JsonElement _Export = _Session.Ask("ReadOffloadExport:[\"CSV\"]", "OffloadExportRead");
-        Assert.Equal("CSV", _Export.GetProperty("exportType").GetString());
-        Assert.Contains("Acronym, PPS", _Export.GetProperty("footer").GetString());
-
-        Send(_Session, "DeploymentDone");
-        _Session.Next("DeploymentStatusRead");
-        JsonElement _Sets = _Session.Ask("ReadOffloadDatasets", "OffloadDatasetsRead").GetProperty("datasets").GetProperty("entries");
-        Assert.Equal(new[] { "/deployment_data", "/deployment_data_archive/" + Path.GetFileName(Directory.GetDirectories(Path.Combine(_Session.CardFolder, "deployment_data_archive"))[0]) }, Texts(_Sets, "path"));
-        Assert.EndsWith("[1 event]", _Sets[1].GetProperty("description").GetString());
-        JsonElement _Archived = _Session.Ask($"SetOffloadPath:[\"{_Sets[1].GetProperty("path").GetString()}\"]", "OffloadRead", 60000).GetProperty("offload");
-        Assert.Equal("event_1_summary.json", Assert.Single(_Archived.GetProperty("files").EnumerateArray()).GetProperty("name").GetString());
     }
 }
