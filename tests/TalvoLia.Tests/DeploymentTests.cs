@@ -139,6 +139,7 @@ public class DeploymentTests
         Assert.EndsWith("[1 event]", _Sets[1].GetProperty("description").GetString());
         JsonElement _Archived = _Session.Ask($"SetOffloadPath:[\"{_Sets[1].GetProperty("path").GetString()}\"]", "OffloadRead", 60000).GetProperty("offload");
         Assert.Equal("event_1_summary.json", Assert.Single(_Archived.GetProperty("files").EnumerateArray()).GetProperty("name").GetString());
+        Assert.Contains("Sample Details", Texts(_Session.Ask("DownloadEventDetails:[1]", "EventDetailsRead").GetProperty("offload").GetProperty("files")[0].GetProperty("extraData"), "description"));
     }
 }
 

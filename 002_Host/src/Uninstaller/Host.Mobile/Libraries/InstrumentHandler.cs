@@ -223,7 +223,7 @@ namespace Host
                                 {
                                     OffloadInfo.FileInfo _FileInfo = _Offload.Files[eventNumber - 1];
 
-                                    if (TryGetJsonResponseFromDevice("output_file /deployment_data/event_" + eventNumber + ".json", out JsonElement _EventResult))
+                                    if (TryGetJsonResponseFromDevice("output_file " + OffloadDataPath + "/event_" + eventNumber + ".json", out JsonElement _EventResult))
                                     {
                                         if (TryGetJsonElement(_EventResult, _EventResult.EnumerateObject().ElementAt(0).Name + ".Procedures", out JsonElement _Events, true))
                                         {
