@@ -33,7 +33,7 @@ sealed class Instrument
         Config = DeviceConfig.ForType(o.Type);
         Card = new SdCard(this, o.CardFolder);
         Deployment = new Deployment(this);
-        Subsystems = new() { Card, Deployment, new Valve(this), new SelectorValve(this), new Rotator(this), new CartridgeHandler(this), new Pumps(this), new SystemFlush(this), new Fluids(this), new PressureSensor(this) };
+        Subsystems = new() { Card, Deployment, new Valve(this), new SelectorValve(this), new Rotator(this), new CartridgeHandler(this), new Pumps(this), new SystemFlush(this), new Fluids(this), new PressureSensor(this), new Trigger(this), new Seabird(this) };
         RegisterCore(commands);
         foreach (var s in Subsystems) s.Register(commands);
         if (Card.ReadText(DeviceConfig.DefinitionFile) is string saved) Config.LoadFrom(saved);
@@ -52,6 +52,7 @@ sealed class Instrument
     /// <summary>One line from the Host → its reply.</summary>
     public Reply Handle(string line)
     {
+        foreach (var s in Subsystems) s.Tick();
         var words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
         if (words.Length == 0) return Reply.Prompt;
         Log($"[{DateTime.Now:HH:mm:ss.fff}] < {line.Trim()}");

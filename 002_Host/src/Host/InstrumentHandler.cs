@@ -68,7 +68,7 @@ namespace Host
 
                 if (ValveStatus.Status.Contains("Stationary") == true)
                 {
-                    valve_move_result = ValveMoveResult.Success;
+                    if (valve_move_result != ValveMoveResult.Canceled) valve_move_result = ValveMoveResult.Success;
 
                     Thread.Sleep(1000);
                     ReadValveStatus();
@@ -204,7 +204,7 @@ namespace Host
 
                 if (success_putting_position_up_or_down_observed == true && CartridgeHandlerStatus.Stationary== true)
                 {
-                    cartridge_handler_move_result = CartridgeHandlerMoveResult.Success;
+                    if (cartridge_handler_move_result != CartridgeHandlerMoveResult.Canceled) cartridge_handler_move_result = CartridgeHandlerMoveResult.Success;
                     break;
                 }
 

@@ -48,7 +48,7 @@ namespace Host
             Connection.MessageReceived += (_Sender, _Args) =>
             {
                 string _Command = _Args.Message.Split(':')[0].ToLowerInvariant();
-                if (_Command.Contains("cancel") || _Command.Contains("halt"))
+                if (_Command.Contains("cancel") || _Command.Contains("halt") || SettableProperty(_Command) != null)
                     Task.Run(() => HandleMessage(_Args.MessageSource, _Args.Message));
                 else
                     _Queue.Add(new[] { _Args.MessageSource, _Args.Message });
@@ -127,6 +127,14 @@ namespace Host
                         && DeviceHandler.UploadFirmware(File.ReadAllBytes(AutoFirmwareUpdater.FirmwareInfoDictionary[DeviceHandler.DeviceDefinition.DeviceId.Acronym].LatestFirmwareFilePath), false, false);
             }
 
+            PropertyInfo _Property = SettableProperty(Command);
+            if (_Property != null && Args.Length == 1)
+            {
+                _Property.SetValue(ConnectedHandler(), Args[0].Deserialize(_Property.PropertyType, _JsonOptions));
+                HasResult = false;
+                return null;
+            }
+
             MethodInfo[] _Methods = typeof(InstrumentHandler).GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly)
                 .Where(_M => (_M.IsPublic || _M.IsAssembly) && !_M.IsSpecialName && string.Compare(_M.Name, Command, true) == 0).ToArray();
             if (_Methods.Length == 0)
@@ -145,6 +153,13 @@ namespace Host
             }
             HasResult = _Method.ReturnType != typeof(void) && _Method.ReturnType != typeof(Task);
             return _Result;
+        }
+
+        /// <summary>A public settable InstrumentHandler property (e.g. ContinuePressureSensorPolling): set at once, as a stop request.</summary>
+        private static PropertyInfo SettableProperty(string Command)
+        {
+            PropertyInfo _Property = typeof(InstrumentHandler).GetProperty(Command.Trim(), BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+            return _Property?.GetSetMethod() != null ? _Property : null;
         }
 
         private static bool TryConvertArguments(MethodInfo Method, string ClientId, JsonElement[] Args, out object[] Parameters)

@@ -30,7 +30,7 @@ sealed class SelectorValve(Instrument dev) : Stepper(dev, stepsPerPort: 400, ste
     {
         var w = a.Length > 0 && a[^1] == "p" ? a[..^1] : a;
         string target = w.Length == 2 && w[0] == "goto" ? w[1].ToLowerInvariant() : null;
-        if (target is "water" or "fixative" or "stabilizer") MoveToPort(target == "water" ? 1 : 2);
+        if (target is "water" or "fixative") MoveToPort(target == "water" ? 1 : 2);
         else if (w.Length == 3 && w[0] == "set" && w[1] == "port" && ValidPort(w[2], out int port)) SetPort(port);
         else if (w.Length == 2 && w[0] == "encoder" && w[1] is "enable" or "disable") encoderEnabled = w[1] == "enable";
         else if (w.Length == 2 && TrySteps(w[0], w[1], out int steps)) MoveBy(steps);

@@ -11,13 +11,16 @@ sealed class Motion(int from, int to, double stepsPerSecond, string label)
     public int From { get; } = from;
     public int To { get; private set; } = to;
     public string Label { get; } = label;
-    double Fraction => Math.Clamp((DateTime.UtcNow - start) / duration, 0, 1);
+    /// <summary>A jammed motor: draws current but does not turn, until stopped.</summary>
+    public bool Stalled { get; init; }
+    double Fraction => Stalled && !stopped ? 0 : Math.Clamp((DateTime.UtcNow - start) / duration, 0, 1);
+    bool stopped;
     public bool Done => Fraction >= 1;
     public int Position => From + (int)Math.Round((To - From) * Fraction);
     public int Progress => (int)(100 * Fraction);
     public int Direction => To > From ? 1 : To < From ? 0 : 2;
     /// <summary>Stops where it is now.</summary>
-    public void Stop() { To = Position; duration = DateTime.UtcNow - start; }
+    public void Stop() { To = Position; stopped = true; duration = DateTime.UtcNow - start; }
 }
 
 abstract class Stepper(Instrument dev, int stepsPerPort, double stepsPerSecond) : Subsystem(dev)
@@ -28,6 +31,7 @@ abstract class Stepper(Instrument dev, int stepsPerPort, double stepsPerSecond) 
     int steps;                                               // resting position, 0 .. Ports*StepsPerPort-1
     protected int StartPort { get; private set; } = 1;
     protected int DestinationPort { get; private set; } = 1;
+    protected bool Jam;                                      // the next move stalls (a hidden test command)
 
     protected int Steps => Moving ? Wrap(Move.Position) : steps;
     protected bool Moving => Move is { Done: false };
@@ -51,7 +55,8 @@ abstract class Stepper(Instrument dev, int stepsPerPort, double stepsPerSecond) 
         Settle();
         if (Moving) { Move.Stop(); steps = Wrap(Move.To); }
         StartPort = Port;
-        Move = new Motion(steps, steps + deltaSteps, stepsPerSecond, label);
+        Move = new Motion(steps, steps + deltaSteps, stepsPerSecond, label) { Stalled = Jam };
+        Jam = false;
         DestinationPort = (int)Math.Round(Wrap(steps + deltaSteps) / (double)StepsPerPort) % Math.Max(Ports, 1) + 1;
         Dev.Log($"  {GetType().Name}: port {StartPort} -> {DestinationPort} ({deltaSteps:+0;-0} steps)");
     }
@@ -75,13 +80,10 @@ abstract class Stepper(Instrument dev, int stepsPerPort, double stepsPerSecond) 
 
     public override void Abort() { if (Moving) { Move.Stop(); Dev.Log($"  {GetType().Name}: halted at {PortExact:0.00}"); } Settle(); }
 
-    /// <summary>Signed step count from a direction word and a number ("forward 50", "reverse 50", "cw", "ccw", "-").</summary>
+    /// <summary>Signed step count from a direction word and a number ("forward 50", "reverse 50").</summary>
     protected static bool TrySteps(string direction, string count, out int delta)
     {
-        delta = 0;
-        if (!int.TryParse(count, out int n)) return false;
-        int sign = direction.ToLowerInvariant() switch { "forward" or "fwd" or "f" or "cw" or "+" or "1" => 1, "reverse" or "rev" or "r" or "ccw" or "backward" or "-" or "0" or "-1" => -1, _ => 0 };
-        delta = sign * n;
-        return sign != 0;
+        delta = int.TryParse(count, out int n) ? n * (direction == "forward" ? 1 : direction == "reverse" ? -1 : 0) : 0;
+        return delta != 0;
     }
 }

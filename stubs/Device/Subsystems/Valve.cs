@@ -1,6 +1,7 @@
 // Stand-in for the TalvoLia instrument (firmware), used to run the Host without hardware.
 // Valve: the rotary sample valve (valve ?, B; SUPR: the multi-port valve, A) with port 1 as the flush port:
-// move by ports, to a port, home, next/previous sample or flush port, steps, set port, encoder.
+// move by ports, to a port, home, next/previous sample or flush port, steps, set port, encoder; "valve jam" (hidden,
+// for tests) makes the next move stall without progress until ^C.
 using System.Text.Json.Nodes;
 
 namespace Device;
@@ -29,9 +30,10 @@ sealed class Valve(Instrument dev) : Stepper(dev, stepsPerPort: 200, stepsPerSec
             case "port" when w.Length == 2 && ValidPort(w[1], out int port): MoveToPort(port); break;
             case "port" when w.Length == 3 && w[1] == "=" && ValidPort(w[2], out int port): SetPort(port); break;
             case "set" when w.Length == 3 && w[1] == "port" && ValidPort(w[2], out int port): SetPort(port); break;
-            case "goto" when w.Length == 3 && ValidPort(w[2], out int port): MoveToPort(port); break;
+            case "goto" when w.Length == 3 && w[1] == "single" && ValidPort(w[2], out int port): MoveToPort(port); break;
             case "home": MoveToPort(FlushPort, "Seeking home port"); break;
             case "home_to_flush": MoveToPort(FlushPort, "Seeking home port"); break;
+            case "jam": Jam = true; break;
             case "encoder" when w.Length == 2 && w[1] is "enable" or "disable": encoderEnabled = w[1] == "enable"; break;
             case "next" or "previous" when w.Length == 2 && w[1] is "flush" or "sample": MoveToPort(NextPort(w[0] == "next", w[1] == "flush"), "Moving", w[0] == "next" ? 1 : -1); break;
             default:

@@ -389,7 +389,7 @@ namespace Host
                             break;
                         }
 
-                        if (!PositionReached)
+                        if (!PositionReached && !HaltRequested)
                         {
                             break;
                         }
