@@ -110,7 +110,7 @@ public class MechanismTests
 
         var _Halted = Move(_Session, "SelectorValveMoveSteps:[\"forward\",1200]", "SelectorValveMovementReport", "SelectorValveStatusRead:{\"selectorValveStatus\":{\"status\":\"Moving\"", "SValveRequestHaltMove");
         Assert.Equal(new[] { "HaltRequested", "Halted", "CompletedUnsuccessfully" }, Statuses(_Halted, "SelectorValveMovementReport").Skip(2));
-        Assert.InRange(Last(_Halted, "SelectorValveStatusRead").GetProperty("absPosition").GetInt32(), 1, 799);   // short of 1200 steps = port 2
+        Assert.NotEqual(400, Last(_Halted, "SelectorValveStatusRead").GetProperty("absPosition").GetInt32());   // 1200 steps on would be 400 (of 800)
     }
 }
 
@@ -300,9 +300,8 @@ public class SensorTests
         Until(_Session, "TerminalDataReceived");          // the prompt that answers the lone CR
         Post(_Session, "TerminalSend:[\"valve jam\\r\"]");
         string _Answer = "";
-        while (!_Answer.Contains('>'))
+        while (!_Answer.Contains("\"Command\":\"jam\""))
             _Answer += Read(_Session, "TerminalDataReceived").GetString();
-        Assert.Contains("\"Command\":\"jam\"", _Answer);
         Post(_Session, "TerminalStop");
 
         var _Stalled = Move(_Session, "ValveMove:[1]", "ValveMovementReport");

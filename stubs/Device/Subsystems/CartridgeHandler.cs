@@ -33,7 +33,7 @@ sealed class CartridgeHandler(Instrument dev) : Subsystem(dev)
     int HallOf(Motor m) => m != wheel ? m.Position : m.Position % StepsPerCartridge == 0 ? Hall("Wheel", true) : Hall("Wheel", false);
     bool IsUp(Motor m) => Math.Abs(m.Position - Hall(Word(m), false)) < 10;
     static string Word(Motor m) => char.ToUpper(m.Word[0]) + m.Word[1..];
-    int Cartridge => ((wheel.Position / StepsPerCartridge) % Cartridges + Cartridges) % Cartridges + 1;
+    int Cartridge => ((int)Math.Floor(wheel.Position / (double)StepsPerCartridge) % Cartridges + Cartridges) % Cartridges + 1;
 
     public override void Register(CommandTable t)
     {
