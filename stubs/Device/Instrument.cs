@@ -34,7 +34,7 @@ sealed class Instrument
         Config = DeviceConfig.ForType(o.Type);
         Card = new SdCard(this, o.CardFolder);
         Deployment = new Deployment(this);
-        Subsystems = new() { Card, Deployment, new Valve(this), new SelectorValve(this), new Rotator(this), new CartridgeHandler(this), new Pumps(this), new SystemFlush(this), new Fluids(this), new PressureSensor(this) };
+        Subsystems = new() { Card, Deployment, new Valve(this), new SelectorValve(this), new Rotator(this), new CartridgeHandler(this), new Pumps(this), new SystemFlush(this), new Fluids(this), new PressureSensor(this), new Trigger(this), new Seabird(this) };
         Subsystems.Add(Service = new Service(this));
         RegisterCore(commands);
         foreach (var s in Subsystems) s.Register(commands);
@@ -54,6 +54,7 @@ sealed class Instrument
     /// <summary>One line from the Host → its reply.</summary>
     public Reply Handle(string line)
     {
+        foreach (var s in Subsystems) s.Tick();
         var words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
         if (words.Length == 0) return Reply.Prompt;
         Log($"[{DateTime.Now:HH:mm:ss.fff}] < {line.Trim()}");
