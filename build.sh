@@ -8,11 +8,16 @@ cd "$(dirname "$0")"
 case "${1:-test}" in
   test)
     dotnet test tests/TalvoLia.Tests
+    # the launcher and its tests are net48 and run with Mono under Xvfb
+    dotnet build tests/Launcher.Tests -c Release
+    xvfb-run -a -s "-screen 0 1280x900x24" mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+      tests/Launcher.Tests/bin/dist/Launcher/Launcher.Tests.dll -noshadow -noappdomain -parallel none
     ;;
   dist)
     rm -rf dist
     dotnet publish 001_6Server/Server.csproj -c Release -o dist/Server
     dotnet publish 002_Host/Host.csproj -c Release -o dist/Host
+    003_Launcher/dist-launcher.sh dist
     ;;
   *)
     echo "usage: $0 [test|dist]" >&2
