@@ -264,6 +264,19 @@ namespace Launcher.Tests
         }
 
         [Fact]
+        public void ActivityLogKeepsItsLinesWhenClosedAndReopenedFromTheMenu()
+        {
+            Run _Run = new Run("-m", "--bogus");
+            WaitFor(() => _Run.Log().Contains("Option 'bogus' is unknown."), "the parser's text in the Activity Log");
+            _Run.On(_F => { ((frmLog)Field(_F, "_frmLog")).Close(); return true; });
+            _Run.Menu("cmdLog");
+            WaitFor(() => _Run.On(_F => SWF.Application.OpenForms.Cast<SWF.Form>().Any(_W => _W.Visible && _W.Text == "Activity Log")), "the Activity Log shown again");
+            Assert.Contains("Option 'bogus' is unknown.", _Run.Log());
+            _Run.Menu("cmdQuit");
+            _Run.Finished();
+        }
+
+        [Fact]
         public void SecondInstanceIsRefused()
         {
             // the first instance's mutex, taken on the UI thread (Mono's Mutex(true, ...) waits for an owner on another thread)
