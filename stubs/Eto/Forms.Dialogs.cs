@@ -89,7 +89,8 @@ namespace Eto.Forms
                 if (Website != null)
                 {
                     SWF.LinkLabel _Link = new SWF.LinkLabel { Text = WebsiteLabel ?? Website.AbsoluteUri, AutoSize = true };
-                    _Link.LinkClicked += (_s, _e) => Process.Start(new ProcessStartInfo(Website.AbsoluteUri) { UseShellExecute = true });
+                    // Mono cannot open a URL itself: on Unix xdg-open is started with it
+                    _Link.LinkClicked += (_s, _e) => Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", Website.AbsoluteUri) : new ProcessStartInfo(Website.AbsoluteUri) { UseShellExecute = true });
                     _Panel.Controls.Add(_Link);
                 }
                 SWF.Button _OK = MessageBox.NewButton("OK", SWF.DialogResult.OK);

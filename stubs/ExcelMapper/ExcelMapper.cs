@@ -107,11 +107,6 @@ namespace Ganss.Excel
         /// </summary>
         public void Save<T>(string file, IEnumerable<T> objects, string sheetName, bool xlsx = true, bool overwrite = false)
         {
-            if (xlsx != (_Workbook is XSSFWorkbook))
-            {
-                throw new ArgumentException("The workbook is " + (xlsx ? "not" : "") + " an xlsx workbook.", nameof(xlsx));
-            }
-
             ISheet _Sheet = _Workbook.GetSheet(sheetName) ?? _Workbook.CreateSheet(sheetName);
             IRow _Header = _Sheet.GetRow(0) ?? _Sheet.CreateRow(0);
 

@@ -17,7 +17,6 @@ namespace Griffin.WebServer.Files
     {
         readonly string _RootUri;
         readonly string _RootFilePath;
-        internal readonly bool SubstituteGzipFiles;
 
         public DiskFileService(string rootUri, string rootFilePath, bool substituteGzipFiles = false)
         {
@@ -27,7 +26,6 @@ namespace Griffin.WebServer.Files
             }
             _RootUri = rootUri.EndsWith("/") ? rootUri : rootUri + "/";
             _RootFilePath = Path.GetFullPath(rootFilePath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            SubstituteGzipFiles = substituteGzipFiles;
         }
 
         // the file or folder a request path names, or null when it lies outside the root
@@ -102,11 +100,6 @@ namespace Griffin.WebServer.Files
             {
                 _Response.StatusCode = 415;
                 return true;
-            }
-            if (_FileService.SubstituteGzipFiles && File.Exists(_Path + ".gz") && (_Request.Headers["Accept-Encoding"] ?? string.Empty).Contains("gzip"))
-            {
-                _Path += ".gz";
-                _Response.AddHeader("Content-Encoding", "gzip");
             }
             Send(_Request, _Response, _ContentType, File.ReadAllBytes(_Path), File.GetLastWriteTimeUtc(_Path));
             return true;

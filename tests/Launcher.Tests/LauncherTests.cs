@@ -66,6 +66,14 @@ namespace Launcher.Tests
             mutex.Dispose();
         }
 
+        // ... and its single-instance lock file
+        static void ReleaseLock()
+        {
+            FieldInfo _Lock = typeof(Helper).GetField("_SingleInstanceLock", BindingFlags.NonPublic | BindingFlags.Static);
+            ((IDisposable)_Lock.GetValue(null))?.Dispose();
+            _Lock.SetValue(null, null);
+        }
+
         static string Mark(string name)
         {
             string _Path = Path.Combine(Marks, name);
@@ -123,6 +131,7 @@ namespace Launcher.Tests
                         IntPtr _Handle = _Ui.Handle;
                         // each launcher starts as its own process would: the one before has closed its single-instance mutex
                         Close((Mutex)typeof(frmMain).GetField("_SingleInstanceMutex", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+                        ReleaseLock();
                         Eto.Forms.Application _Application = new Eto.Forms.Application(new Eto.WinForms.Platform());
                         _Ready.SetResult(true);
                         _Form = new frmMain(args);
@@ -279,14 +288,22 @@ namespace Launcher.Tests
         [Fact]
         public void SecondInstanceIsRefused()
         {
-            // the first instance's mutex, taken on the UI thread (Mono's Mutex(true, ...) waits for an owner on another thread)
-            Mutex _FirstInstance = null;
-            UiWork.Add(() => _FirstInstance = new Mutex(true, "TalvoLiaSingleInstance"));
-            Run _Run = new Run();
-            Assert.Contains("There is already one instance of TalvoLia running.", _Run.Answer("OK"));
-            _Run.Finished();
-            UiWork.Add(() => Close(_FirstInstance));
-            Assert.Null(Mark("started"));
+            // the first instance is a launcher process of its own
+            ReleaseLock();
+            if (Directory.Exists(Marks)) Directory.Delete(Marks, true);
+            Directory.CreateDirectory(Marks);
+            Process _First = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Base, "Launcher", "Launcher.Win.exe") + "\" -b -u http://127.0.0.1:9/") { UseShellExecute = false });
+            try
+            {
+                WaitFor(() => Mark("opened") != null, "the first instance to open the UI");
+                Run _Run = new Run();
+                Assert.Contains("There is already one instance of TalvoLia running.", _Run.Answer("OK"));
+                _Run.Finished();
+            }
+            finally
+            {
+                _First.Kill();
+            }
         }
 
         [Fact]
@@ -314,8 +331,7 @@ namespace Launcher.Tests
             _Run.Menu("cmdQuit");
             _Run.Finished();
             Assert.Equal("Host stop\nServer stop\n", Mark("stopped"));
-            Thread.Sleep(500);
-            Assert.Throws<WebException>(() => Get(Mark("opened").Trim()));
+            WaitFor(() => { try { Get(Mark("opened").Trim()); return false; } catch (WebException) { return true; } }, "the web server to stop");
         }
 
         [Fact]

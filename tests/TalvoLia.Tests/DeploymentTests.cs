@@ -85,7 +85,7 @@ public class DeploymentTests
     public async Task Runs_a_deployment_through_prep_progress_cancel_event_end_and_done()
     {
         await using var _Session = await DeviceTests.Connected();
-        _Session.Ask($"WriteSchedule:[{Deployment},{Events(Pps, 2000, 600)}]", "SystemInitLogRead", 60000);
+        _Session.Ask($"WriteSchedule:[{Deployment},{Events(Pps, 2000, 1500)}]", "SystemInitLogRead", 60000);
         Assert.Equal("PrepComplete", Status(_Session, "DeploymentPrep").GetProperty("status").GetString());
         Assert.Equal("NotDeployed", Status(_Session, "DeploymentCancelPrep").GetProperty("status").GetString());
 

@@ -8,11 +8,19 @@ public class DeviceTests
     internal static async Task<HostSession> Connected(string type = "PPS")
     {
         var _Session = new HostSession(type);
-        _Session.Client.Connection.InvokeAsync("relayMessageToHost", _Session.Number, $"connect:[\"{_Session.DevicePath}\"]").Wait();
-        Assert.Equal("USB", _Session.Next("ConnectionTypeRead").GetProperty("connection").GetProperty("connectionType").GetString());
-        Assert.Equal(type, _Session.Next("DeviceDefinitionRead").GetProperty("deviceDefinition").GetProperty("deviceId").GetProperty("acronym").GetString());
-        Assert.True(_Session.Next("connect").GetBoolean());
-        return await Task.FromResult(_Session);
+        try
+        {
+            _Session.Client.Connection.InvokeAsync("relayMessageToHost", _Session.Number, $"connect:[\"{_Session.DevicePath}\"]").Wait();
+            Assert.Equal("USB", _Session.Next("ConnectionTypeRead").GetProperty("connection").GetProperty("connectionType").GetString());
+            Assert.Equal(type, _Session.Next("DeviceDefinitionRead").GetProperty("deviceDefinition").GetProperty("deviceId").GetProperty("acronym").GetString());
+            Assert.True(_Session.Next("connect").GetBoolean());
+            return _Session;
+        }
+        catch
+        {
+            await _Session.DisposeAsync();
+            throw;
+        }
     }
 
     [Fact]

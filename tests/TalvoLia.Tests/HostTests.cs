@@ -61,14 +61,13 @@ public class HostTests
         Assert.True(_Session.Host.Stop());
     }
 
-    [Theory]
-    [InlineData("NoSuchCommand", "error:NoSuchCommand: Unknown command")]
-    [InlineData("WriteDeviceTime:[1,2,3]", "error:WriteDeviceTime: Wrong arguments")]
-    [InlineData("ReadDeviceTime", "error:ReadDeviceTime: No instrument connected")]
-    [InlineData("getports:{", "error:getports:")]
-    public async Task Refuses_what_it_cannot_run(string message, string expected)
+    [Fact]
+    public async Task Refuses_what_it_cannot_run()
     {
         await using var _Session = new HostSession();
-        Assert.StartsWith(expected, _Session.Send(message, "error:"));
+        Assert.StartsWith("error:NoSuchCommand: Unknown command", _Session.Send("NoSuchCommand", "error:"));
+        Assert.StartsWith("error:WriteDeviceTime: Wrong arguments", _Session.Send("WriteDeviceTime:[1,2,3]", "error:"));
+        Assert.StartsWith("error:ReadDeviceTime: No instrument connected", _Session.Send("ReadDeviceTime", "error:"));
+        Assert.StartsWith("error:getports:", _Session.Send("getports:{", "error:"));
     }
 }

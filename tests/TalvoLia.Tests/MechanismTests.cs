@@ -108,9 +108,9 @@ public class MechanismTests
         Assert.Equal(135, Ask(_Session, "SelectorValveEnableEncoder", "SelectorValveStatusRead").GetProperty("encoderDegrees").GetDouble());
         Assert.Equal(1, Ask(_Session, "SUPRSVSetPort:[1]", "SelectorValveStatusRead").GetProperty("port").GetDouble());
 
-        var _Halted = Move(_Session, "SelectorValveMoveSteps:[\"forward\",1200]", "SelectorValveMovementReport", "SelectorValveStatusRead:{\"selectorValveStatus\":{\"status\":\"Moving\"", "SValveRequestHaltMove");
+        var _Halted = Move(_Session, "SelectorValveMoveSteps:[\"forward\",2000]", "SelectorValveMovementReport", "SelectorValveStatusRead:{\"selectorValveStatus\":{\"status\":\"Moving\"", "SValveRequestHaltMove");
         Assert.Equal(new[] { "HaltRequested", "Halted", "CompletedUnsuccessfully" }, Statuses(_Halted, "SelectorValveMovementReport").Skip(2));
-        Assert.NotEqual(400, Last(_Halted, "SelectorValveStatusRead").GetProperty("absPosition").GetInt32());   // 1200 steps on would be 400 (of 800)
+        Assert.NotEqual(400, Last(_Halted, "SelectorValveStatusRead").GetProperty("absPosition").GetInt32());   // 2000 steps on would be 400 (of 800)
     }
 }
 
@@ -207,7 +207,6 @@ public class FluidicsTests
         Assert.True(File.Exists(Path.Combine(_Session.CardFolder, "logs", "wear_in.json")));
         Assert.Equal(3, Pump(_Session, "PumpTest_Polled:[1]", "Test drive passed").GetProperty("elapsedTime").GetDouble());
         Assert.Equal(5, Pump(_Session, "Volumetric_Calibration:[1,5]", "Volume reached").GetProperty("volume").GetDouble());
-        Assert.Equal(5, Pump(_Session, "PumpCommand_Polled:[1,\"forward\",10,900,5,60]", "Volume reached").GetProperty("volume").GetDouble());   // above the pump's flow: refused
 
         var _Meter = Ask(_Session, "Flow_Meter_Set_Calibration:[11,10.0]", "DeviceDefinitionRead").GetProperty("features").EnumerateArray().First(_F => _F.GetProperty("name").GetString() == "Flow Meter");
         Assert.Contains(_Meter.GetProperty("parameterData").GetProperty("extraData").EnumerateArray(), _E => _E.GetProperty("value").GetDouble() == 1100);

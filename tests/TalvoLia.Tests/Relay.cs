@@ -29,6 +29,8 @@ public sealed class RunningProgram : IDisposable
         _Process.OutputDataReceived += _Collect;
         _Process.ErrorDataReceived += _Collect;
         _Process.Start();
+        // a test that fails half way leaves no program running
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Dispose();
         _Process.BeginOutputReadLine();
         _Process.BeginErrorReadLine();
     }
@@ -49,8 +51,7 @@ public sealed class RunningProgram : IDisposable
 
     public void Dispose()
     {
-        if (!_Process.HasExited) _Process.Kill(true);
-        _Process.Dispose();
+        try { _Process.Kill(true); } catch (InvalidOperationException) { }
     }
 
     public static int FreePort()

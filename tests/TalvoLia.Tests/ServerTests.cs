@@ -6,7 +6,7 @@ public class ServerTests
     public async Task Relays_between_host_and_client_and_reports_disconnects()
     {
         int _Port = RunningProgram.FreePort();
-        using var _Server = new RunningProgram("Server", _Port.ToString(), Path.GetTempPath());
+        using var _Server = new RunningProgram("Server", _Port.ToString(), Directory.CreateTempSubdirectory("talvolia-server").FullName);
         _Server.WaitForLine(_L => _L == "Server Running.");
 
         await using var _Host = new RelayClient(_Port);
@@ -37,7 +37,7 @@ public class ServerTests
     public async Task A_client_of_an_unknown_host_is_refused_and_disconnected()
     {
         int _Port = RunningProgram.FreePort();
-        using var _Server = new RunningProgram("Server", _Port.ToString(), Path.GetTempPath());
+        using var _Server = new RunningProgram("Server", _Port.ToString(), Directory.CreateTempSubdirectory("talvolia-server").FullName);
         _Server.WaitForLine(_L => _L == "Server Running.");
 
         await using var _Client = new RelayClient(_Port);

@@ -44,11 +44,12 @@ namespace Host
                 if (_Args.Message == ConnectionHandler.StatusEventArgs.Messages.ConnectedAsHost)
                     _Connected.Set();
             };
-            // Device work runs one message at a time, in order; cancel and halt requests act at once.
+            // Device work runs one message at a time, in order; the cancel and halt requests of a running move, pump,
+            // flush or trigger test act at once (the deployment's cancel and halt are device work of their own).
             Connection.MessageReceived += (_Sender, _Args) =>
             {
                 string _Command = _Args.Message.Split(':')[0].ToLowerInvariant();
-                if (_Command.Contains("cancel") || _Command.Contains("halt") || SettableProperty(_Command) != null)
+                if ((_Command.Contains("cancel") || _Command.Contains("halt")) && !_Command.StartsWith("deployment") || SettableProperty(_Command) != null)
                     Task.Run(() => HandleMessage(_Args.MessageSource, _Args.Message));
                 else
                     _Queue.Add(new[] { _Args.MessageSource, _Args.Message });

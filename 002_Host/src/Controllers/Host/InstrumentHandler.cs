@@ -576,7 +576,7 @@ namespace Host
                         Serial.DataReceived += Serial_DataReceived;
 
                         string text;
-                        if (TryGetStringResponseFromDevice($"output_file {path}", out text, false))
+                        if (TryGetStringResponseFromDevice($"output_file {path}", out text, removeHeader: false))
                         {
                             _RetBytes = Encoding.UTF8.GetBytes(text);
                         }

@@ -539,7 +539,7 @@ public partial class InstrumentHandler
 
         StatusUpdated?.Invoke(this, new StatusEventArgs() { StatusType = StatusEventArgs.Types.Report, Message = "Reading version." });
 
-        if (TryGetJsonResponseFromDevice("version", out var _JSON, false, true)
+        if (TryGetJsonResponseFromDevice("version", out var _JSON, removeHeader: false)
             && TryGetJsonElement(_JSON, "T36 Version", out var _T36Version)
             && TryGetJsonElement(_JSON, "Supervisor Version", out var _SupervisorVersion))
         {
