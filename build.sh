@@ -11,7 +11,8 @@ case "${1:-test}" in
     # the launcher and its tests are net48 and run with Mono under Xvfb
     dotnet build 004_LauncherWin -c Release
     dotnet build tests/Launcher.Tests -c Release
-    xvfb-run -a -s "-screen 0 1280x900x24" mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+    packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
+    xvfb-run -a -s "-screen 0 1280x900x24" mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
       tests/Launcher.Tests/bin/dist/Launcher/Launcher.Tests.dll -noshadow -noappdomain -parallel none
     ;;
   dist)
