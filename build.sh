@@ -12,8 +12,12 @@ case "${1:-test}" in
     dotnet build 004_LauncherWin -c Release
     dotnet build tests/Launcher.Tests -c Release
     packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
+    results=tests/Launcher.Tests/bin/results.xml
+    rm -f "$results"
+    # Mono may abort while it shuts down after the run: the results file tells whether every test passed
     xvfb-run -a -s "-screen 0 1280x900x24" mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
-      tests/Launcher.Tests/bin/dist/Launcher/Launcher.Tests.dll -noshadow -noappdomain -parallel none
+      tests/Launcher.Tests/bin/dist/Launcher/Launcher.Tests.dll -noshadow -noappdomain -parallel none -xml "$results" || true
+    grep -Eq '<assembly [^>]* total="[1-9][0-9]*" passed="[0-9]+" failed="0" skipped="0" time="[^"]*" errors="0"' "$results"
     ;;
   dist)
     rm -rf dist
