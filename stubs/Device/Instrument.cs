@@ -54,12 +54,11 @@ sealed class Instrument
     /// <summary>One line from the Host → its reply.</summary>
     public Reply Handle(string line)
     {
-        foreach (var s in Subsystems) s.Tick();
         var words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
         if (words.Length == 0) return Reply.Prompt;
         Log($"[{DateTime.Now:HH:mm:ss.fff}] < {line.Trim()}");
         if (!commands.TryFind(words, out var handler, out var args)) return Reply.Error($"Unknown command: {line.Trim()}");
-        try { Deployment.Advance(); return handler(args); }
+        try { foreach (var s in Subsystems) s.Tick(); return handler(args); }
         catch (Exception ex) { Log("  ! " + ex); return Reply.Error(ex.Message); }
     }
 

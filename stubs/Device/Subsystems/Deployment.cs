@@ -2,7 +2,7 @@
 // Deployment: deployment ? and the state machine of a deployment (prep, cancel_prep, begin, events that run over time,
 // end, cancel_event, halt, resume, begin adaptive / next p, done with its archive), deployment update with the init
 // report, the deployment log, the recovery release, and the offload data each event leaves in /deployment_data.
-// Time is computed when a command comes (Advance), never on a thread. An event pumps one second per minute of pumping.
+// Time is computed when a command comes (Tick), never on a thread. An event pumps one second per minute of pumping.
 using System.Text.Json.Nodes;
 
 namespace Device;
@@ -148,7 +148,7 @@ sealed class Deployment : Subsystem
     }
 
     /// <summary>Brings the state up to the device clock: phases that ended, events that ended or are due, a release that completed.</summary>
-    public void Advance()
+    public override void Tick()
     {
         for (var now = Now; ;)
         {
