@@ -67,7 +67,11 @@ public class DeviceTests
     {
         await using var _Session = await Connected();
         File.WriteAllText(Path.Combine(_Session.CardFolder, "notes.json"), "{\"a\":1}");
+        Directory.CreateDirectory(Path.Combine(_Session.CardFolder, "data"));
+        for (int _N = 0; _N < 700; _N++)   // a tree larger than SignalR's default 32 KB message
+            File.WriteAllText(Path.Combine(_Session.CardFolder, "data", $"sample_file_number_{_N}.txt"), "1");
         JsonElement _Card = _Session.Ask("ReadCardItems", "CardItemRead");
+        Assert.Contains("/data/sample_file_number_699.txt", _Card.GetProperty("paths").EnumerateArray().Select(_P => _P.GetString()));
         Assert.Contains("/notes.json", _Card.GetProperty("paths").EnumerateArray().Select(_P => _P.GetString()));
         Assert.Contains("/config/device_definition.json", _Card.GetProperty("paths").EnumerateArray().Select(_P => _P.GetString()));
 

@@ -174,17 +174,24 @@ public class FirmwareQcTests
     public void Slices_an_image_taller_than_a_letter_page_into_pdf_pages()
     {
         // 572 px wide = the page width inside the margins (scale 1, 752 px a page); rows 400-405 are blank, a place to cut
-        using var _Bitmap = new SKBitmap(572, 1500);
+        Assert.Equal(3, PdfPages(1500, 400));   // 0-405, 405-1157, 1157-1500
+        // shorter than a page: not cut at its blank rows near the top
+        Assert.Equal(1, PdfPages(300, 20));
+    }
+
+    private static int PdfPages(int height, int blankRow)
+    {
+        using var _Bitmap = new SKBitmap(572, height);
         using (var _Canvas = new SKCanvas(_Bitmap))
         using (var _Paint = new SKPaint { Shader = SKShader.CreateLinearGradient(new SKPoint(0, 0), new SKPoint(572, 0), new[] { SKColors.Navy, SKColors.Gold }, SKShaderTileMode.Clamp) })
         {
             _Canvas.DrawPaint(_Paint);
-            _Canvas.DrawRect(0, 400, 572, 6, new SKPaint { Color = SKColors.White });
+            _Canvas.DrawRect(0, blankRow, 572, 6, new SKPaint { Color = SKColors.White });
         }
         byte[] _Pdf = Host.Helper.ImageToPDF(SKImage.FromBitmap(_Bitmap).Encode(SKEncodedImageFormat.Png, 100).ToArray());
 
         string _Text = Encoding.Latin1.GetString(_Pdf);
         Assert.StartsWith("%PDF-", _Text);
-        Assert.Equal(3, Regex.Matches(_Text, @"/Type /Page\b").Count);   // 0-405, 405-1157, 1157-1500
+        return Regex.Matches(_Text, @"/Type /Page\b").Count;
     }
 }

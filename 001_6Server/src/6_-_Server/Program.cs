@@ -22,7 +22,7 @@ public partial class Program {
         var _Builder = WebApplication.CreateBuilder();
         _Builder.Logging.SetMinimumLevel(LogLevel.Warning);
         _Builder.WebHost.UseUrls($"http://0.0.0.0:{_Port}");
-        _Builder.Services.AddSignalR();
+        _Builder.Services.AddSignalR(_Options => _Options.MaximumReceiveMessageSize = null);
         _Builder.Services.AddCors(_Options => _Options.AddDefaultPolicy(_Policy => _Policy
             .SetIsOriginAllowed(_Origin => new Uri(_Origin).IsLoopback)
             .AllowAnyHeader().AllowAnyMethod().AllowCredentials()));

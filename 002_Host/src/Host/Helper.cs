@@ -205,7 +205,7 @@ namespace Host
                         {
                             // Nächste Schnittstelle finden
                             float cutLine = 0;
-                            for (int i = 0; i < blankLines.Count; i++)
+                            for (int i = 0; i < blankLines.Count && currentY + scaledHeight < inputStream.Height; i++)
                             {
                                 if (blankLines[i] >= scaledHeight + currentY)
                                     break;
@@ -218,7 +218,7 @@ namespace Host
                                 cutLine = Math.Min(currentY + scaledHeight, inputStream.Height);
                             float source_heigth = cutLine - currentY;
                             var bitmap_source = new SKRect(0, currentY, imgWidth, currentY + source_heigth);
-                            float pdf_heigth = ((source_heigth + (2 * margin)) / scale);
+                            float pdf_heigth = margin + (source_heigth / scale);
                             var pdf_destination = new SKRect(margin, margin, pageWidth - margin, pdf_heigth);
 
 
