@@ -71,17 +71,19 @@ public class DeviceTests
         for (int _N = 0; _N < 700; _N++)   // a tree larger than SignalR's default 32 KB message
             File.WriteAllText(Path.Combine(_Session.CardFolder, "data", $"sample_file_number_{_N}.txt"), "1");
         JsonElement _Card = _Session.Ask("ReadCardItems", "CardItemRead");
-        Assert.Contains("/data/sample_file_number_699.txt", _Card.GetProperty("paths").EnumerateArray().Select(_P => _P.GetString()));
-        Assert.Contains("/notes.json", _Card.GetProperty("paths").EnumerateArray().Select(_P => _P.GetString()));
-        Assert.Contains("/config/device_definition.json", _Card.GetProperty("paths").EnumerateArray().Select(_P => _P.GetString()));
+        Assert.Contains("/data/sample_file_number_699.txt", Paths(_Card));
+        Assert.Contains("/notes.json", Paths(_Card));
+        Assert.Contains("/config/device_definition.json", Paths(_Card));
 
-        Assert.Contains("/notes.json", _Session.Ask("ExportTestDataSD:[\"\"]", "DownloadTestDeploymentData").GetProperty("paths").EnumerateArray().Select(_P => _P.GetString()));
+        Assert.Contains("/notes.json", Paths(_Session.Ask("ExportTestDataSD:[\"\"]", "DownloadTestDeploymentData")));
 
         _Session.Client.Connection.InvokeAsync("relayMessageToHost", _Session.Number, "FormatCard").Wait();
         Assert.Equal("PPS", _Session.Next("DeviceDefinitionRead", 60000).GetProperty("deviceDefinition").GetProperty("deviceId").GetProperty("acronym").GetString());
         JsonElement _Formatted = _Session.Next("CardItemRead", 60000);
-        Assert.DoesNotContain("/notes.json", _Formatted.GetProperty("paths").EnumerateArray().Select(_P => _P.GetString()));
-        Assert.Contains("/config/device_definition.json", _Formatted.GetProperty("paths").EnumerateArray().Select(_P => _P.GetString()));
+        Assert.DoesNotContain("/notes.json", Paths(_Formatted));
+        Assert.Contains("/config/device_definition.json", Paths(_Formatted));
         Assert.True(_Session.Next("FormatCard", 60000).GetBoolean());
     }
+
+    private static IEnumerable<string?> Paths(JsonElement _CardItem) => _CardItem.GetProperty("paths").EnumerateArray().Select(_P => _P.GetString());
 }
