@@ -14,9 +14,15 @@ public class ServerTests
         string _Number = RelayClient.WaitFor(_Host.Calls, "startedAsHost:").Split(':')[1];
         Assert.Matches("^[0-9]+$", _Number);
 
-        var _Client = new RelayClient(_Port);
+        await using var _Client = new RelayClient(_Port);
         await _Client.Connection.InvokeAsync("startAsClient", _Number);
         RelayClient.WaitFor(_Client.Calls, "startedAsClient:" + _Number);
+
+        // a client that leaves is reported; it leaves before the relaying below, as the hub's lists are not safe when a client and its host leave at once
+        var _Leaving = new RelayClient(_Port);
+        await _Leaving.Connection.InvokeAsync("startAsClient", _Number);
+        await _Leaving.DisposeAsync();
+        _Server.WaitForLine(_L => _L.Contains("Client OFF"));
 
         await _Client.Connection.InvokeAsync("relayMessageToHost", _Number, "getports");
         Assert.Equal("getports", RelayClient.WaitFor(_Host.Messages, "getports"));
@@ -26,9 +32,9 @@ public class ServerTests
         Assert.Equal("to one", RelayClient.WaitFor(_Client.Messages, "to "));
         Assert.Equal("to all", RelayClient.WaitFor(_Client.Messages, "to "));
 
-        await _Client.DisposeAsync();
-        _Server.WaitForLine(_L => _L.Contains("Client OFF"));
+        // a host that leaves is reported and its clients are told
         await _Host.Connection.StopAsync();
+        Assert.Equal("disconnect", RelayClient.WaitFor(_Client.Calls, "disconnect"));
         _Server.WaitForLine(_L => _L.Contains($"Host OFF") && _L.EndsWith(_Number));
         Assert.True(_Server.Stop());
     }
