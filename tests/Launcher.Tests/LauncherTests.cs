@@ -74,6 +74,12 @@ namespace Launcher.Tests
             _Lock.SetValue(null, null);
         }
 
+        static void ClearMarks()
+        {
+            if (Directory.Exists(Marks)) Directory.Delete(Marks, true);
+            Directory.CreateDirectory(Marks);
+        }
+
         static string Mark(string name)
         {
             string _Path = Path.Combine(Marks, name);
@@ -118,8 +124,7 @@ namespace Launcher.Tests
 
             public Run(params string[] args)
             {
-                if (Directory.Exists(Marks)) Directory.Delete(Marks, true);
-                Directory.CreateDirectory(Marks);
+                ClearMarks();
                 TaskCompletionSource<bool> _Ready = new TaskCompletionSource<bool>(), _Finished = new TaskCompletionSource<bool>();
                 UiWork.Add(() =>
                 {
@@ -290,8 +295,7 @@ namespace Launcher.Tests
         {
             // the first instance is a launcher process of its own
             ReleaseLock();
-            if (Directory.Exists(Marks)) Directory.Delete(Marks, true);
-            Directory.CreateDirectory(Marks);
+            ClearMarks();
             Process _First = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Base, "Launcher", "Launcher.Win.exe") + "\" -b -u http://127.0.0.1:9/") { UseShellExecute = false });
             try
             {
