@@ -18,7 +18,7 @@ public class ServerTests
         await _Client.Connection.InvokeAsync("startAsClient", _Number);
         RelayClient.WaitFor(_Client.Calls, "startedAsClient:" + _Number);
 
-        // a client that leaves is reported; it leaves before the relaying below, as the hub's lists are not safe when a client and its host leave at once
+        // a client that leaves is reported
         var _Leaving = new RelayClient(_Port);
         await _Leaving.Connection.InvokeAsync("startAsClient", _Number);
         await _Leaving.DisposeAsync();
@@ -36,6 +36,33 @@ public class ServerTests
         await _Host.Connection.StopAsync();
         Assert.Equal("disconnect", RelayClient.WaitFor(_Client.Calls, "disconnect"));
         _Server.WaitForLine(_L => _L.Contains($"Host OFF") && _L.EndsWith(_Number));
+        Assert.True(_Server.Stop());
+    }
+
+    [Fact]
+    public async Task A_host_and_its_clients_leaving_at_once_are_all_reported()
+    {
+        int _Port = RunningProgram.FreePort();
+        using var _Server = new RunningProgram("Server", _Port.ToString(), Directory.CreateTempSubdirectory("talvolia-server").FullName);
+        _Server.WaitForLine(_L => _L == "Server Running.");
+
+        // as when the launcher quits while the page closes
+        for (int _Round = 0; _Round < 30; _Round++)
+        {
+            var _Host = new RelayClient(_Port);
+            await _Host.Connection.InvokeAsync("startAsHost", "");
+            string _Number = RelayClient.WaitFor(_Host.Calls, "startedAsHost:").Split(':')[1];
+            var _Leaving = new List<RelayClient> { _Host };
+            for (int _N = 0; _N < 3; _N++)
+            {
+                var _Client = new RelayClient(_Port);
+                await _Client.Connection.InvokeAsync("startAsClient", _Number);
+                RelayClient.WaitFor(_Client.Calls, "startedAsClient:");
+                _Leaving.Add(_Client);
+            }
+            await Task.WhenAll(_Leaving.Select(_C => _C.DisposeAsync().AsTask()));
+            _Server.WaitForLine(_L => _L.Contains("Host OFF") && _L.EndsWith(" " + _Number));
+        }
         Assert.True(_Server.Stop());
     }
 

@@ -1,15 +1,29 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.SignalR;
 
 namespace Server.Hubs {
     public class TalvoLiaHub : Hub {
+        // SignalR runs the calls of different connections at the same time: the connection lists are used by one call at a time
+        private static readonly SemaphoreSlim _ConnectionsLock = new SemaphoreSlim(1, 1);
+
+        private sealed class ConnectionsLock : IDisposable {
+            public void Dispose() => _ConnectionsLock.Release();
+        }
+
+        private static async Task<IDisposable> LockConnections() {
+            await _ConnectionsLock.WaitAsync();
+            return new ConnectionsLock();
+        }
+
         public TalvoLiaHub() : base() {
 
         }
 
         public async Task broadcastMessage(string Id, ulong MessageIndex, string message) {
+            using var _Lock = await LockConnections();
             if (Program.CurrentServer.Connections.ContainsKey(Id)) {
                 var callerId = Context.ConnectionId;
                 if (Program.CurrentServer.Echo) {
@@ -22,6 +36,7 @@ namespace Server.Hubs {
                 Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} {Id} {MessageIndex} {message}");
         }
         public async Task sendMessageToClient(string Id, string ClientId, ulong MessageIndex, string message) {
+            using var _Lock = await LockConnections();
             if (Program.CurrentServer.Connections.ContainsKey(Id) && Program.CurrentServer.Connections[Id].CliendIds.Contains(ClientId)) {
                 var callerId = Context.ConnectionId;
                 await Clients.Client(ClientId).SendAsync("messageRelayed", Id, callerId, MessageIndex, message);
@@ -30,6 +45,7 @@ namespace Server.Hubs {
                 Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} {Id} {ClientId} {MessageIndex} {message}");
         }
         public async Task relayMessageToHost(string Id, string message) {
+            using var _Lock = await LockConnections();
             if (Program.CurrentServer.Connections.ContainsKey(Id)) {
                 var callerId = Context.ConnectionId;
                 if (Program.CurrentServer.Echo || Program.CurrentServer.Connections[Id].HostId != callerId)
@@ -40,6 +56,7 @@ namespace Server.Hubs {
         }
 
         public async Task startAsHost(string ConnectionNumber) {
+            using var _Lock = await LockConnections();
             var Id = Context.ConnectionId;
             string _StringId = string.IsNullOrEmpty(ConnectionNumber) ? Program.CurrentServer.GenerateId() : ConnectionNumber;
             if (Program.CurrentServer.Connections == null)
@@ -52,6 +69,7 @@ namespace Server.Hubs {
 
         }
         public async Task startAsClient(string ServerId) {
+            using var _Lock = await LockConnections();
             var Id = Context.ConnectionId;
             if (Program.CurrentServer.Connections == null)
                 Program.CurrentServer.Connections = new Dictionary<string, ConnectionInfo>();
@@ -70,6 +88,7 @@ namespace Server.Hubs {
         }
 
         public async Task killConnection(string ServerId) {
+            using var _Lock = await LockConnections();
             if (Program.CurrentServer.Connections != null && Program.CurrentServer.Connections.ContainsKey(ServerId)) {
                 await Clients.Client(Program.CurrentServer.Connections[ServerId].HostId).SendAsync("disconnect");
             } else {
@@ -82,6 +101,7 @@ namespace Server.Hubs {
         }
 
         public override async Task OnDisconnectedAsync(Exception error) {
+            using var _Lock = await LockConnections();
 
             var _Id = Context.ConnectionId;
             bool isHost = false;
