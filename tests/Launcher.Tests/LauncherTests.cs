@@ -190,6 +190,12 @@ namespace Launcher.Tests
                 return _Text;
             }
 
+            // presses a button of the main window
+            public void Press(string button)
+            {
+                On(_F => { Controls(SWF.Application.OpenForms.Cast<SWF.Form>().First(_W => _W.Text.StartsWith("TalvoLia - "))).OfType<SWF.Button>().First(_B => _B.Text == button).PerformClick(); return true; });
+            }
+
             public void Finished()
             {
                 Assert.True(_Done.Wait(Timeout), "the launcher did not close");
@@ -208,6 +214,7 @@ namespace Launcher.Tests
             public readonly string Folder = Path.Combine(Base, "updates");
             public readonly ConcurrentQueue<string> Requests = new ConcurrentQueue<string>();
             public readonly string Url;
+            public bool Chunked;
 
             public UpdateServer()
             {
@@ -229,7 +236,7 @@ namespace Launcher.Tests
                             string _File = Path.Combine(Folder, _Context.Request.Url.AbsolutePath.Substring("/talvolia/".Length));
                             byte[] _Body = File.Exists(_File) ? File.ReadAllBytes(_File) : new byte[0];
                             _Context.Response.StatusCode = File.Exists(_File) ? 200 : 404;
-                            _Context.Response.ContentLength64 = _Body.Length;
+                            if (Chunked) _Context.Response.SendChunked = true; else _Context.Response.ContentLength64 = _Body.Length;
                             _Context.Response.OutputStream.Write(_Body, 0, _Body.Length);
                             _Context.Response.Close();
                         }
@@ -339,6 +346,42 @@ namespace Launcher.Tests
         }
 
         [Fact]
+        public void SecondQuitWhileShuttingDownStopsOnce()
+        {
+            Run _Run = new Run("-m", "-b", "-u", "http://127.0.0.1:9/");
+            WaitFor(() => Mark("opened") != null, "the UI to be opened");
+            _Run.Menu("cmdQuit");
+            _Run.Menu("cmdQuit");
+            _Run.Finished();
+            Assert.Equal("Host stop\nServer stop\n", Mark("stopped"));
+        }
+
+        // a fake that exits without its ready line; the one before it (Host: the Server) has started and is stopped on quit
+        [Theory]
+        [InlineData("Server/Server", null)]
+        [InlineData("Host/Host", "Server stop\n")]
+        public void ProgramExitingBeforeItRunsEndsTheLaunchWithItsError(string program, string stopped)
+        {
+            string _Name = Path.GetFileName(program), _Fake = File.ReadAllText(Path.Combine(Base, program));
+            Script(program, "echo \"" + _Name + " failed\"\nexit 1");
+            try
+            {
+                Run _Run = new Run("-m", "-b", "-u", "http://127.0.0.1:9/");
+                WaitFor(() => _Run.Log().Contains(_Name + " exited before it was running."), "the launch to end with the error");
+                Assert.Contains(_Name + ": " + _Name + " failed", _Run.Log());
+                _Run.Press("Launch UI in web browser");
+                _Run.Menu("cmdQuit");
+                _Run.Finished();
+                Assert.Equal(stopped, Mark("stopped"));
+                Assert.Null(Mark("opened"));
+            }
+            finally
+            {
+                File.WriteAllText(Path.Combine(Base, program), _Fake);
+            }
+        }
+
+        [Fact]
         public void WebServerServesDistFilesWithTheirContentTypes()
         {
             SimpleHTTPServer _Server = new SimpleHTTPServer(Path.Combine(Base, "WebUI"));
@@ -370,6 +413,32 @@ namespace Launcher.Tests
                 _Run.Finished();
                 Assert.Equal("Host stop\nServer stop\n", Mark("stopped"));
             }
+        }
+
+        [Fact]
+        public void UpdateIndexSentWithoutItsLengthIsReadWhole()
+        {
+            using (UpdateServer _Updates = new UpdateServer() { Chunked = true })
+            {
+                _Updates.Publish("99.3.0");
+                Run _Run = new Run("-m", "-b", "-u", _Updates.Url);
+                Assert.Contains("Latest version: 99.3.0.", _Run.Answer("No"));
+                _Run.Menu("cmdQuit");
+                _Run.Finished();
+            }
+        }
+
+        [Fact]
+        public void CheckForUpdatesWhileTheSilentCheckWaitsLeavesItToFinish()
+        {
+            System.Net.Sockets.TcpListener _Silent = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            _Silent.Start(); // takes the index request and never answers
+            Run _Run = new Run("-m", "-b", "-u", "http://127.0.0.1:" + ((IPEndPoint)_Silent.LocalEndpoint).Port + "/");
+            WaitFor(() => Mark("opened") != null, "the UI to be opened");
+            _Run.On(_F => { ((Eto.Forms.Command)Field(_F, "cmdCheckForUpdates")).Execute(); return true; });
+            _Run.Menu("cmdQuit");
+            _Run.Finished();
+            _Silent.Stop();
         }
 
         [Fact]

@@ -226,7 +226,7 @@ namespace Launcher
                 _Width = 300;
                 _Height = 100;
                 Button _Button = new Button() { Text = "Launch UI in web browser" };
-                _Button.Click += (_s, _e) => { LaunchUI(currentParameters); };
+                _Button.Click += (_s, _e) => { if (_webServer != null) LaunchUI(currentParameters); };
                 tbcBrowser.Control = _Button;
             }
             Size = new Eto.Drawing.Size(_Width, _Height);
@@ -393,6 +393,7 @@ namespace Launcher
 
         private void CmdCheckForUpdates_Executed(object sender, EventArgs e)
         {
+            if (bgwCheckForUpdate.IsBusy) return;
             _frmAsync = new frmAsync("Software update", "", false);
             bgwCheckForUpdate.RunWorkerAsync(new object[] { "Check", "Normal", currentParameters });
             _frmAsync.ShowModal(this);
@@ -519,6 +520,7 @@ namespace Launcher
                     _pServer.BeginErrorReadLine();
                     while (Interlocked.Read(ref _ServerStarted) == 0)
                     {
+                        if (_pServer.HasExited) throw new Exception("Server exited before it was running.");
                         Thread.Sleep(100);
                     }
                 }
@@ -548,6 +550,7 @@ namespace Launcher
                 _pHost.BeginErrorReadLine();
                 while (Interlocked.Read(ref _HostStarted) == 0)
                 {
+                    if (_pHost.HasExited) throw new Exception("Host exited before it was running.");
                     Thread.Sleep(100);
                 }
 
@@ -561,6 +564,14 @@ namespace Launcher
 
         void BgwLaunch_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                // Server or Host did not start: the log says why; closing still stops the one that runs
+                _frmAsync.Close();
+                LogText(e.Error.Message);
+                cmdLog.Execute();
+                return;
+            }
             Parameters _Params = (Parameters)e.Result;
             if (string.IsNullOrEmpty(_Params.Error))
             {
@@ -629,10 +640,8 @@ namespace Launcher
                     {
                         using (Stream reader = response.GetResponseStream())
                         {
-                            byte[] buffer = new byte[response.ContentLength];
-                            reader.Read(buffer, 0, buffer.Length);
+                            _Contents = new StreamReader(reader, Encoding.ASCII).ReadToEnd();
                             reader.Flush();
-                            _Contents = Encoding.ASCII.GetString(buffer);
                         }
                         response.Close();
                     }
@@ -1010,7 +1019,7 @@ namespace Launcher
         void FrmMain_Closing(object sender, CancelEventArgs e)
         {
             e.Cancel = true;
-            bgwStop.RunWorkerAsync();
+            if (!bgwStop.IsBusy) bgwStop.RunWorkerAsync();
         }
 
         void FrmMain_Closed(object sender, EventArgs e)
