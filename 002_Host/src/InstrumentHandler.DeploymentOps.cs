@@ -387,6 +387,10 @@ public partial class InstrumentHandler
             Thread.Sleep(2000); // Delay for shutdown, pump flush, etc
             _ = ReadDeploymentStatus(true);
         }
+        else
+        {
+            _ = Interlocked.Exchange(ref _AllowPolling, 1); // Enable polling
+        }
         StatusUpdated?.Invoke(this, new StatusEventArgs { StatusType = StatusEventArgs.Types.End });
     }
     public async Task<AdaptiveProgramResult> ROCSIDeploymentAdaptiveSetParameters(string eventParamsJson)

@@ -80,9 +80,9 @@ sealed class Instrument
     /// <summary>A calibration or setting changed a feature: its parameter file on the card follows at once.</summary>
     public void SaveFeature(Feature f) => Card.WriteText(f.ParameterFile, f.ParameterJson().ToJsonString());
 
-    /// <summary>Parses a number the Host formatted with its current culture ("12.5" or "12,5").</summary>
+    /// <summary>Parses a number as the firmware reads it (a dot as the decimal point).</summary>
     public static bool TryNumber(string s, out double v) =>
-        double.TryParse(s?.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out v);
+        double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v);
 
     void RegisterCore(CommandTable t)
     {

@@ -23,14 +23,14 @@ sealed class Reply
     public static Reply A(JsonNode j) => A(j.ToJsonString());
     public static Reply A(string json) => new() { Frame = STX + CRLF + CRLF + Clean(json) + CRLF + ">" + ETX, Summary = "A " + Short(json) };
 
-    /// <summary>B: 4 header chars + J + CRLF CRLF + "{CRLF...}". The Host as written keeps J; the trailer repeats J
-    /// (starting "{CRLF") so a Host that keeps the second object gets J too.</summary>
+    /// <summary>B: 4 chars + a header object (the result) + CRLF CRLF + J, J starting "{CRLF"; the Host drops the header
+    /// and keeps J.</summary>
     public static Reply B(JsonNode j) => B(j.ToJsonString());
     public static Reply B(string json)
     {
-        json = Clean(json.TrimEnd());
-        string again = json.StartsWith('{') && json.EndsWith('}') ? "{" + CRLF + json[1..] : "{" + CRLF + "\"Result\": \"OK\"" + CRLF + "}";
-        return new() { Frame = STX + CRLF + CRLF + CRLF + CRLF + json + CRLF + CRLF + again + CRLF + ">" + ETX, Summary = "B " + Short(json) };
+        json = Clean(json.Trim());
+        string header = "{" + CRLF + $"\"Result\": \"{(json.Contains("\"ERROR\":") ? "ERROR" : "OK")}\"" + CRLF + "}";
+        return new() { Frame = STX + CRLF + CRLF + CRLF + CRLF + header + CRLF + CRLF + "{" + CRLF + json[1..] + CRLF + ">" + ETX, Summary = "B " + Short(json) };
     }
 
     public static Reply Error(string msg, bool a = false) { var j = new JsonObject { ["ERROR"] = msg }; return a ? A(j) : B(j); }

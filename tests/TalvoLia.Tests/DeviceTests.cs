@@ -5,9 +5,9 @@ namespace TalvoLia.Tests;
 /// <summary>The Host's instrument jobs, run by a client against the Device stand-in.</summary>
 public class DeviceTests
 {
-    internal static async Task<HostSession> Connected(string type = "PPS")
+    internal static async Task<HostSession> Connected(string type = "PPS", string? culture = null)
     {
-        var _Session = new HostSession(type);
+        var _Session = new HostSession(type, culture);
         try
         {
             _Session.Client.Connection.InvokeAsync("relayMessageToHost", _Session.Number, $"connect:[\"{_Session.DevicePath}\"]").Wait();

@@ -15,8 +15,8 @@ public class FirmwareQcTests
     private static void WriteSetting(HostSession session, string key, string value) =>
         session.Client.Connection.InvokeAsync("relayMessageToHost", session.Number, "writesetting:" + JsonSerializer.Serialize(new[] { key, value })).Wait();
 
-    /// <summary>The update server: a folder served over HTTP on loopback; FirmwareUpdateURL points at it.</summary>
-    private static HttpListener UpdateServer(HostSession session, out string folder)
+    /// <summary>The update server: a folder served over HTTP on loopback; FirmwareUpdateURL points at it. A slow one stalls half way through a package.</summary>
+    private static HttpListener UpdateServer(HostSession session, out string folder, int stallMs = 0)
     {
         string _Folder = folder = Directory.CreateDirectory(Path.Combine(session.DataHome, "updates")).FullName;
         string _Url = $"http://127.0.0.1:{RunningProgram.FreePort()}/firmware/";
@@ -32,7 +32,10 @@ public class FirmwareQcTests
                     byte[]? _Bytes = File.Exists(_File) ? File.ReadAllBytes(_File) : null;
                     _Context.Response.StatusCode = _Bytes == null ? 404 : 200;
                     _Context.Response.ContentLength64 = _Bytes?.Length ?? 0;
-                    _Context.Response.OutputStream.Write(_Bytes ?? new byte[0]);
+                    int _First = _File.EndsWith(".upd") && stallMs > 0 ? _Bytes!.Length / 2 : _Bytes?.Length ?? 0;
+                    _Context.Response.OutputStream.Write(_Bytes ?? new byte[0], 0, _First);
+                    Thread.Sleep(_First < (_Bytes?.Length ?? 0) ? stallMs : 0);
+                    _Context.Response.OutputStream.Write(_Bytes ?? new byte[0], _First, (_Bytes?.Length ?? 0) - _First);
                     _Context.Response.Close();
                 }
                 catch (Exception) { }
@@ -121,6 +124,18 @@ public class FirmwareQcTests
     }
 
     [Fact]
+    public async Task Refuses_a_firmware_package_that_downloads_slower_than_the_timeout()
+    {
+        await using var _Session = await DeviceTests.Connected();
+        using var _Server = UpdateServer(_Session, out string _Folder, stallMs: 15000);
+        Publish(_Folder, "PPS", "2.6.0", "1.3.0");
+
+        Assert.True(_Session.Ask("firmwareupdatecheck", "firmwareupdatecheck").GetBoolean());
+        Assert.DoesNotContain("integrity", Run(_Session, "firmwareupdatedownload", "firmwareupdatedownload:false", 60000));
+        Assert.Equal("2.5.1 1.2.3 2.5.1 1.2.3", Versions(_Session));
+    }
+
+    [Fact]
     public async Task Prepares_units_for_shipping_into_the_QC_records()
     {
         await using var _Session = await DeviceTests.Connected();
@@ -142,6 +157,11 @@ public class FirmwareQcTests
                 _Book.CreateSheet("NSP_List");
                 _Book.Write(_Stream);
             }
+        // a database marked read-only is reported and nothing is recorded
+        File.SetAttributes(Path.Combine(_DB, "Test_DB.xlsx"), FileAttributes.ReadOnly);
+        JsonElement _ReadOnly = _Session.Ask("PrepForShipping:[\"J-1000\"]", "PrepForShippingRead").GetProperty("info");
+        Assert.Equal("False Error when saving to the ExcelDB", $"{_ReadOnly.GetProperty("preppedSuccessfully")} {_ReadOnly.GetProperty("prepMessage")}");
+        File.SetAttributes(Path.Combine(_DB, "Test_DB.xlsx"), FileAttributes.Normal);
         Assert.True(_Session.Ask("PrepForShipping:[\"J-1001\"]", "PrepForShippingRead").GetProperty("info").GetProperty("preppedSuccessfully").GetBoolean());
         _Session.Ask("SetSerialNumber:[\"talvolia\",\"PPS-0002\"]", "SerialNumberChanged");
         Assert.True(_Session.Ask("PrepForShipping:[\"J-1002\"]", "PrepForShippingRead").GetProperty("info").GetProperty("preppedSuccessfully").GetBoolean());

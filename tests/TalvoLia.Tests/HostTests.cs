@@ -13,7 +13,7 @@ public sealed class HostSession : IAsyncDisposable
     public readonly RelayClient Client;
     public readonly string Number;
 
-    public HostSession(string deviceType = null)
+    public HostSession(string deviceType = null, string? culture = null)
     {
         if (deviceType != null)
         {
@@ -24,7 +24,7 @@ public sealed class HostSession : IAsyncDisposable
         int _Port = RunningProgram.FreePort();
         Server = new RunningProgram("Server", _Port.ToString(), DataHome);
         Server.WaitForLine(_L => _L == "Server Running.");
-        Host = new RunningProgram("Host", $"127.0.0.1 {_Port}", DataHome);
+        Host = new RunningProgram("Host", $"127.0.0.1 {_Port}", DataHome, culture);
         Number = Host.WaitForLine(_L => _L.StartsWith("Connected as host ")).Split(' ')[3].TrimEnd('.');
         Host.WaitForLine(_L => _L == "Host Running.");
         Client = new RelayClient(_Port);

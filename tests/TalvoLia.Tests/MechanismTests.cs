@@ -292,6 +292,24 @@ public class SensorTests
     }
 
     [Fact]
+    public async Task Seabird_offset_goes_to_and_from_the_instrument_with_a_decimal_point_under_a_comma_locale()
+    {
+        await using var _Session = await DeviceTests.Connected("PPS", "de_DE.UTF-8");
+        Assert.Equal(1.5, Ask(_Session, "SetSeabird39Offset:[1.5]", "Seabird39PressureOffsetRead").GetDouble());
+    }
+
+    [Fact]
+    public async Task A_trigger_test_ends_when_the_instrument_stops_answering()
+    {
+        await using var _Session = await DeviceTests.Connected("PPS");
+        Post(_Session, "TestTrigger");
+        Until(_Session, "TriggerStatusRead:{\"status\":{\"message\":\"Waiting for trigger");
+        File.Delete(_Session.DevicePath);   // unplugged: the port is gone
+        _Session.Device!.Dispose();
+        Assert.StartsWith("getports:[", _Session.Send("getports", "getports:", 120000));
+    }
+
+    [Fact]
     public async Task Terminal_passes_what_is_typed_to_the_instrument_and_a_jammed_valve_move_times_out()
     {
         await using var _Session = await DeviceTests.Connected("PPS");

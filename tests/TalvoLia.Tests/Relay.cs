@@ -12,7 +12,7 @@ public sealed class RunningProgram : IDisposable
     private readonly Process _Process;
     public readonly BlockingCollection<string> Lines = new();
 
-    public RunningProgram(string assemblyName, string arguments, string dataHome)
+    public RunningProgram(string assemblyName, string arguments, string dataHome, string? culture = null)
     {
         // the apphost, as the install starts it (the Host finds its refs/ next to its own executable)
         var _Info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, assemblyName), arguments)
@@ -22,7 +22,8 @@ public sealed class RunningProgram : IDisposable
             RedirectStandardError = true,
         };
         _Info.Environment["XDG_DATA_HOME"] = dataHome;
-        _Info.Environment["DOTNET_SYSTEM_GLOBALIZATION_INVARIANT"] = "1";
+        _Info.Environment["DOTNET_SYSTEM_GLOBALIZATION_INVARIANT"] = culture == null ? "1" : "0";
+        if (culture != null) _Info.Environment["LC_ALL"] = culture;
         _Process = new Process { StartInfo = _Info };
         string _Log = Path.Combine(dataHome, assemblyName + ".log");
         DataReceivedEventHandler _Collect = (_, e) => { if (e.Data != null) { Lines.Add(e.Data); lock (Lines) File.AppendAllText(_Log, e.Data + "\n"); } };

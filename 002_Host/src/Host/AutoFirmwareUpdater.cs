@@ -73,6 +73,10 @@ namespace Host
                     HostHandler.BroadcastMessage("firmwareupdatedownload:progress:" + 100);
 
                 } 
+                else
+                {
+                    _Success = false;
+                }
             }
             else
             {
@@ -129,6 +133,11 @@ namespace Host
                 while (!_DownloadDone && (DateTime.Now.Subtract(_LoadStart).TotalMilliseconds < MillisecondsClientTimeout))
                 {
                     Thread.Sleep(200);
+                }
+                if (!_DownloadDone)
+                {
+                    webClient.CancelAsync();
+                    _Success = false;
                 }
             }
 

@@ -314,7 +314,7 @@ namespace Host
 
             foreach (var field in fields)
             {
-                if (linie.Length > 0)
+                if (field != fields[0])
                     linie.Append(separator);
 
                 object _Value = field.GetValue(obj);

@@ -196,7 +196,7 @@ namespace Host
                     {
                         try
                         {
-                            var dbl = Convert.ToDouble(_EventData.Value);
+                            var dbl = Convert.ToDouble(_EventData.Value, System.Globalization.CultureInfo.InvariantCulture);
                             _EventData.Value = Math.Round(dbl * VolumeFactor, 2).ToString("0.00");
                         }
                         catch
@@ -211,7 +211,7 @@ namespace Host
                 {
                     if (_EventData.Description.ToLower().Contains(t))
                     {
-                        TimeSpan span = TimeSpan.FromSeconds(Convert.ToDouble(_EventData.Value));
+                        TimeSpan span = TimeSpan.FromSeconds(Convert.ToDouble(_EventData.Value, System.Globalization.CultureInfo.InvariantCulture));
                         int hrs = Convert.ToInt32(Math.Truncate(span.TotalHours));
                         int mins = Convert.ToInt32(span.Minutes);
                         int secs = Convert.ToInt32(span.Seconds);

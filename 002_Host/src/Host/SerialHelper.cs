@@ -406,7 +406,7 @@ namespace Host {
 			if (_Serial is null) return _ReturnValue;
 
 			//	Grab control of write mode
-			Busy = true;
+			while (Interlocked.CompareExchange(ref __busy, 1, 0) == 1) Thread.Sleep(1);
 
 			try {
 
@@ -541,12 +541,15 @@ namespace Host {
 				_Communicator.Aborted += (object s, AbortedEventArgs e) => {
 					Helper.Log("Xmodem receive aborted - [" + devicePath + "].");
 				};
-				_Port.Open();
-				_Communicator.Receive();
-				if (_Communicator.State != States.DONE) _Communicator.CancelOperation();
-				_Port.Close();
-				Reconnect();
-				Busy = false;
+				try {
+					_Port.Open();
+					_Communicator.Receive();
+					if (_Communicator.State != States.DONE) _Communicator.CancelOperation();
+				} finally {
+					_Port.Close();
+					Reconnect();
+					Busy = false;
+				}
 			});
 
 			return _ReturnValue;
@@ -572,12 +575,15 @@ namespace Host {
 				_Communicator.Aborted += (object s, AbortedEventArgs e) => {
 					Helper.Log("Xmodem transmit aborted - [" + devicePath + "].");
 				};
-				_Port.Open();
-				_Communicator.Send();
-				if (_Communicator.State != States.DONE) _Communicator.CancelOperation();
-				_Port.Close();
-				Reconnect();
-				Busy = false;
+				try {
+					_Port.Open();
+					_Communicator.Send();
+					if (_Communicator.State != States.DONE) _Communicator.CancelOperation();
+				} finally {
+					_Port.Close();
+					Reconnect();
+					Busy = false;
+				}
 			});
 
 			return _ReturnValue;
@@ -585,6 +591,7 @@ namespace Host {
 
 		public void Dispose() {
 			bgwCheckPlugged.CancelAsync();
+			Disconnect();
 		}
 	}
 }

@@ -20,17 +20,20 @@ namespace Host {
 				Thread.Sleep(100);
 			}
 			Interlocked.Exchange(ref _FileAccessBusy, 1);
-			if (!Directory.Exists(Path.GetDirectoryName(FilePath))) {
-				Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-			}
-			using (StreamWriter _Stream = new StreamWriter(FilePath, false)) {
-				foreach (KeyValuePair<string, string> _Pair in Storage) {
-					_Stream.WriteLine("{0}:{1}", _Pair.Key, _Pair.Value);
+			try {
+				if (!Directory.Exists(Path.GetDirectoryName(FilePath))) {
+					Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
 				}
-				_Stream.Flush();
-				_Stream.Close();
+				using (StreamWriter _Stream = new StreamWriter(FilePath, false)) {
+					foreach (KeyValuePair<string, string> _Pair in Storage) {
+						_Stream.WriteLine("{0}:{1}", _Pair.Key, _Pair.Value);
+					}
+					_Stream.Flush();
+					_Stream.Close();
+				}
+			} finally {
+				Interlocked.Exchange(ref _FileAccessBusy, 0);
 			}
-			Interlocked.Exchange(ref _FileAccessBusy, 0);
 		}
 
 		public static void Load() {
@@ -46,21 +49,24 @@ namespace Host {
 			}
 
 			Interlocked.Exchange(ref _FileAccessBusy, 1);
-			using (StreamReader _Stream = new StreamReader(FilePath)) {
-				while (!_Stream.EndOfStream) {
-					string _Line = _Stream.ReadLine();
-					if (
-						!string.IsNullOrEmpty(_Line) &&
-						_Line.IndexOf(":") > 0 &&
-						_Line.Length > _Line.IndexOf(":") + 1) {
-						var key = _Line.Substring(0, _Line.IndexOf(":"));
-						var value = _Line.Substring(_Line.IndexOf(":") + 1);
-						Storage[key] = value;
+			try {
+				using (StreamReader _Stream = new StreamReader(FilePath)) {
+					while (!_Stream.EndOfStream) {
+						string _Line = _Stream.ReadLine();
+						if (
+							!string.IsNullOrEmpty(_Line) &&
+							_Line.IndexOf(":") > 0 &&
+							_Line.Length > _Line.IndexOf(":") + 1) {
+							var key = _Line.Substring(0, _Line.IndexOf(":"));
+							var value = _Line.Substring(_Line.IndexOf(":") + 1);
+							Storage[key] = value;
+						}
 					}
+					_Stream.Close();
 				}
-				_Stream.Close();
+			} finally {
+				Interlocked.Exchange(ref _FileAccessBusy, 0);
 			}
-			Interlocked.Exchange(ref _FileAccessBusy, 0);
 		}
 
 		private static string GetValue(string Name, string Default) {

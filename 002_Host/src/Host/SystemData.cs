@@ -109,7 +109,7 @@ namespace Host
                         }
                         else
                         {
-                            Console.WriteLine(File_Path + "\r\nIs already open in another process");
+                            throw new IOException(File_Path + "\r\nIs already open in another process");
                         }
                     }
                 }
@@ -181,7 +181,7 @@ namespace Host
                         }
                         else
                         {
-                            Console.WriteLine(File_Path + "\r\nIs already open in another process");
+                            throw new IOException(File_Path + "\r\nIs already open in another process");
                         }
                     }
                 }
@@ -323,7 +323,7 @@ namespace Host
         {
             var mostRecentRecord = SystemData.New_Stack_Record_List
         .Where(r => r.Stack_ID == UID)
-        .OrderByDescending(r => r.Built_And_Programmed_Date) 
+        .OrderByDescending(r => DateTime.TryParse(r.Built_And_Programmed_Date, out DateTime _Date) ? _Date : DateTime.MinValue) 
         .FirstOrDefault();
 
             return mostRecentRecord; 

@@ -13,6 +13,7 @@ using System.IO;
 using System.Reflection;
 using Newtonsoft.Json.Linq;
 using System.Diagnostics;
+using System.Globalization;
 using NPOI.Util;
 
 namespace Host
@@ -169,7 +170,7 @@ namespace Host
                 }
                 //Attempt to read from the device the data that is needed to prep for shipping
                 JsonElement JDevice;
-                if (TryGetJsonResponseFromDevice("system prep_for_ship", out JDevice))
+                if (TryGetJsonResponseFromDevice("system prep_for_ship", out JDevice) && TryGetJsonElement(JDevice, "MESSAGE", out _, false))
                 {
                     JsonElement JMessage;
                     if (TryGetJsonElement(JDevice, "MESSAGE", out JMessage, false))
@@ -306,7 +307,7 @@ namespace Host
                 JsonElement JOp;
                 JsonElement JDiag;
                 bool first;
-                if (TryGetJsonElement(JDevice, "Pump Operation", out JOp, true) && TryGetJsonElement(JOp, "Pump Diagnostic Data", out JDiag, true))
+                if (TryGetJsonElement(JDevice, "Pump Operation", out JOp, true) && TryGetJsonElement(JOp, "Pump Diagnostic Data", out JDiag, true) && JDiag.GetArrayLength() > 0)
                 {
 
                     JsonElement JFirst = JDiag[0];
@@ -328,15 +329,15 @@ namespace Host
                             }
                             if (property.Name.Equals("Volume"))
                             {
-                                mLogInfo.CSV_Output += ", " + property.Name +" (" + pump_vol_unit_string + "): " + ((float.Parse(property.Value.ToString())/ ml_divisor)).ToString();
+                                mLogInfo.CSV_Output += ", " + property.Name +" (" + pump_vol_unit_string + "): " + ((float.Parse(property.Value.ToString(), CultureInfo.InvariantCulture)/ ml_divisor)).ToString();
                             }
                             if (property.Name.Equals("Flow Rate"))
                             {
-                                mLogInfo.CSV_Output += ", " + property.Name + " (" + pump_unit_string + "): " + ((float.Parse(property.Value.ToString()) / ml_divisor)).ToString();
+                                mLogInfo.CSV_Output += ", " + property.Name + " (" + pump_unit_string + "): " + ((float.Parse(property.Value.ToString(), CultureInfo.InvariantCulture) / ml_divisor)).ToString();
                             }
                             if (property.Name.Equals("Min. Flow Rate"))
                             {
-                                mLogInfo.CSV_Output += ", " + property.Name + " (" + pump_unit_string + "): " + ((float.Parse(property.Value.ToString()) / ml_divisor)).ToString();
+                                mLogInfo.CSV_Output += ", " + property.Name + " (" + pump_unit_string + "): " + ((float.Parse(property.Value.ToString(), CultureInfo.InvariantCulture) / ml_divisor)).ToString();
                             }
                             if (property.Name.Equals("Time Limit"))
                             {
@@ -370,7 +371,7 @@ namespace Host
                             }
                             else if (property.Name.Equals("Volume") || property.Name.Contains("Flow"))
                             {
-                                float volume = float.Parse(property.Value.ToString());
+                                float volume = float.Parse(property.Value.ToString(), CultureInfo.InvariantCulture);
                                 volume /= ml_divisor;
                                 mLogInfo.CSV_Output += (first ? "" : ", ") + volume.ToString("0.0");
                             } else {
@@ -456,11 +457,12 @@ namespace Host
                 });
                 _TriggerTestCounter = new Stopwatch();
                 _TriggerTestCounter.Restart();
+                bool _StatusRead;
                 do
                 {
-                    ReadTriggerStatus();
+                    _StatusRead = ReadTriggerStatus();
                     Thread.Sleep(100);
-                } while (TriggerStatus.State == TriggerStatusInfo.States.Testing);
+                } while (_StatusRead && TriggerStatus.State == TriggerStatusInfo.States.Testing);
                 Thread.Sleep(100);
             }
             else
@@ -514,6 +516,7 @@ namespace Host
                                 if (_LocalCRC == Convert.ToInt16(file.CRC, 16))
                                 {
                                     Helper.Log($"write success - [{devicePath}].");
+                                    _ReturnValue = true;
                                     break;
                                 }
                                 else

@@ -435,6 +435,7 @@ namespace Host
                     CurrentPart = CurrentPart.Children.FirstOrDefault(_F => string.Compare(_F.Text, _PathPart) == 0);
                     if (CurrentPart == null)
                     {
+                        Ret = ItemType.none;
                         Found = true;
                         break;
                     }

@@ -285,7 +285,7 @@ namespace Host
                         }
                         if (removeHeader)
                         {
-                            _response = _response.Substring(0, _response.IndexOf("}\r\n\r\n{\r\n") + 1);
+                            _response = _response.Substring(0, _response.LastIndexOf('}') + 1);
                             _response = _response.Substring(_response.IndexOf("}\r\n\r\n{\r\n") + 5);
                         }
                         response = _response;
@@ -383,6 +383,7 @@ namespace Host
                         }
                         else
                         {
+                            success = false;
                             Log($"Did Not Get Response", false);
                         }
                     }
@@ -565,7 +566,7 @@ namespace Host
             else if (typeof(T) == typeof(double))
             {
                 double _result;
-                if (double.TryParse(Value.ToString().ToLower(), out _result))
+                if (double.TryParse(Value.ToString().ToLower(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _result))
                 {
                     Result = (T)Convert.ChangeType((double)_result, typeof(T));
                     success = true;
@@ -574,7 +575,7 @@ namespace Host
             else if (typeof(T) == typeof(float))
             {
                 float _result;
-                if (float.TryParse(Value.ToString().ToLower(), out _result))
+                if (float.TryParse(Value.ToString().ToLower(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _result))
                 {
                     Result = (T)Convert.ChangeType((float)_result, typeof(T));
                     success = true;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 using System.Text.Json;
 using System.Threading;
 
@@ -621,7 +622,7 @@ namespace Host
 		}
 		public void Pressure_Sensor_Save_Calibration(double coef_a,double coef_b)
 		{
-			if(this.TryGetStringResponseFromDevice($"dpsi rentator_pro_calibrate {coef_a:F8} {coef_b:F8} p",out var v1))
+			if(this.TryGetStringResponseFromDevice($"dpsi rentator_pro_calibrate {coef_a.ToString("F8", CultureInfo.InvariantCulture)} {coef_b.ToString("F8", CultureInfo.InvariantCulture)} p",out var v1))
 			{
 				Thread.Sleep(500);
 				ReadDeviceDefinition();
@@ -643,7 +644,7 @@ namespace Host
 		}
 		public void Flow_Meter_Set_Calibration(int _fmCounts, float _Volume)
 		{
-			if (TryGetStringResponseFromDevice($"flow_meter calibrate {_fmCounts} {_Volume.ToString("F2")}", out var v1, false, false, 5000))
+			if (TryGetStringResponseFromDevice($"flow_meter calibrate {_fmCounts} {_Volume.ToString("F2", CultureInfo.InvariantCulture)}", out var v1, false, false, 5000))
 			{
 				Thread.Sleep(500);
 				ReadDeviceDefinition();

@@ -319,8 +319,8 @@ public partial class InstrumentHandler
             ReadSchedule(false, true);
 
             ReadDeploymentStatus(false, true, false);
-            Interlocked.Exchange(ref _AllowPolling, 1);
         }
+        Interlocked.Exchange(ref _AllowPolling, 1);
         StatusUpdated?.Invoke(this, new StatusEventArgs() { StatusType = StatusEventArgs.Types.End });
     }
 
@@ -457,7 +457,7 @@ public partial class InstrumentHandler
 
         StatusUpdated?.Invoke(this, new StatusEventArgs() { StatusType = StatusEventArgs.Types.Report, Message = "Writing to SBE 39plus." });
 
-        if (TryGetStringResponseFromDevice($"seabird_39 poffset = {_Value}", out var _, false, true))
+        if (TryGetStringResponseFromDevice($"seabird_39 poffset = {_Value.ToString(System.Globalization.CultureInfo.InvariantCulture)}", out var _, false, true))
         {
             _Ok = true;
         }

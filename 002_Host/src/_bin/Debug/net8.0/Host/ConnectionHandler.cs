@@ -110,7 +110,8 @@ namespace Host
             try
             {
                 await Connection.StartAsync();
-                await StartAsHost(ConnectionNumber);
+                if (!await StartAsHost(ConnectionNumber))
+                    throw new InvalidOperationException("startAsHost failed.");
             }
             catch (Exception ex)
             {
@@ -162,7 +163,7 @@ namespace Host
             }
         }
 
-        public async void ForceUpdateStatus()
+        public async Task ForceUpdateStatus()
         {
             await BroadcastMessage("Update Status.");
         }
