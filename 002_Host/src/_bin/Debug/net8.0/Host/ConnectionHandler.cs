@@ -152,7 +152,8 @@ namespace Host
             try
             {
                 await Connection.StartAsync();
-                await StartAsClient(HostId);
+                if (!await StartAsClient(HostId))
+                    throw new HttpRequestException("startAsClient failed.");
             }
             catch (HttpRequestException hex)
             {
@@ -295,6 +296,7 @@ namespace Host
             try
             {
                 await Connection.InvokeCoreAsync("startAsClient", new object[] { serverId });
+                _ReturnValue = true;
             }
             catch (Exception ex)
             {
