@@ -220,6 +220,16 @@ public class FluidicsTests
     }
 
     [Fact]
+    public async Task Available_fixative_and_the_pump_log_keep_a_decimal_point_under_a_comma_locale()
+    {
+        await using var _Session = await DeviceTests.Connected("RAS", "de_DE.UTF-8");
+        Assert.Equal(321.5, Ask(_Session, "SetAvailableFixative:[321.5]", "FixativeStatusRead").GetProperty("fixativeAvailable").GetDouble());
+        Pump(_Session, "PumpCommand_Polled:[1,\"forward\",10,150,5,60]", "Volume reached");
+        string _Log = Ask(_Session, "ReadManualPumpOperationLog", "ManualPumpingOperationLogRead").GetProperty("csV_Output").GetString()!;
+        Assert.Contains(", 10.0, ", _Log);
+    }
+
+    [Fact]
     public async Task Pressure_sensor_polls_until_told_to_stop_and_applies_saved_and_default_calibrations()
     {
         await using var _Session = await DeviceTests.Connected("PPS");

@@ -329,15 +329,15 @@ namespace Host
                             }
                             if (property.Name.Equals("Volume"))
                             {
-                                mLogInfo.CSV_Output += ", " + property.Name +" (" + pump_vol_unit_string + "): " + ((float.Parse(property.Value.ToString(), CultureInfo.InvariantCulture)/ ml_divisor)).ToString();
+                                mLogInfo.CSV_Output += ", " + property.Name +" (" + pump_vol_unit_string + "): " + ((float.Parse(property.Value.ToString(), CultureInfo.InvariantCulture)/ ml_divisor)).ToString(CultureInfo.InvariantCulture);
                             }
                             if (property.Name.Equals("Flow Rate"))
                             {
-                                mLogInfo.CSV_Output += ", " + property.Name + " (" + pump_unit_string + "): " + ((float.Parse(property.Value.ToString(), CultureInfo.InvariantCulture) / ml_divisor)).ToString();
+                                mLogInfo.CSV_Output += ", " + property.Name + " (" + pump_unit_string + "): " + ((float.Parse(property.Value.ToString(), CultureInfo.InvariantCulture) / ml_divisor)).ToString(CultureInfo.InvariantCulture);
                             }
                             if (property.Name.Equals("Min. Flow Rate"))
                             {
-                                mLogInfo.CSV_Output += ", " + property.Name + " (" + pump_unit_string + "): " + ((float.Parse(property.Value.ToString(), CultureInfo.InvariantCulture) / ml_divisor)).ToString();
+                                mLogInfo.CSV_Output += ", " + property.Name + " (" + pump_unit_string + "): " + ((float.Parse(property.Value.ToString(), CultureInfo.InvariantCulture) / ml_divisor)).ToString(CultureInfo.InvariantCulture);
                             }
                             if (property.Name.Equals("Time Limit"))
                             {
@@ -373,7 +373,7 @@ namespace Host
                             {
                                 float volume = float.Parse(property.Value.ToString(), CultureInfo.InvariantCulture);
                                 volume /= ml_divisor;
-                                mLogInfo.CSV_Output += (first ? "" : ", ") + volume.ToString("0.0");
+                                mLogInfo.CSV_Output += (first ? "" : ", ") + volume.ToString("0.0", CultureInfo.InvariantCulture);
                             } else {
                                 mLogInfo.CSV_Output += (first ? "" : ", ") + property.Value.ToString(); 
                             }

@@ -357,14 +357,14 @@ namespace Host
 			{
 				cmd = "svalve fixative_available";
 			}
-            TryGetStringResponseFromDevice($"{cmd} {AvailableFixative}", out var v1);
+            TryGetStringResponseFromDevice($"{cmd} {AvailableFixative.ToString(CultureInfo.InvariantCulture)}", out var v1);
 			ReadFixativeStatus();
 			
 		}
 		public void SetAvailableAntifouling(float AvailableAntifouling)
 		{
             var cmd = "antifouling set_available";
-            TryGetStringResponseFromDevice($"{cmd} {AvailableAntifouling}", out var v1);
+            TryGetStringResponseFromDevice($"{cmd} {AvailableAntifouling.ToString(CultureInfo.InvariantCulture)}", out var v1);
 			ReadAntifoulingStatus();
 		}
 		public void ReadAntifoulingStatus()
@@ -465,7 +465,7 @@ namespace Host
 				PumpCommand(_PumpNumber, _Type, _Volume, _FlowRate, _MinFlowRate, _TimeLimt,_PressLimit);
 				return;
 			}
-			if (TryGetStringResponseFromDevice($"pump {_PumpNumber} {_Type} {_Volume} {_FlowRate} {_MinFlowRate} {_TimeLimt} {_PressLimit} p", out var v1, false, false, 5000))
+			if (TryGetStringResponseFromDevice($"pump {_PumpNumber} {_Type} {_Volume} {_FlowRate} {_MinFlowRate} {_TimeLimt} {_PressLimit.ToString(CultureInfo.InvariantCulture)} p", out var v1, false, false, 5000))
 			{
 				ReadPumpStatus(_PumpNumber);
 				while (PumpStatus.status.Count > 0 && PumpStatus.status.ElementAt(0).Contains("Pumping"))
@@ -511,7 +511,7 @@ namespace Host
 			int _TimeLimt,
 			float _PressLimit)
 		{
-			if (TryGetStringResponseFromDevice($"pump {_PumpNumber} {_Type} {_Volume} {_FlowRate} {_MinFlowRate} {_TimeLimt} {_PressLimit} p", out var v1, false, false, 1000))
+			if (TryGetStringResponseFromDevice($"pump {_PumpNumber} {_Type} {_Volume} {_FlowRate} {_MinFlowRate} {_TimeLimt} {_PressLimit.ToString(CultureInfo.InvariantCulture)} p", out var v1, false, false, 1000))
 			{
 				ReadPumpStatus(_PumpNumber);
 				while (PumpStatus.status.Count > 0 && PumpStatus.status.ElementAt(0).Contains("Pumping"))
