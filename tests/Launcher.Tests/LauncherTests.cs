@@ -215,6 +215,7 @@ namespace Launcher.Tests
             public readonly ConcurrentQueue<string> Requests = new ConcurrentQueue<string>();
             public readonly string Url;
             public bool Chunked;
+            public bool StallPackage;
 
             public UpdateServer()
             {
@@ -237,6 +238,8 @@ namespace Launcher.Tests
                             byte[] _Body = File.Exists(_File) ? File.ReadAllBytes(_File) : new byte[0];
                             _Context.Response.StatusCode = File.Exists(_File) ? 200 : 404;
                             if (Chunked) _Context.Response.SendChunked = true; else _Context.Response.ContentLength64 = _Body.Length;
+                            // a stalled package: half of it, then nothing for longer than the launcher waits
+                            if (StallPackage && _File.Contains("packages")) { _Context.Response.OutputStream.Write(_Body, 0, _Body.Length / 2); _Context.Response.OutputStream.Flush(); Thread.Sleep(15000); }
                             _Context.Response.OutputStream.Write(_Body, 0, _Body.Length);
                             _Context.Response.Close();
                         }
@@ -455,6 +458,21 @@ namespace Launcher.Tests
                 _Run.Menu("cmdCheckForUpdates");
                 Assert.Contains("Latest version: 99.2.0.", _Run.Answer("Yes"));
                 Assert.Contains("The downloaded file may have been corrupted", _Run.Answer("OK"));
+                _Run.Menu("cmdQuit");
+                _Run.Finished();
+                Assert.Null(Mark("updated"));
+            }
+        }
+
+        [Fact]
+        public void StalledDownloadIsReportedUnableToDownload()
+        {
+            using (UpdateServer _Updates = new UpdateServer() { StallPackage = true })
+            {
+                _Updates.Publish("99.4.0");
+                Run _Run = new Run("-m", "-b", "-u", _Updates.Url);
+                Assert.Contains("Latest version: 99.4.0.", _Run.Answer("Yes"));
+                Assert.Contains("Unable to download update.", _Run.Answer("OK"));
                 _Run.Menu("cmdQuit");
                 _Run.Finished();
                 Assert.Null(Mark("updated"));

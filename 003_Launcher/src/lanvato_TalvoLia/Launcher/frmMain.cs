@@ -725,6 +725,11 @@ namespace Launcher
                     bgwCheckForUpdate.ReportProgress(1, new object[] { "Download", Interlocked.Read(ref _BytesReceived), Interlocked.Read(ref _TotalBytes) });
                     Thread.Sleep(200);
                 }
+                if (!_DownloadDone)
+                {
+                    _WebClient.CancelAsync();
+                    _Success = false;
+                }
                 e.Result = new object[] { "Download", _Success, _File, _Sha256 };
             }
             else if (string.Compare(_Mode, "Prepare") == 0)
