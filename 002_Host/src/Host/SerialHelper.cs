@@ -322,7 +322,7 @@ namespace Host {
 			string _ReturnValue = string.Empty;
 
 			//	Grab control of write mode
-			Busy = true;
+			while (Interlocked.CompareExchange(ref __busy, 1, 0) == 1) Thread.Sleep(1);
 
 			try {
 
