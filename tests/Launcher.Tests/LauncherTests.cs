@@ -238,9 +238,12 @@ namespace Launcher.Tests
                             byte[] _Body = File.Exists(_File) ? File.ReadAllBytes(_File) : new byte[0];
                             _Context.Response.StatusCode = File.Exists(_File) ? 200 : 404;
                             if (Chunked) _Context.Response.SendChunked = true; else _Context.Response.ContentLength64 = _Body.Length;
-                            // a stalled package: half of it, then nothing for longer than the launcher waits
-                            if (StallPackage && _File.Contains("packages")) { _Context.Response.OutputStream.Write(_Body, 0, _Body.Length / 2); _Context.Response.OutputStream.Flush(); Thread.Sleep(15000); }
-                            _Context.Response.OutputStream.Write(_Body, 0, _Body.Length);
+                            // a stalled package: half of it, then nothing for longer than the launcher waits, then the rest
+                            int _First = StallPackage && _File.Contains("packages") ? _Body.Length / 2 : _Body.Length;
+                            _Context.Response.OutputStream.Write(_Body, 0, _First);
+                            _Context.Response.OutputStream.Flush();
+                            Thread.Sleep(_First < _Body.Length ? 15000 : 0);
+                            _Context.Response.OutputStream.Write(_Body, _First, _Body.Length - _First);
                             _Context.Response.Close();
                         }
                         catch (Exception)

@@ -31,11 +31,12 @@ public class FirmwareQcTests
                     string _File = Path.Combine(_Folder, Path.GetFileName(_Context.Request.Url!.AbsolutePath));
                     byte[]? _Bytes = File.Exists(_File) ? File.ReadAllBytes(_File) : null;
                     _Context.Response.StatusCode = _Bytes == null ? 404 : 200;
-                    _Context.Response.ContentLength64 = _Bytes?.Length ?? 0;
-                    int _First = _File.EndsWith(".upd") && stallMs > 0 ? _Bytes!.Length / 2 : _Bytes?.Length ?? 0;
-                    _Context.Response.OutputStream.Write(_Bytes ?? new byte[0], 0, _First);
-                    Thread.Sleep(_First < (_Bytes?.Length ?? 0) ? stallMs : 0);
-                    _Context.Response.OutputStream.Write(_Bytes ?? new byte[0], _First, (_Bytes?.Length ?? 0) - _First);
+                    byte[] _Body = _Bytes ?? new byte[0];
+                    _Context.Response.ContentLength64 = _Body.Length;
+                    int _First = _File.EndsWith(".upd") && stallMs > 0 ? _Body.Length / 2 : _Body.Length;
+                    _Context.Response.OutputStream.Write(_Body, 0, _First);
+                    Thread.Sleep(_First < _Body.Length ? stallMs : 0);
+                    _Context.Response.OutputStream.Write(_Body, _First, _Body.Length - _First);
                     _Context.Response.Close();
                 }
                 catch (Exception) { }
