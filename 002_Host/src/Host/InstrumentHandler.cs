@@ -15,10 +15,8 @@ using System.Runtime.InteropServices;
 
 namespace Host
 {
-    // Start:InstrumentHandler.cs
     public partial class InstrumentHandler
     {
-        // Start:Properties
         public string SerialPortName { get; set; }
         private SerialHelper Serial { get; set; }
 
@@ -53,9 +51,7 @@ namespace Host
 
         public bool UseXmodemTransmit { get; }
         public bool UseXmodemReceive { get; }
-        // End:Properties
 
-        // Start:Events
         public event EventHandler<DeviceDefinitionEventArgs> DeviceDefinitionRead;
         public event EventHandler<TimeEventArgs> DeviceTimeRead;
         public event EventHandler<ConnectionTypeEventArgs> ConnectionTypeRead;
@@ -116,9 +112,7 @@ namespace Host
         public event EventHandler<TriggerStatusEventArgs> TriggerStatusRead;
         public event EventHandler<SaveFromCardToPathEventArgs> SaveFromCardToLocalPathRequest;
         public event EventHandler<ReceiveImageAndSaveToPathEventArgs> RecieveImageAndSavetoPathRequest;
-        // End:Events
 
-        // Start:Data Properties
         public InstrumentHandler.DeviceDefinitionInfo DeviceDefinition { get; private set; } = null;
         public JsonElement? embDeviceDefinition { get; private set; } = null;
         public Dictionary<string, JsonElement> embDeviceDefinitionParameterFiles { get; private set; } = null;
@@ -153,9 +147,7 @@ namespace Host
         public JsonElement? embPumpParams { get; set; } = null;
         private InstrumentHandler.TriggerStatusInfo TriggerStatus;
         private Stopwatch _TriggerTestCounter = null;
-        // End:Data Properties
 
-        // Start:Helper
 
         private bool CheckPrompt(int? CustomTimeout = null)
         {
@@ -621,9 +613,7 @@ namespace Host
                 }
             }
         }
-        // End:Helper
 
-        // Start:Constructor
         public InstrumentHandler(string SerialPortName, int BaudRate)
         {
             Disconnect();
@@ -632,9 +622,7 @@ namespace Host
             Serial.TerminalDataReceived += Serial_TerminalDataReceived;
             Serial.PluggedStateChanged += Serial_PluggedStateChanged;
         }
-        // End:Constructor
 
-        // Start:Public Methods
 
         public void Disconnect()
         {
@@ -765,7 +753,5 @@ namespace Host
                 Log("Device Config Serialize Failed To Respond", false);
             }
         }
-        // End:Public Methods
     }
-    // End:InstrumentHandler.cs
 }
