@@ -151,7 +151,7 @@ namespace Host
 
         private bool CheckPrompt(int? CustomTimeout = null)
         {
-            bool RetVal = false;
+            bool WakeAttempted = false;
             bool readyState = true;
             int TimeBetweenAttempts_mS = 1000;
             int NumberOfAttempts = 5;
@@ -174,7 +174,7 @@ namespace Host
                     }
 
                     // attempt to wake the device if it is sleeping
-                    if (RetVal == true) break;
+                    if (WakeAttempted == true) break;
 
                     // don't start sending control z's right away
                     Thread.Sleep(200);
@@ -198,7 +198,7 @@ namespace Host
                         }
                     }
 
-                    RetVal = true;
+                    WakeAttempted = true;
                 }
                 catch (Exception ex)
                 {
@@ -223,7 +223,7 @@ namespace Host
 
             int retryTimeBase_mS = 1000;
             int iterations = 5;
-            string RawDevice = null;
+            string RawResponse = null;
 
             if (success)
             {
@@ -235,7 +235,7 @@ namespace Host
                     {
                         success = true;
                         string _response = Serial.WriteAndRead(message, true, timeout);
-                        RawDevice = _response;
+                        RawResponse = _response;
                         if (Trim)
                         {
                             string newline_mark = "\u0002\r\n\r\n";
@@ -292,7 +292,7 @@ namespace Host
 
                         System.Threading.Thread.Sleep(retryTimeBase_mS);
                         retryTimeBase_mS = retryTimeBase_mS + 250;
-                        Log("Response was: [" + RawDevice + "] \r\nException:", false);
+                        Log("Response was: [" + RawResponse + "] \r\nException:", false);
                         Log(ex.ToString(), false);
                         continue;
                     }
@@ -524,7 +524,7 @@ namespace Host
                                             DateTimeStyles.None,
                                             out _result))
                 {
-                    Result = (T)Convert.ChangeType((DateTime)_result, typeof(T));
+                    Result = (T)Convert.ChangeType(_result, typeof(T));
                     success = true;
                 }
             }
@@ -533,7 +533,7 @@ namespace Host
                 bool _result;
                 if (bool.TryParse(Value.ToString().ToLower(), out _result))
                 {
-                    Result = (T)Convert.ChangeType((bool)_result, typeof(T));
+                    Result = (T)Convert.ChangeType(_result, typeof(T));
                     success = true;
                 }
             }
@@ -542,7 +542,7 @@ namespace Host
                 int _result;
                 if (int.TryParse(Value.ToString().ToLower(), out _result))
                 {
-                    Result = (T)Convert.ChangeType((int)_result, typeof(T));
+                    Result = (T)Convert.ChangeType(_result, typeof(T));
                     success = true;
                 }
             }
@@ -551,7 +551,7 @@ namespace Host
                 long _result;
                 if (long.TryParse(Value.ToString().ToLower(), out _result))
                 {
-                    Result = (T)Convert.ChangeType((long)_result, typeof(T));
+                    Result = (T)Convert.ChangeType(_result, typeof(T));
                     success = true;
                 }
             }
@@ -560,7 +560,7 @@ namespace Host
                 double _result;
                 if (double.TryParse(Value.ToString().ToLower(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _result))
                 {
-                    Result = (T)Convert.ChangeType((double)_result, typeof(T));
+                    Result = (T)Convert.ChangeType(_result, typeof(T));
                     success = true;
                 }
             }
@@ -569,13 +569,13 @@ namespace Host
                 float _result;
                 if (float.TryParse(Value.ToString().ToLower(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _result))
                 {
-                    Result = (T)Convert.ChangeType((float)_result, typeof(T));
+                    Result = (T)Convert.ChangeType(_result, typeof(T));
                     success = true;
                 }
             }
             else if (typeof(T) == typeof(string))
             {
-                Result = (T)Convert.ChangeType((string)Value.ToString(), typeof(T));
+                Result = (T)Convert.ChangeType(Value.ToString(), typeof(T));
                 success = true;
             }
 
