@@ -46,119 +46,119 @@ namespace Host
 
                         if (TryGetJsonElement(d, "Elapsed_Seconds", out var v, false))
                         {
-                            if (TryParse(v, out double if8))
-                                CartridgeHandlerStatus.ElapsedSeconds = if8;
+                            if (TryParse(v, out double elapsedSeconds))
+                                CartridgeHandlerStatus.ElapsedSeconds = elapsedSeconds;
                         }
                         if (TryGetJsonElement(d, "mA", out v, false))
                         {
-                            if (TryParse(v, out double if8))
-                                CartridgeHandlerStatus.MilliAmps = if8;
+                            if (TryParse(v, out double milliAmps))
+                                CartridgeHandlerStatus.MilliAmps = milliAmps;
                         }
                         if (TryGetJsonElement(d, "Cartridge", out v, false))
                         {
-                            if (TryParse(v, out int if4))
-                                CartridgeHandlerStatus.Cartridge = if4;
+                            if (TryParse(v, out int cartridge))
+                                CartridgeHandlerStatus.Cartridge = cartridge;
                         }
                         if (TryGetJsonElement(d, "Position_Known", out v, false))
                         {
-                            if (TryParse(v, out bool if1))
-                                CartridgeHandlerStatus.PositionKnown = if1;
+                            if (TryParse(v, out bool positionKnown))
+                                CartridgeHandlerStatus.PositionKnown = positionKnown;
                         }
-                        if (TryGetJsonElement(d, "Status", out var v7, false))
+                        if (TryGetJsonElement(d, "Status", out var statusEl, false))
 						{
-                            if (TryGetJsonElement(v7, "Messages", out var v8, false))
+                            if (TryGetJsonElement(statusEl, "Messages", out var messagesEl, false))
                             {
-								CartridgeHandlerStatus.Status_Messages = [.. v8.EnumerateArray().Select(_S => { return _S.ToString(); })];
+								CartridgeHandlerStatus.Status_Messages = [.. messagesEl.EnumerateArray().Select(_S => { return _S.ToString(); })];
                             }
-                            if (TryGetJsonElement(v7, "Warnings", out var v9, false))
+                            if (TryGetJsonElement(statusEl, "Warnings", out var warningsEl, false))
                             {
-                                CartridgeHandlerStatus.Status_Warnings = [.. v9.EnumerateArray().Select(_S => { return _S.ToString(); })];
+                                CartridgeHandlerStatus.Status_Warnings = [.. warningsEl.EnumerateArray().Select(_S => { return _S.ToString(); })];
                             }
-                            if (TryGetJsonElement(v7, "Errors", out var v10, false))
+                            if (TryGetJsonElement(statusEl, "Errors", out var errorsEl, false))
                             {
-                                CartridgeHandlerStatus.Status_Errors = [.. v10.EnumerateArray().Select(_S => { return _S.ToString(); })];
+                                CartridgeHandlerStatus.Status_Errors = [.. errorsEl.EnumerateArray().Select(_S => { return _S.ToString(); })];
                             }
                             CartridgeHandlerStatus.Stationary = CartridgeHandlerStatus.Status_Messages.Contains("Stationary");
                         }
-                        if (TryGetJsonElement(d, "Sample_Injector", out var v1, false))
+                        if (TryGetJsonElement(d, "Sample_Injector", out var sampleInjectorEl, false))
 						{ 
-							if (TryGetJsonElement(v1, "State", out var v2, false))
+							if (TryGetJsonElement(sampleInjectorEl, "State", out var stateEl, false))
                             {
-								CartridgeHandlerStatus.SampleInjectorState = v2.GetString();
+								CartridgeHandlerStatus.SampleInjectorState = stateEl.GetString();
                             }
-							if (TryGetJsonElement(v1, "Hall", out var v3, false))
+							if (TryGetJsonElement(sampleInjectorEl, "Hall", out var hallEl, false))
 							{
-								if (TryParse(v3, out int if2))
-									CartridgeHandlerStatus.SampleInjectorHall = if2;
+								if (TryParse(hallEl, out int hall))
+									CartridgeHandlerStatus.SampleInjectorHall = hall;
 							}
-							if (TryGetJsonElement(v1, "Drive", out var v4, false))
+							if (TryGetJsonElement(sampleInjectorEl, "Drive", out var driveEl, false))
 							{
-								if (TryParse(v4, out int if2))
-									CartridgeHandlerStatus.SampleInjectorDrive = if2;
+								if (TryParse(driveEl, out int drive))
+									CartridgeHandlerStatus.SampleInjectorDrive = drive;
 							}
-							if (TryGetJsonElement(v1, "Fault", out var v5, false))
+							if (TryGetJsonElement(sampleInjectorEl, "Fault", out var faultEl, false))
 							{
-								if (TryParse(v5, out bool if1))
-									CartridgeHandlerStatus.SampleInjectorFault = if1 ;
+								if (TryParse(faultEl, out bool fault))
+									CartridgeHandlerStatus.SampleInjectorFault = fault ;
 							}
-							if (TryGetJsonElement(v1, "Calibrated", out var v6, false))
+							if (TryGetJsonElement(sampleInjectorEl, "Calibrated", out var calibratedEl, false))
 							{
-								if (TryParse(v6, out bool if1))
-									CartridgeHandlerStatus.SampleInjectorCalibrated = if1;
-							}
-						}
-						if (TryGetJsonElement(d, "Stabilizer_Injector", out var v11, false))
-						{
-							if (TryGetJsonElement(v11, "State", out var v2, false))
-							{
-								CartridgeHandlerStatus.StabilizerInjectorState = v2.GetString();
-							}
-							if (TryGetJsonElement(v11, "Hall", out var v3, false))
-							{
-								if (TryParse(v3, out int if2))
-									CartridgeHandlerStatus.StabilizerInjectorHall = if2;
-							}
-							if (TryGetJsonElement(v11, "Drive", out var v4, false))
-							{
-								if (TryParse(v4, out int if2))
-									CartridgeHandlerStatus.StabilizerInjectorDrive = if2;
-							}
-							if (TryGetJsonElement(v11, "Fault", out var v5, false))
-							{
-								if (TryParse(v5, out bool if1))
-									CartridgeHandlerStatus.StabilizerInjectorFault = if1;
-							}
-							if (TryGetJsonElement(v11, "Calibrated", out var v6, false))
-							{
-								if (TryParse(v6, out bool if1))
-									CartridgeHandlerStatus.StabilizerInjectorCalibrated = if1;
+								if (TryParse(calibratedEl, out bool calibrated))
+									CartridgeHandlerStatus.SampleInjectorCalibrated = calibrated;
 							}
 						}
-						if (TryGetJsonElement(d, "Geneva_Wheel", out var v12, false))
+						if (TryGetJsonElement(d, "Stabilizer_Injector", out var stabilizerInjectorEl, false))
 						{
-							if (TryGetJsonElement(v12, "State", out var v2, false))
+							if (TryGetJsonElement(stabilizerInjectorEl, "State", out var stateEl, false))
 							{
-								CartridgeHandlerStatus.GenevaWheelState = v2.GetString();
+								CartridgeHandlerStatus.StabilizerInjectorState = stateEl.GetString();
 							}
-							if (TryGetJsonElement(v12, "Hall", out var v3, false))
+							if (TryGetJsonElement(stabilizerInjectorEl, "Hall", out var hallEl, false))
 							{
-								if (TryParse(v3, out int if2))
-									CartridgeHandlerStatus.GenevaWheelHall = if2;
+								if (TryParse(hallEl, out int hall))
+									CartridgeHandlerStatus.StabilizerInjectorHall = hall;
 							}
-							if (TryGetJsonElement(v12, "Drive", out var v4, false))
+							if (TryGetJsonElement(stabilizerInjectorEl, "Drive", out var driveEl, false))
 							{
-								if (TryParse(v4, out int if2))
-									CartridgeHandlerStatus.GenevaWheelDrive = if2;
+								if (TryParse(driveEl, out int drive))
+									CartridgeHandlerStatus.StabilizerInjectorDrive = drive;
 							}
-							if (TryGetJsonElement(v12, "Fault", out var v5, false))
+							if (TryGetJsonElement(stabilizerInjectorEl, "Fault", out var faultEl, false))
 							{
-								if (TryParse(v5, out bool if1))
-									CartridgeHandlerStatus.GenevaWheelFault = if1;
+								if (TryParse(faultEl, out bool fault))
+									CartridgeHandlerStatus.StabilizerInjectorFault = fault;
 							}
-							if (TryGetJsonElement(v12, "Calibrated", out var v6, false))
+							if (TryGetJsonElement(stabilizerInjectorEl, "Calibrated", out var calibratedEl, false))
 							{
-								if (TryParse(v6, out bool if1))
-									CartridgeHandlerStatus.GenevaWheelCalibrated = if1;
+								if (TryParse(calibratedEl, out bool calibrated))
+									CartridgeHandlerStatus.StabilizerInjectorCalibrated = calibrated;
+							}
+						}
+						if (TryGetJsonElement(d, "Geneva_Wheel", out var genevaWheelEl, false))
+						{
+							if (TryGetJsonElement(genevaWheelEl, "State", out var stateEl, false))
+							{
+								CartridgeHandlerStatus.GenevaWheelState = stateEl.GetString();
+							}
+							if (TryGetJsonElement(genevaWheelEl, "Hall", out var hallEl, false))
+							{
+								if (TryParse(hallEl, out int hall))
+									CartridgeHandlerStatus.GenevaWheelHall = hall;
+							}
+							if (TryGetJsonElement(genevaWheelEl, "Drive", out var driveEl, false))
+							{
+								if (TryParse(driveEl, out int drive))
+									CartridgeHandlerStatus.GenevaWheelDrive = drive;
+							}
+							if (TryGetJsonElement(genevaWheelEl, "Fault", out var faultEl, false))
+							{
+								if (TryParse(faultEl, out bool fault))
+									CartridgeHandlerStatus.GenevaWheelFault = fault;
+							}
+							if (TryGetJsonElement(genevaWheelEl, "Calibrated", out var calibratedEl, false))
+							{
+								if (TryParse(calibratedEl, out bool calibrated))
+									CartridgeHandlerStatus.GenevaWheelCalibrated = calibrated;
 							}
 						}
 					}
@@ -312,9 +312,9 @@ namespace Host
                             Configuration = configurationEl.ToString(),
                             FixativeAvailable = _availableVolume
                         };
-                        if (TryGetJsonElementWithFallback(d, out var v1, true,"Status"))
+                        if (TryGetJsonElementWithFallback(d, out var statusEl, true,"Status"))
                         {
-                            FixativeStatus.Status = v1.ToString();
+                            FixativeStatus.Status = statusEl.ToString();
                         }
                         else
                         { 
@@ -357,20 +357,20 @@ namespace Host
 			{
 				cmd = "svalve fixative_available";
 			}
-            TryGetStringResponseFromDevice($"{cmd} {AvailableFixative.ToString(CultureInfo.InvariantCulture)}", out var v1);
+            TryGetStringResponseFromDevice($"{cmd} {AvailableFixative.ToString(CultureInfo.InvariantCulture)}", out _);
 			ReadFixativeStatus();
 			
 		}
 		public void SetAvailableAntifouling(float AvailableAntifouling)
 		{
             var cmd = "antifouling set_available";
-            TryGetStringResponseFromDevice($"{cmd} {AvailableAntifouling.ToString(CultureInfo.InvariantCulture)}", out var v1);
+            TryGetStringResponseFromDevice($"{cmd} {AvailableAntifouling.ToString(CultureInfo.InvariantCulture)}", out _);
 			ReadAntifoulingStatus();
 		}
 		public void ReadAntifoulingStatus()
 		{
             var cmd = "antifouling ?";
-            if (TryGetJsonResponseFromDevice($"{cmd}", out var j, false, true))
+            if (TryGetJsonResponseFromDevice(cmd, out var j, false, true))
 			{
 				if (TryGetJsonElement(j, "Antifouling Status", out var d, false))
 				{
@@ -397,14 +397,14 @@ namespace Host
 			{
 				if (TryGetJsonElement(j, "Parameters", out var d, false))
 				{
-					foreach (var u in d.EnumerateObject())
+					foreach (var parameter in d.EnumerateObject())
 					{
 						var pmpParam = new PumpParamsInfo.PumpParameterProperties() { Properties = new CurrentDefaultMinMaxValues() };
-						pmpParam.Name = u.Name;
-						if (TryGetJsonElement(d, (pmpParam.Name + ".Value"), out var v, false) && TryParse(v, out double currentValue) &&
-							TryGetJsonElement(d, (pmpParam.Name + ".Default Value"), out var v1, false) && TryParse(v1, out double defaultValue) &&
-							TryGetJsonElement(d, (pmpParam.Name + ".Minimum Value"), out var v2, false) && TryParse(v2, out double minimumValue) &&
-							TryGetJsonElement(d, (pmpParam.Name + ".Maximum Value"), out var v3, false) && TryParse(v3, out double maximumValue))
+						pmpParam.Name = parameter.Name;
+						if (TryGetJsonElement(d, (pmpParam.Name + ".Value"), out var valueEl, false) && TryParse(valueEl, out double currentValue) &&
+							TryGetJsonElement(d, (pmpParam.Name + ".Default Value"), out var defaultValueEl, false) && TryParse(defaultValueEl, out double defaultValue) &&
+							TryGetJsonElement(d, (pmpParam.Name + ".Minimum Value"), out var minimumValueEl, false) && TryParse(minimumValueEl, out double minimumValue) &&
+							TryGetJsonElement(d, (pmpParam.Name + ".Maximum Value"), out var maximumValueEl, false) && TryParse(maximumValueEl, out double maximumValue))
 						{
 							pmpParam.Properties.CurrentValue = (float)currentValue;
 							pmpParam.Properties.DefaultValue = (float)defaultValue;
@@ -437,7 +437,7 @@ namespace Host
 				PumpCommand(_PumpNumber, _Type, _Volume, _FlowRate, _MinFlowRate, _TimeLimt);
 				return;
 			}
-			if (TryGetStringResponseFromDevice($"pump {_PumpNumber} {_Type} {_Volume} {_FlowRate} {_MinFlowRate} {_TimeLimt} p", out var v1, false, false, 5000))
+			if (TryGetStringResponseFromDevice($"pump {_PumpNumber} {_Type} {_Volume} {_FlowRate} {_MinFlowRate} {_TimeLimt} p", out _, false, false, 5000))
 			{
 				ReadPumpStatus(_PumpNumber);
 				while (PumpStatus.status.Count > 0 && PumpStatus.status.ElementAt(0).Contains("Pumping"))
@@ -465,7 +465,7 @@ namespace Host
 				PumpCommand(_PumpNumber, _Type, _Volume, _FlowRate, _MinFlowRate, _TimeLimt,_PressLimit);
 				return;
 			}
-			if (TryGetStringResponseFromDevice($"pump {_PumpNumber} {_Type} {_Volume} {_FlowRate} {_MinFlowRate} {_TimeLimt} {_PressLimit.ToString(CultureInfo.InvariantCulture)} p", out var v1, false, false, 5000))
+			if (TryGetStringResponseFromDevice($"pump {_PumpNumber} {_Type} {_Volume} {_FlowRate} {_MinFlowRate} {_TimeLimt} {_PressLimit.ToString(CultureInfo.InvariantCulture)} p", out _, false, false, 5000))
 			{
 				ReadPumpStatus(_PumpNumber);
 				while (PumpStatus.status.Count > 0 && PumpStatus.status.ElementAt(0).Contains("Pumping"))
@@ -489,7 +489,7 @@ namespace Host
 			int _MinFlowRate, 
 			int _TimeLimt)
 		{
-			if (TryGetStringResponseFromDevice($"pump {_PumpNumber} {_Type} {_Volume} {_FlowRate} {_MinFlowRate} {_TimeLimt} p", out var v1, false, false, 1000))
+			if (TryGetStringResponseFromDevice($"pump {_PumpNumber} {_Type} {_Volume} {_FlowRate} {_MinFlowRate} {_TimeLimt} p", out _, false, false, 1000))
 			{
 				ReadPumpStatus(_PumpNumber);
 				while (PumpStatus.status.Count > 0 && PumpStatus.status.ElementAt(0).Contains("Pumping"))
@@ -511,7 +511,7 @@ namespace Host
 			int _TimeLimt,
 			float _PressLimit)
 		{
-			if (TryGetStringResponseFromDevice($"pump {_PumpNumber} {_Type} {_Volume} {_FlowRate} {_MinFlowRate} {_TimeLimt} {_PressLimit.ToString(CultureInfo.InvariantCulture)} p", out var v1, false, false, 1000))
+			if (TryGetStringResponseFromDevice($"pump {_PumpNumber} {_Type} {_Volume} {_FlowRate} {_MinFlowRate} {_TimeLimt} {_PressLimit.ToString(CultureInfo.InvariantCulture)} p", out _, false, false, 1000))
 			{
 				ReadPumpStatus(_PumpNumber);
 				while (PumpStatus.status.Count > 0 && PumpStatus.status.ElementAt(0).Contains("Pumping"))
@@ -550,7 +550,7 @@ namespace Host
 			int _Control_To_MMFlow, 
 			int _Ramp)
 		{
-			if (TryGetStringResponseFromDevice($"pump 1 super_pump {_Forward} {_Volume} {_FlowRate} {_MinFlowRate} {_TimeLimt} {_DPSI_Control} {_Control_To_MMFlow} {_Ramp} p", out var v1, false, false, 5000))
+			if (TryGetStringResponseFromDevice($"pump 1 super_pump {_Forward} {_Volume} {_FlowRate} {_MinFlowRate} {_TimeLimt} {_DPSI_Control} {_Control_To_MMFlow} {_Ramp} p", out _, false, false, 5000))
 			{
 				ReadPumpStatus(1);
 				while (PumpStatus.status.Count > 0 && PumpStatus.status.ElementAt(0).Contains("Pumping"))
@@ -572,7 +572,7 @@ namespace Host
 			int _MinFlowRate, 
 			int _TimeLimt)
 		{
-			if (TryGetStringResponseFromDevice($"pump 1 wear_in {_filePath} {_FooterLength} {_FlowRate} {_Volume} {_MinFlowRate} {_TimeLimt} p", out var v1, false, false, 5000))
+			if (TryGetStringResponseFromDevice($"pump 1 wear_in {_filePath} {_FooterLength} {_FlowRate} {_Volume} {_MinFlowRate} {_TimeLimt} p", out _, false, false, 5000))
 			{
 				int _PumpNumber = 1;
 				ReadPumpStatus(_PumpNumber);
@@ -609,7 +609,7 @@ namespace Host
 			var was_Polling = ContinuePressureSensorPolling;
 			ContinuePressureSensorPolling = false;
 			Thread.Sleep(1000);
-			if(this.TryGetStringResponseFromDevice($"dpsi default", out var v1))
+			if(this.TryGetStringResponseFromDevice($"dpsi default", out _))
 			{
 				Thread.Sleep(500);
 				ReadDeviceDefinition();
@@ -622,7 +622,7 @@ namespace Host
 		}
 		public void Pressure_Sensor_Save_Calibration(double coef_a,double coef_b)
 		{
-			if(this.TryGetStringResponseFromDevice($"dpsi rentator_pro_calibrate {coef_a.ToString("F8", CultureInfo.InvariantCulture)} {coef_b.ToString("F8", CultureInfo.InvariantCulture)} p",out var v1))
+			if(this.TryGetStringResponseFromDevice($"dpsi rentator_pro_calibrate {coef_a.ToString("F8", CultureInfo.InvariantCulture)} {coef_b.ToString("F8", CultureInfo.InvariantCulture)} p",out _))
 			{
 				Thread.Sleep(500);
 				ReadDeviceDefinition();
@@ -630,7 +630,7 @@ namespace Host
 		}
 		public void Volumetric_Calibration(int _PumpNumber, int _Volume)
 		{
-			if (TryGetStringResponseFromDevice($"pump {_PumpNumber} volumetric_calibration {_Volume} p", out var v1, false, false, 5000))
+			if (TryGetStringResponseFromDevice($"pump {_PumpNumber} volumetric_calibration {_Volume} p", out _, false, false, 5000))
 			{
 				ReadPumpStatus(_PumpNumber);
 				while (PumpStatus.status.Count > 0 && PumpStatus.status.ElementAt(0).Contains("Pumping"))
@@ -644,7 +644,7 @@ namespace Host
 		}
 		public void Flow_Meter_Set_Calibration(int _fmCounts, float _Volume)
 		{
-			if (TryGetStringResponseFromDevice($"flow_meter calibrate {_fmCounts} {_Volume.ToString("F2", CultureInfo.InvariantCulture)}", out var v1, false, false, 5000))
+			if (TryGetStringResponseFromDevice($"flow_meter calibrate {_fmCounts} {_Volume.ToString("F2", CultureInfo.InvariantCulture)}", out _, false, false, 5000))
 			{
 				Thread.Sleep(500);
 				ReadDeviceDefinition();
@@ -652,7 +652,7 @@ namespace Host
 		}
 		public void PumpTest_Polled(int _PumpNumber)
 		{
-			if (TryGetStringResponseFromDevice($"pump {_PumpNumber} test_drive p", out var v1, false, false, 5000))
+			if (TryGetStringResponseFromDevice($"pump {_PumpNumber} test_drive p", out _, false, false, 5000))
 			{
 				ReadPumpStatus(_PumpNumber);
 				while (PumpStatus.status.Count > 0 && PumpStatus.status.ElementAt(0).Contains("Pumping"))
@@ -674,16 +674,16 @@ namespace Host
 			if (TryGetJsonResponseFromDevice($"dpsi ?", out var j, false, true))
 			{
 				var pressureInfo = new PressureStatusInfo();
-				if (TryGetJsonElementWithFallback(j, out var v1, true, "DPSI" ) &&
-					TryParse(v1, out double if7))
+				if (TryGetJsonElementWithFallback(j, out var dpsiEl, true, "DPSI" ) &&
+					TryParse(dpsiEl, out double dpsi))
 				{
-					pressureInfo.dpsi = if7;
+					pressureInfo.dpsi = dpsi;
 
 				}
-				if (TryGetJsonElementWithFallback(j, out var v2, true, "mV") &&
-					TryParse(v2, out double if1))
+				if (TryGetJsonElementWithFallback(j, out var mvEl, true, "mV") &&
+					TryParse(mvEl, out double mv))
 				{
-					pressureInfo.mv = if1;
+					pressureInfo.mv = mv;
 
 				}
 				PressureStatus = pressureInfo;
