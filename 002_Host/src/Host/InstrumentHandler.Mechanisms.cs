@@ -250,7 +250,7 @@ namespace Host
         public void SystemFlush(string _command)
         {
 
-            var move_result = SystemFlushResult.Flushing;
+            var flush_result = SystemFlushResult.Flushing;
 
             Interlocked.Exchange(ref SystemFlushCancelRequested, 0);
 
@@ -258,17 +258,15 @@ namespace Host
 
             if (TryGetStringResponseFromDevice("wake", out _))
             {
-                var command = _command;
-
                 Thread.Sleep(1000);
                 var timeout = TimeSpan.FromSeconds(10d);
 
                 SystemFlushReport?.Invoke(this, new SystemFlushEventArgs { SystemFlush = new SystemFlushInfo { SystemFlushStatus = SystemFlushInfo.Status.Flushing } });
 
-                if (TryGetStringResponseFromDevice(command, out _, false, false, 1000))
+                if (TryGetStringResponseFromDevice(_command, out _, false, false, 1000))
                 {
 
-                    move_result = SystemFlushMonitor();
+                    flush_result = SystemFlushMonitor();
 
                 }
 
@@ -277,7 +275,7 @@ namespace Host
 
             }
 
-            SystemFlushReport?.Invoke(this, new SystemFlushEventArgs { SystemFlush = new SystemFlushInfo { SystemFlushStatus = move_result == SystemFlushResult.Success ? SystemFlushInfo.Status.CompletedSuccessfully : SystemFlushInfo.Status.CompletedUnsuccessfully } });
+            SystemFlushReport?.Invoke(this, new SystemFlushEventArgs { SystemFlush = new SystemFlushInfo { SystemFlushStatus = flush_result == SystemFlushResult.Success ? SystemFlushInfo.Status.CompletedSuccessfully : SystemFlushInfo.Status.CompletedUnsuccessfully } });
         }
 
         /// <summary>

@@ -789,40 +789,40 @@ namespace Host
 
                 if (TryGetJsonElement(root_element, "Sample_Injector_Configuration", out JsonElement sample_injector_configuration_element) == true)
                 {
-                    if (TryGetJsonElement(sample_injector_configuration_element, "Engaged_Hall_Value", out JsonElement element2) == true && TryParse<int>(element2, out int intValue2) == true)
+                    if (TryGetJsonElement(sample_injector_configuration_element, "Engaged_Hall_Value", out JsonElement engaged_hall_element) == true && TryParse<int>(engaged_hall_element, out int engaged_hall_value) == true)
                     {
-                        CartridgeHandlerParameters.SampleInjectorEngagedHallValue = intValue2;
+                        CartridgeHandlerParameters.SampleInjectorEngagedHallValue = engaged_hall_value;
                     }
 
-                    if (TryGetJsonElement(sample_injector_configuration_element, "Disengaged_Hall_Value", out JsonElement element3) == true && TryParse<int>(element3, out int intValue3) == true)
+                    if (TryGetJsonElement(sample_injector_configuration_element, "Disengaged_Hall_Value", out JsonElement disengaged_hall_element) == true && TryParse<int>(disengaged_hall_element, out int disengaged_hall_value) == true)
                     {
-                        CartridgeHandlerParameters.SampleInjectorDisengagedHallValue = intValue3;
+                        CartridgeHandlerParameters.SampleInjectorDisengagedHallValue = disengaged_hall_value;
                     }
                 }
 
                 if (TryGetJsonElement(root_element, "Stabilizer_Injector_Configuration", out JsonElement stabilizer_injector_configuration_element) == true)
                 {
-                    if (TryGetJsonElement(stabilizer_injector_configuration_element, "Engaged_Hall_Value", out JsonElement element4) == true && TryParse<int>(element4, out int intValue4) == true)
+                    if (TryGetJsonElement(stabilizer_injector_configuration_element, "Engaged_Hall_Value", out JsonElement engaged_hall_element) == true && TryParse<int>(engaged_hall_element, out int engaged_hall_value) == true)
                     {
-                        CartridgeHandlerParameters.StabilizerInjectorEngagedHallValue = intValue4;
+                        CartridgeHandlerParameters.StabilizerInjectorEngagedHallValue = engaged_hall_value;
                     }
 
-                    if (TryGetJsonElement(stabilizer_injector_configuration_element, "Disengaged_Hall_Value", out JsonElement element5) == true && TryParse<int>(element5, out int intValue5) == true)
+                    if (TryGetJsonElement(stabilizer_injector_configuration_element, "Disengaged_Hall_Value", out JsonElement disengaged_hall_element) == true && TryParse<int>(disengaged_hall_element, out int disengaged_hall_value) == true)
                     {
-                        CartridgeHandlerParameters.StabilizerInjectorDisengagedHallValue = intValue5;
+                        CartridgeHandlerParameters.StabilizerInjectorDisengagedHallValue = disengaged_hall_value;
                     }
                 }
 
                 if (TryGetJsonElement(root_element, "Geneva_Wheel_Configuration", out JsonElement geneva_wheel_configuration_element) == true)
                 {
-                    if (TryGetJsonElement(geneva_wheel_configuration_element, "Engaged_Hall_Value", out JsonElement element6) == true && TryParse<int>(element6, out int intValue6) == true)
+                    if (TryGetJsonElement(geneva_wheel_configuration_element, "Engaged_Hall_Value", out JsonElement engaged_hall_element) == true && TryParse<int>(engaged_hall_element, out int engaged_hall_value) == true)
                     {
-                        CartridgeHandlerParameters.GenevaWheelEngagedHallValue = intValue6;
+                        CartridgeHandlerParameters.GenevaWheelEngagedHallValue = engaged_hall_value;
                     }
 
-                    if (TryGetJsonElement(geneva_wheel_configuration_element, "Disengaged_Hall_Value", out JsonElement element7) == true && TryParse<int>(element7, out int intValue7) == true)
+                    if (TryGetJsonElement(geneva_wheel_configuration_element, "Disengaged_Hall_Value", out JsonElement disengaged_hall_element) == true && TryParse<int>(disengaged_hall_element, out int disengaged_hall_value) == true)
                     {
-                        CartridgeHandlerParameters.GenevaWheelDisengagedHallValue = intValue7;
+                        CartridgeHandlerParameters.GenevaWheelDisengagedHallValue = disengaged_hall_value;
                     }
                 }
 
