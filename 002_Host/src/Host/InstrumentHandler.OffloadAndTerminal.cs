@@ -241,18 +241,18 @@ namespace Host
 
                                                     if(TryGetJsonElement(JsonExtra, property.Name, out JsonElement JsonExtraData, SupressError: true))
                                                     {
-                                                        foreach (JsonElement JsonElement in JsonExtraData.EnumerateArray())
+                                                        foreach (JsonElement JsonRow in JsonExtraData.EnumerateArray())
                                                         {
                                                             List<OffloadInfo.FileInfo.EventDataInfo> data = new();
 
                                                             extraData.Data.Add(data);
 
-                                                            foreach (JsonProperty JsonProperty in JsonElement.EnumerateObject())
+                                                            foreach (JsonProperty JsonField in JsonRow.EnumerateObject())
                                                             {
                                                                 data.Add(new()
                                                                 {
-                                                                    Description = JsonProperty.Name,
-                                                                    Value = JsonProperty.Value.ToString()
+                                                                    Description = JsonField.Name,
+                                                                    Value = JsonField.Value.ToString()
                                                                 });
                                                             }
                                                         }
@@ -482,9 +482,9 @@ namespace Host
 
                                 if (string.Compare(type, "Sub-Directory", true) == 0)
                                 {
-                                    if (TryGetJsonElement(JsonEntry, "Contents", out JsonElement JsonContents1) && (JsonContents1.EnumerateArray().Count() > 2) && TryParse(name.Replace("archived_", string.Empty), out DateTime date, "M-d-yyyy_H-m-s"))
+                                    if (TryGetJsonElement(JsonEntry, "Contents", out JsonElement JsonSubDirectoryContents) && (JsonSubDirectoryContents.EnumerateArray().Count() > 2) && TryParse(name.Replace("archived_", string.Empty), out DateTime date, "M-d-yyyy_H-m-s"))
                                     {
-                                        var summaryCount = JsonContents1.EnumerateArray().Count(_C => (_C.GetProperty("Name").ToString().StartsWith("event_") && _C.GetProperty("Name").ToString().EndsWith("_summary.json")));
+                                        var summaryCount = JsonSubDirectoryContents.EnumerateArray().Count(_C => (_C.GetProperty("Name").ToString().StartsWith("event_") && _C.GetProperty("Name").ToString().EndsWith("_summary.json")));
                                         var eventN = summaryCount > 1 ? "events" : "event";
 
                                         OffloadDatasets.Entries.Add(new OffloadDatasetsInfo.EntriesInfo

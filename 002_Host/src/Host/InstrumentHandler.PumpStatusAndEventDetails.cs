@@ -103,9 +103,9 @@ namespace Host
                     _PumpStatusInfo.lowestVdc = _LowestVDC_value;
                 }
 
-                if (TryGetJsonElementWithFallback(_PumpData, out JsonElement _vdcWatts_Jan24, true, new string[] { "systemW", "System_W", "System W" }) && TryParse<double>(_vdcWatts_Jan24, out double _vdcWatts_Jan24_val))
+                if (TryGetJsonElementWithFallback(_PumpData, out JsonElement _SystemW, true, new string[] { "systemW", "System_W", "System W" }) && TryParse<double>(_SystemW, out double _SystemW_value))
                 {
-                    _PumpStatusInfo.systemW = _vdcWatts_Jan24_val;
+                    _PumpStatusInfo.systemW = _SystemW_value;
                 }
                 else
                 {
@@ -218,8 +218,7 @@ namespace Host
 
                             if (string.Compare(_Type_value, "File", true) == 0)
                             {
-                                string _FileName = _Name_value;
-                                if (string.Compare(_FileName, "event_" + eventNumber + ".json") == 0 && TryGetJsonElement(_C, "File Size", out JsonElement _Size) && TryParse<long>(_Size, out long _Size_value) && TryGetJsonElement(_C, "Date", out JsonElement _Date) && TryParse<DateTime>(_Date, out DateTime _Date_value, "MM/dd/yyyy HH:mm:ss"))
+                                if (string.Compare(_Name_value, "event_" + eventNumber + ".json") == 0 && TryGetJsonElement(_C, "File Size", out JsonElement _Size) && TryParse<long>(_Size, out long _Size_value) && TryGetJsonElement(_C, "Date", out JsonElement _Date) && TryParse<DateTime>(_Date, out DateTime _Date_value, "MM/dd/yyyy HH:mm:ss"))
                                 {
                                     OffloadInfo.FileInfo _FileInfo = _Offload.Files[eventNumber - 1];
 
