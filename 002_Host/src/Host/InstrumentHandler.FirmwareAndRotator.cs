@@ -94,15 +94,15 @@ namespace Host
                     //Update core if not up-to-date or forced
                     if (IsNoCheckCore || ExistingCoreVersion == null || NewCoreVersion.CompareTo(ExistingCoreVersion) > 0)
                     {
-                        string ZipCrc = null;
+                        string ZipText = null;
 
-                        using (StreamReader ZipHashReader = new StreamReader(Path.Combine(ext, CoreFile.Name)))
+                        using (StreamReader ZipReader = new StreamReader(Path.Combine(ext, CoreFile.Name)))
                         {
-                            ZipCrc = ZipHashReader.ReadToEnd();
-                            ZipHashReader.Close();
+                            ZipText = ZipReader.ReadToEnd();
+                            ZipReader.Close();
                         }
 
-                        string ZipTag = Helper.NormalizeCrc(Helper.Crc16String(ZipCrc));
+                        string ZipTag = Helper.NormalizeCrc(Helper.Crc16String(ZipText));
 
                         if (string.Compare(NewCoreTag, ZipTag, true) == 0)
                         {
@@ -142,15 +142,15 @@ namespace Host
                     //Update supervisor if not up-to-date or forced
                     if (IsNoCheckSupervisor || ExistingSupervisorVersion == null || NewSupervisorVersion.CompareTo(ExistingSupervisorVersion) > 0)
                     {
-                        string ZipCrc = null;
+                        string ZipText = null;
 
-                        using (StreamReader ZipHashReader = new StreamReader(Path.Combine(ext, SupervisorFile.Name)))
+                        using (StreamReader ZipReader = new StreamReader(Path.Combine(ext, SupervisorFile.Name)))
                         {
-                            ZipCrc = ZipHashReader.ReadToEnd();
-                            ZipHashReader.Close();
+                            ZipText = ZipReader.ReadToEnd();
+                            ZipReader.Close();
                         }
 
-                        string ZipTag = Helper.NormalizeCrc(Helper.Crc16String(ZipCrc));
+                        string ZipTag = Helper.NormalizeCrc(Helper.Crc16String(ZipText));
 
                         if (string.Compare(NewSupervisorTag, ZipTag, true) == 0)
                         {
@@ -180,7 +180,7 @@ namespace Host
                                 bool success = false;
                                 int ErrorCount = 0;
 
-                                if (TryGetStringResponseFromDevice("supervisor_firmware " + SupervisorFile.Name + " p", out string _4, false, false, null, false, true))
+                                if (TryGetStringResponseFromDevice("supervisor_firmware " + SupervisorFile.Name + " p", out string _, false, false, null, false, true))
                                 {
                                     while (!success)
                                     {
@@ -263,7 +263,7 @@ namespace Host
                             FirmwareUpdateStatusUpdated?.Invoke(this, new FirmwareUpdateStatusEventArgs() { StatusType = FirmwareUpdateStatusEventArgs.Types.Report, Message = "Supervisor firmware file integrity check failed." });
                         }
 
-                        if (TryGetStringResponseFromDevice("del " + SupervisorFile.Name, out string _2, false, false, null, false, true))
+                        if (TryGetStringResponseFromDevice("del " + SupervisorFile.Name, out string _, false, false, null, false, true))
                         {
                             FirmwareUpdateStatusUpdated?.Invoke(this, new FirmwareUpdateStatusEventArgs() { StatusType = FirmwareUpdateStatusEventArgs.Types.Report, Message = "Deleting supervisor firmware file from SD card." });
                         }
@@ -332,7 +332,7 @@ namespace Host
                     int oldpos = 0;
                     PositionReached = false;
 
-                    if (TryGetStringResponseFromDevice("rotator move " + direction + "1 p", out string _3, false, false, 1000, false, true))
+                    if (TryGetStringResponseFromDevice("rotator move " + direction + "1 p", out string _, false, false, 1000, false, true))
                     {
                         var sw = Stopwatch.StartNew();
 
