@@ -149,7 +149,7 @@ namespace Host
             byte[] pdfBytes = null;
 
             // Lade das Bild mit SkiaSharp
-            using (var inputStream = SkiaSharp.SKBitmap.Decode(ImageBytes))
+            using (var bitmap = SkiaSharp.SKBitmap.Decode(ImageBytes))
             {
                 // Seitenränder definieren
                 float margin = 20; // Rand von etwa 0,7cm (72 points = 1 inch)
@@ -162,7 +162,7 @@ namespace Host
                 float contentWidth = pageWidth - 2 * margin;
                 float contentHeight = pageHeight - 2 * margin;
 
-                float imgWidth = inputStream.Width;
+                float imgWidth = bitmap.Width;
                 float scale = imgWidth / contentWidth; // Bild wird auf Seitenbreite minus ränder skaliert
 
                 float scaledHeight = contentHeight * scale; // Inhaltsbereich für jede Seite
@@ -171,15 +171,15 @@ namespace Host
                 // Alle leeren (einfarbigen) Zeilen finden
                 List<float> blankLines = new List<float>();
 
-                for (int y = 0; y < inputStream.Height; y++)
+                for (int y = 0; y < bitmap.Height; y++)
                 {
                     // Prüfe ob die gesamte Zeile einfarbig ist
                     bool isBlank = true;
-                    SKColor firstPixel = inputStream.GetPixel(0, y);
+                    SKColor firstPixel = bitmap.GetPixel(0, y);
 
-                    for (int x = 1; x < inputStream.Width; x++)
+                    for (int x = 1; x < bitmap.Width; x++)
                     {
-                        SKColor pixel = inputStream.GetPixel(x, y);
+                        SKColor pixel = bitmap.GetPixel(x, y);
                         if (pixel != firstPixel)
                         {
                             isBlank = false;
@@ -201,11 +201,11 @@ namespace Host
                         float currentY = 0;
 
                         // Bild in Seiten aufteilen
-                        while (currentY < inputStream.Height - 5)
+                        while (currentY < bitmap.Height - 5)
                         {
                             // Nächste Schnittstelle finden
                             float cutLine = 0;
-                            for (int i = 0; i < blankLines.Count && currentY + scaledHeight < inputStream.Height; i++)
+                            for (int i = 0; i < blankLines.Count && currentY + scaledHeight < bitmap.Height; i++)
                             {
                                 if (blankLines[i] >= scaledHeight + currentY)
                                     break;
@@ -215,7 +215,7 @@ namespace Host
 
                             // Kein Schnitt gefunden, geht bis zum Ende der Seite
                             if (cutLine <= currentY)
-                                cutLine = Math.Min(currentY + scaledHeight, inputStream.Height);
+                                cutLine = Math.Min(currentY + scaledHeight, bitmap.Height);
                             float source_heigth = cutLine - currentY;
                             var bitmap_source = new SKRect(0, currentY, imgWidth, currentY + source_heigth);
                             float pdf_heigth = margin + (source_heigth / scale);
@@ -226,7 +226,7 @@ namespace Host
                             using (var pageCanvas = pdfDocument.BeginPage(pageWidth, pageHeight))
                             {
                                 // Bildausschnitt zeichnen
-                                pageCanvas.DrawBitmap(inputStream, bitmap_source, pdf_destination);
+                                pageCanvas.DrawBitmap(bitmap, bitmap_source, pdf_destination);
                                 pdfDocument.EndPage();
                             }
 

@@ -56,8 +56,8 @@ namespace Host {
 		private SerialPort _Serial;
 		private string _PortName;
 		private string _LineFeed = "\r\n";
-		private byte _StartChar = (byte)Convert.ToChar(0x02);
-		private byte _EndChar = (byte)Convert.ToChar(0x03);
+		private byte _StartChar = 0x02;
+		private byte _EndChar = 0x03;
 		private int _BaudRate;
 		private int _Timeout;
 
@@ -162,8 +162,7 @@ namespace Host {
 		}
 
 		private void BgwCheckPlugged_ProgressChanged(object sender, ProgressChangedEventArgs e) {
-			var _NewStateURL = (PluggedStateEventArgs.States)e.UserState;
-			var _NewState = _NewStateURL;
+			var _NewState = (PluggedStateEventArgs.States)e.UserState;
 			if (_NewState == PluggedStateEventArgs.States.Unplugged) {
 				Busy = true;
 				try {
@@ -194,7 +193,7 @@ namespace Host {
 					_PortsNotFound.Remove(_PortName);
 			}
 
-			PluggedStateChanged?.Invoke(this, new PluggedStateEventArgs() { State = _NewStateURL, Port = _PortName });
+			PluggedStateChanged?.Invoke(this, new PluggedStateEventArgs() { State = _NewState, Port = _PortName });
 		}
 
 		public void Flush() {
