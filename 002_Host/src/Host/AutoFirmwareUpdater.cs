@@ -81,8 +81,7 @@ namespace Host
             else
             {
                 bool _DownloadDone;
-                string _URL = Settings.FirmwareUpdateURL;
-                string webServerURL = _URL + $"{FirmwareInfoDictionary[deviceId.Acronym].LatestFirmwareFileName}?NoCache=" + Guid.NewGuid();
+                string webServerURL = Settings.FirmwareUpdateURL + $"{FirmwareInfoDictionary[deviceId.Acronym].LatestFirmwareFileName}?NoCache=" + Guid.NewGuid();
 
                 WebClient webClient = new WebClient();
                 _DownloadDone = false;
@@ -151,8 +150,7 @@ namespace Host
         {
             try
             {
-                string fileContents = File.ReadAllText(filePath);
-                return fileContents;
+                return File.ReadAllText(filePath);
             }
             catch (FileNotFoundException)
             {
@@ -234,11 +232,11 @@ namespace Host
 
         private static bool IsLatestVersionHigher(VersionValues current, VersionValues latest)
         {
-            int result1 = current.MajorVersion.CompareTo(latest.MajorVersion);
-            int result2 = current.MinorVersion.CompareTo(latest.MinorVersion);
-            int result3 = current.RevisionVersion.CompareTo(latest.RevisionVersion);
+            int majorComparison = current.MajorVersion.CompareTo(latest.MajorVersion);
+            int minorComparison = current.MinorVersion.CompareTo(latest.MinorVersion);
+            int revisionComparison = current.RevisionVersion.CompareTo(latest.RevisionVersion);
 
-            if (result1 < 0 || (result1 == 0 && result2 < 0) || (result1 == 0 && result2 == 0 && result3 < 0))
+            if (majorComparison < 0 || (majorComparison == 0 && minorComparison < 0) || (majorComparison == 0 && minorComparison == 0 && revisionComparison < 0))
             {
                 return true;
             }
@@ -252,8 +250,7 @@ namespace Host
             if (FirmwareInfoDictionary.ContainsKey(deviceId.Acronym))
             {
                 // Compose the existing device firmware version string
-                string firmware = deviceId.Firmware;
-                string[] firmwareParts = firmware.Split('.');
+                string[] firmwareParts = deviceId.Firmware.Split('.');
 
                 if (firmwareParts.Length == 2)
                 {
@@ -329,8 +326,7 @@ namespace Host
         {
             bool _Success = true;
 
-            string _URL = Settings.FirmwareUpdateURL;
-            string webServerURL = _URL + $"{FirmwareVersionInfoFileName}?NoCache=" + Guid.NewGuid();
+            string webServerURL = Settings.FirmwareUpdateURL + $"{FirmwareVersionInfoFileName}?NoCache=" + Guid.NewGuid();
 
             bool _DownloadDone = false;
             int MillisecondsClientTimeout = 10000;
@@ -496,23 +492,23 @@ namespace Host
 
         public static bool ExecuteAutoFirmwareUpdate(InstrumentHandler.DeviceDefinitionInfo.DeviceIdInfo deviceId)
         {
-            bool updateAvailable = false;
+            bool versionInfoDownloaded = false;
             bool firmwareInfoObained = true;
             UseLocalNetwork = false;
 
             Console.WriteLine("Checking firmware version server for updates...");
 
             // Download firmware info file from server or from local directory
-            updateAvailable = DownloadVersionInfoFile(deviceId);
+            versionInfoDownloaded = DownloadVersionInfoFile(deviceId);
 
-            if (!updateAvailable)
+            if (!versionInfoDownloaded)
             {
                 Thread.Sleep(1000);
-                updateAvailable = DownloadVersionInfoFileLocal(deviceId);
+                versionInfoDownloaded = DownloadVersionInfoFileLocal(deviceId);
             }
 
             // Check for update availability 
-            return (updateAvailable && (IsUpdateAvailable(deviceId)));
+            return (versionInfoDownloaded && (IsUpdateAvailable(deviceId)));
         }
     }
 }
