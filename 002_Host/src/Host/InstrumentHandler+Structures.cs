@@ -112,9 +112,7 @@ namespace Host
 
                 ser.Converters.Add(new JsonStringEnumConverter());
 
-                string jsonString = JsonSerializer.Serialize(Obj, ser);
-
-                return (jsonString);
+                return JsonSerializer.Serialize(Obj, ser);
             }
 
             public Dictionary<string, string> GetExportCSVs()
@@ -213,8 +211,8 @@ namespace Host
                     {
                         TimeSpan span = TimeSpan.FromSeconds(Convert.ToDouble(_EventData.Value, System.Globalization.CultureInfo.InvariantCulture));
                         int hrs = Convert.ToInt32(Math.Truncate(span.TotalHours));
-                        int mins = Convert.ToInt32(span.Minutes);
-                        int secs = Convert.ToInt32(span.Seconds);
+                        int mins = span.Minutes;
+                        int secs = span.Seconds;
                         _EventData.Value = String.Format("{0:00}:{1:00}:{2:00}", hrs, mins, secs);
                         break;
                     }

@@ -369,7 +369,7 @@ public partial class InstrumentHandler
         bool updating = TryGetStringResponseFromDevice("deployment update", out _);
         if (updating && TryGetStringResponseFromDevice("deployment begin adaptive", out string begin_result))
         {
-            if (!begin_result.ToString().Contains("\"ERROR\":")) { Thread.Sleep(3000); } // Delay for startup procedure (finishing prep actions)
+            if (!begin_result.Contains("\"ERROR\":")) { Thread.Sleep(3000); } // Delay for startup procedure (finishing prep actions)
             _ = ReadDeploymentStatus(false, false, true);
         }
         StatusUpdated?.Invoke(this, new StatusEventArgs { StatusType = StatusEventArgs.Types.End });

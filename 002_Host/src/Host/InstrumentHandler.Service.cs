@@ -675,8 +675,7 @@ namespace Host
             }
             public string GetJson()
             {
-                string _ReturnValue = JsonSerializer.Serialize(this, this.GetType(), SerializationOptions);
-                return _ReturnValue;
+                return JsonSerializer.Serialize(this, this.GetType(), SerializationOptions);
             }
             public void SetFromJson(string InfoJson)
             {

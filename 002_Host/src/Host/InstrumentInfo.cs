@@ -133,8 +133,7 @@ namespace Host
                 opts.PropertyNamingPolicy = JsonNamingPolicy.CamelCase;
                 opts.Converters.Add(new System.Text.Json.Serialization.JsonStringEnumConverter());
 
-                string json = JsonSerializer.Serialize(DeviceId, opts);
-                return json;
+                return JsonSerializer.Serialize(DeviceId, opts);
             }
             public string GetFeaturesJson()
             {
@@ -144,8 +143,7 @@ namespace Host
                 opts.PropertyNamingPolicy = JsonNamingPolicy.CamelCase;
                 opts.Converters.Add(new System.Text.Json.Serialization.JsonStringEnumConverter());
 
-                string json = JsonSerializer.Serialize(Features, opts);
-                return json;
+                return JsonSerializer.Serialize(Features, opts);
             }
 
             public void SetDeviceIdFromJson(string DeviceIdJson)

@@ -321,12 +321,10 @@ namespace Host
 
         public static New_Stack_Record Get_Most_Recent_NSP_Record(string UID)
         {
-            var mostRecentRecord = SystemData.New_Stack_Record_List
+            return SystemData.New_Stack_Record_List
         .Where(r => r.Stack_ID == UID)
         .OrderByDescending(r => DateTime.TryParse(r.Built_And_Programmed_Date, out DateTime _Date) ? _Date : DateTime.MinValue) 
         .FirstOrDefault();
-
-            return mostRecentRecord; 
         }
 
 
