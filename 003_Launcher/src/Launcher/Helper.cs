@@ -85,15 +85,15 @@ namespace Launcher {
 		internal static string ShellFileName(string _Target) { return CurrentPlatform == Platforms.Linux || CurrentPlatform == Platforms.LinuxArm ? "xdg-open" : _Target; }
 		internal static string ShellArguments(string _Target) { return CurrentPlatform == Platforms.Linux || CurrentPlatform == Platforms.LinuxArm ? "\"" + _Target + "\"" : string.Empty; }
 
-		internal static string GetLenghtString(long _Length) {
+		internal static string GetLengthString(long _Length) {
 			string[] _Sizes = { "B ", "KB", "MB", "GB" };
-			double _Lenght = _Length;
+			double _Size = _Length;
 			long _Order = 0;
-			while (_Lenght >= 1024 && _Order + 1 < _Sizes.Length) {
+			while (_Size >= 1024 && _Order + 1 < _Sizes.Length) {
 				_Order++;
-				_Lenght /= 1024;
+				_Size /= 1024;
 			}
-			return String.Format("{0:000.0}{1}", _Lenght, _Sizes[_Order]);
+			return String.Format("{0:000.0}{1}", _Size, _Sizes[_Order]);
 		}
 
 		internal static bool VerifyMD5(string _FilePath, string _Hash) {

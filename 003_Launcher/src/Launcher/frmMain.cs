@@ -331,7 +331,7 @@ namespace Launcher
             dlgAbout.Version = string.Format("Version {0}.{1}{2}", _Version.Major, _Version.Minor, _Version.Build != 0 ? string.Concat(".", _Version.Build) : string.Empty);
             dlgAbout.Website = new Uri("http://www.rentator.example");
             dlgAbout.WebsiteLabel = "http://www.rentator.example";
-            dlgAbout.ProgramDescription = string.Format(_ProgramDescription);
+            dlgAbout.ProgramDescription = _ProgramDescription;
             dlgAbout.ShowDialog(this);
         }
 
@@ -339,12 +339,12 @@ namespace Launcher
         private void CmdHelp_Executed(object sender, EventArgs e)
         {
             string _Type = (string)((Command)sender).CommandParameter;
-            string _Host = String.Format("http://localhost:{0}/help/{1}/help.html", _webServer.Port, _Type);
+            string _Url = String.Format("http://localhost:{0}/help/{1}/help.html", _webServer.Port, _Type);
             if (currentParameters.browser)
             {
                 Process _process = new Process
                 {
-                    StartInfo = new ProcessStartInfo(Helper.ShellFileName(_Host), Helper.ShellArguments(_Host))
+                    StartInfo = new ProcessStartInfo(Helper.ShellFileName(_Url), Helper.ShellArguments(_Url))
                     {
                         UseShellExecute = true
                     }
@@ -355,13 +355,13 @@ namespace Launcher
             {
                 try
                 {
-                    frmHelp.ShowForm(_Host);
+                    frmHelp.ShowForm(_Url);
                 }
                 catch (Exception _Exception)
                 {
                     Process _process = new Process
                     {
-                        StartInfo = new ProcessStartInfo(Helper.ShellFileName(_Host), Helper.ShellArguments(_Host))
+                        StartInfo = new ProcessStartInfo(Helper.ShellFileName(_Url), Helper.ShellArguments(_Url))
                         {
                             UseShellExecute = true
                         }
@@ -429,7 +429,7 @@ namespace Launcher
                     ProcessStartInfo _StartInfo = new ProcessStartInfo()
                     {
                         FileName = _Params.serverPath,
-                        Arguments = String.Format("{0}", _Params.serverPort),
+                        Arguments = _Params.serverPort,
                         RedirectStandardInput = true,
                         RedirectStandardOutput = true,
                         RedirectStandardError = true,
@@ -500,7 +500,7 @@ namespace Launcher
                     ProcessStartInfo _StartInfo = new ProcessStartInfo()
                     {
                         FileName = _Params.serverPath,
-                        Arguments = String.Format("{0}", _Params.serverPort),
+                        Arguments = _Params.serverPort,
                         RedirectStandardInput = true,
                         RedirectStandardOutput = true,
                         RedirectStandardError = true,
@@ -630,22 +630,22 @@ namespace Launcher
                 string _Contents = null;
                 string _Platform = Helper.CurrentPlatform == Helper.Platforms.Mac ? "MAC" : Helper.CurrentPlatform == Helper.Platforms.Windows ? "WIN" : Helper.CurrentPlatform == Helper.Platforms.Linux ? "LIN" : String.Empty;
 
-                WebRequest _URI = WebRequest.Create(_Params.updateServer + "TalvoLia_Index_" + _Platform + ".txt" + "?NoCache=" + Guid.NewGuid().ToString("N"));
-                _URI.CachePolicy = new System.Net.Cache.HttpRequestCachePolicy(System.Net.Cache.HttpRequestCacheLevel.NoCacheNoStore);
-                _URI.Headers.Add("pragma", "no-cache");
-                _URI.Headers.Add("cache-control", "no-cache");
+                WebRequest _Request = WebRequest.Create(_Params.updateServer + "TalvoLia_Index_" + _Platform + ".txt" + "?NoCache=" + Guid.NewGuid().ToString("N"));
+                _Request.CachePolicy = new System.Net.Cache.HttpRequestCachePolicy(System.Net.Cache.HttpRequestCacheLevel.NoCacheNoStore);
+                _Request.Headers.Add("pragma", "no-cache");
+                _Request.Headers.Add("cache-control", "no-cache");
                 try
                 {
-                    using (WebResponse response = _URI.GetResponse())
+                    using (WebResponse response = _Request.GetResponse())
                     {
-                        using (Stream reader = response.GetResponseStream())
+                        using (Stream stream = response.GetResponseStream())
                         {
-                            _Contents = new StreamReader(reader, Encoding.ASCII).ReadToEnd();
-                            reader.Flush();
+                            _Contents = new StreamReader(stream, Encoding.ASCII).ReadToEnd();
+                            stream.Flush();
                         }
                         response.Close();
                     }
-                    _URI.Abort();
+                    _Request.Abort();
                 }
                 catch (WebException _Exception)
                 {
@@ -671,11 +671,11 @@ namespace Launcher
                 Parameters _Params = (Parameters)((object[])e.Argument)[1];
                 string _Version = (string)((object[])e.Argument)[2];
                 string _Path = (string)((object[])e.Argument)[3];
-                string _Sha256 = (string)((object[])e.Argument)[4];
+                string _Md5 = (string)((object[])e.Argument)[4];
                 WebClient _WebClient = new WebClient();
                 bool _DownloadDone = false;
                 int _Timeout = 10000;
-                DateTime _Elapsed = DateTime.Now;
+                DateTime _LastProgress = DateTime.Now;
                 long _BytesReceived = 0;
                 long _TotalBytes = 0;
                 int _ProgressInterval = 200;
@@ -688,7 +688,7 @@ namespace Launcher
                         {
                             Interlocked.Exchange(ref _BytesReceived, _e.BytesReceived);
                             Interlocked.Exchange(ref _TotalBytes, _e.TotalBytesToReceive);
-                            _Elapsed = DateTime.Now;
+                            _LastProgress = DateTime.Now;
                             _ProgressTimer.Restart();
                         }
                     }
@@ -711,7 +711,7 @@ namespace Launcher
                     }
                     Thread.Sleep(1000);
                     Directory.CreateDirectory(_Directory);
-                    _File = Path.Combine(_Directory, String.Format("Release.upd"));
+                    _File = Path.Combine(_Directory, "Release.upd");
                     _WebClient.DownloadFileAsync(new Uri(_Params.updateServer + _Path + "?NoCache=" + Guid.NewGuid().ToString("N")), _File);
                     _ProgressTimer.Start();
                 }
@@ -720,7 +720,7 @@ namespace Launcher
                     _DownloadDone = true;
                     _Success = false;
                 }
-                while (!_DownloadDone && (DateTime.Now.Subtract(_Elapsed).TotalMilliseconds < _Timeout))
+                while (!_DownloadDone && (DateTime.Now.Subtract(_LastProgress).TotalMilliseconds < _Timeout))
                 {
                     bgwCheckForUpdate.ReportProgress(1, new object[] { "Download", Interlocked.Read(ref _BytesReceived), Interlocked.Read(ref _TotalBytes) });
                     Thread.Sleep(200);
@@ -730,16 +730,16 @@ namespace Launcher
                     _WebClient.CancelAsync();
                     _Success = false;
                 }
-                e.Result = new object[] { "Download", _Success, _File, _Sha256 };
+                e.Result = new object[] { "Download", _Success, _File, _Md5 };
             }
             else if (string.Compare(_Mode, "Prepare") == 0)
             {
                 bool _Success = true;
                 bgwCheckForUpdate.ReportProgress(1, new object[] { "Prepare", "Verifying download" });
                 string _File = (string)((object[])e.Argument)[1];
-                string _Sha256 = (string)((object[])e.Argument)[2];
+                string _Md5 = (string)((object[])e.Argument)[2];
                 string _Directory = null;
-                _Success = Helper.VerifyMD5(_File, _Sha256);
+                _Success = Helper.VerifyMD5(_File, _Md5);
                 if (_Success)
                 {
                     bgwCheckForUpdate.ReportProgress(1, new object[] { "Prepare", "Extracting Update" });
@@ -767,8 +767,7 @@ namespace Launcher
             _frmAsync.AllowCancel = false;
             if (string.Compare(_Mode, "Check") == 0)
             {
-                string _Description = (string)((object[])e.UserState)[1];
-                _frmAsync.Description = _Description;
+                _frmAsync.Description = (string)((object[])e.UserState)[1];
             }
             else if (string.Compare(_Mode, "Download") == 0)
             {
@@ -781,14 +780,13 @@ namespace Launcher
                 else
                 {
                     int _Percentage = _TotalBytes == 0 ? 0 : Convert.ToInt32(Math.Floor(((double)_BytesReceived / _TotalBytes) * 100));
-                    _frmAsync.Description = string.Format("{0}/{1} [{2:0.0}%]", Helper.GetLenghtString(_BytesReceived), Helper.GetLenghtString(_TotalBytes), _Percentage);
+                    _frmAsync.Description = string.Format("{0}/{1} [{2:0.0}%]", Helper.GetLengthString(_BytesReceived), Helper.GetLengthString(_TotalBytes), _Percentage);
                     _frmAsync.Invalidate();
                 }
             }
             else if (string.Compare(_Mode, "Prepare") == 0)
             {
-                string _Description = (string)((object[])e.UserState)[1];
-                _frmAsync.Description = _Description;
+                _frmAsync.Description = (string)((object[])e.UserState)[1];
             }
         }
 
@@ -807,9 +805,9 @@ namespace Launcher
                 {
                     Parameters _Params = (Parameters)((object[])e.Result)[3];
                     string _Version = (string)((object[])e.Result)[4];
-                    string _Name = (string)((object[])e.Result)[5];
+                    string _Date = (string)((object[])e.Result)[5];
                     string _Path = (string)((object[])e.Result)[6];
-                    string _Sha256 = (string)((object[])e.Result)[7];
+                    string _Md5 = (string)((object[])e.Result)[7];
                     Version _CurrentVersion = Helper.CurrentVersion;
                     Version _RemoteVersion = new Version(_Version);
                     if (_RemoteVersion.CompareTo(_CurrentVersion) > 0)
@@ -819,7 +817,7 @@ namespace Launcher
                         if (_Result == DialogResult.Yes)
                         {
                             _frmAsync = new frmAsync("Software update", "", false);
-                            bgwCheckForUpdate.RunWorkerAsync(new object[] { "Download", _Params, _Version, _Path, _Sha256 });
+                            bgwCheckForUpdate.RunWorkerAsync(new object[] { "Download", _Params, _Version, _Path, _Md5 });
                             _frmAsync.ShowModal(this);
                         }
                     }
@@ -841,11 +839,11 @@ namespace Launcher
                 if (_Success)
                 {
                     string _File = (string)((object[])e.Result)[2];
-                    string _Sha256 = (string)((object[])e.Result)[3];
+                    string _Md5 = (string)((object[])e.Result)[3];
                     if (!string.IsNullOrEmpty(_File))
                     {
                         _frmAsync = new frmAsync("Software update", "", false);
-                        bgwCheckForUpdate.RunWorkerAsync(new object[] { "Prepare", _File, _Sha256 });
+                        bgwCheckForUpdate.RunWorkerAsync(new object[] { "Prepare", _File, _Md5 });
                         _frmAsync.ShowModal(this);
                     }
                     else
