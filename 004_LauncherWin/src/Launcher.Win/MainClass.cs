@@ -1,5 +1,5 @@
 using System;
-using TalvoLia;
+using Launcher;
 using Eto;
 using Eto.Forms;
 using Eto.Drawing;
