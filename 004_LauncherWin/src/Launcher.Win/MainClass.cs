@@ -15,7 +15,7 @@ namespace Launcher.Win
 {
     class MainClass
     {
-        static bool CheckWebView2Rubtime()
+        static bool CheckWebView2Runtime()
         {
             bool is64bits = Environment.Is64BitOperatingSystem;
             string regWowPath = @"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}";
@@ -30,7 +30,7 @@ namespace Launcher.Win
 
             var platform = new Eto.WinForms.Platform();
 
-            if (!CheckWebView2Rubtime())
+            if (!CheckWebView2Runtime())
             {
                 if (args != null)
                 {
