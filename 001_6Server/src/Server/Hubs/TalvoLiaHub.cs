@@ -58,41 +58,41 @@ namespace Server.Hubs {
         public async Task startAsHost(string ConnectionNumber) {
             using var _Lock = await LockConnections();
             var Id = Context.ConnectionId;
-            string _StringId = string.IsNullOrEmpty(ConnectionNumber) ? Program.CurrentServer.GenerateId() : ConnectionNumber;
+            string _HostNumber = string.IsNullOrEmpty(ConnectionNumber) ? Program.CurrentServer.GenerateId() : ConnectionNumber;
             if (Program.CurrentServer.Connections == null)
                 Program.CurrentServer.Connections = new Dictionary<string, ConnectionInfo>();
-            Program.CurrentServer.Connections.Add(_StringId, new ConnectionInfo { HostId = Id, CliendIds = new List<string>() } );
+            Program.CurrentServer.Connections.Add(_HostNumber, new ConnectionInfo { HostId = Id, CliendIds = new List<string>() } );
 
-            await Groups.AddToGroupAsync(Id, _StringId);
-            await Clients.Client(Id).SendAsync("startedAsHost", _StringId);
-            Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} Host ON {Id} {_StringId}");
+            await Groups.AddToGroupAsync(Id, _HostNumber);
+            await Clients.Client(Id).SendAsync("startedAsHost", _HostNumber);
+            Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} Host ON {Id} {_HostNumber}");
 
         }
-        public async Task startAsClient(string ServerId) {
+        public async Task startAsClient(string HostNumber) {
             using var _Lock = await LockConnections();
             var Id = Context.ConnectionId;
             if (Program.CurrentServer.Connections == null)
                 Program.CurrentServer.Connections = new Dictionary<string, ConnectionInfo>();
-            if (Program.CurrentServer.Connections.ContainsKey(ServerId)) {
-                Program.CurrentServer.Connections[ServerId].CliendIds.Add(Id);
+            if (Program.CurrentServer.Connections.ContainsKey(HostNumber)) {
+                Program.CurrentServer.Connections[HostNumber].CliendIds.Add(Id);
 
-                await Groups.AddToGroupAsync(Id, ServerId);
-                await Clients.Client(Id).SendAsync("startedAsClient", ServerId);
-                await Clients.Client(Program.CurrentServer.Connections[ServerId].HostId.ToString()).SendAsync("messageRelayed", ServerId, "Client connected.");
-                Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} Client ON {Id} {ServerId}");
+                await Groups.AddToGroupAsync(Id, HostNumber);
+                await Clients.Client(Id).SendAsync("startedAsClient", HostNumber);
+                await Clients.Client(Program.CurrentServer.Connections[HostNumber].HostId.ToString()).SendAsync("messageRelayed", HostNumber, "Client connected.");
+                Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} Client ON {Id} {HostNumber}");
             } else {
-                await Clients.Client(Id).SendAsync("messageRelayed", ServerId, "Host Unavailable.");
+                await Clients.Client(Id).SendAsync("messageRelayed", HostNumber, "Host Unavailable.");
                 await Clients.Client(Id).SendAsync("disconnect");
-                Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} Client ERROR {Id} {ServerId}.");
+                Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} Client ERROR {Id} {HostNumber}.");
             }
         }
 
-        public async Task killConnection(string ServerId) {
+        public async Task killConnection(string HostNumber) {
             using var _Lock = await LockConnections();
-            if (Program.CurrentServer.Connections != null && Program.CurrentServer.Connections.ContainsKey(ServerId)) {
-                await Clients.Client(Program.CurrentServer.Connections[ServerId].HostId).SendAsync("disconnect");
+            if (Program.CurrentServer.Connections != null && Program.CurrentServer.Connections.ContainsKey(HostNumber)) {
+                await Clients.Client(Program.CurrentServer.Connections[HostNumber].HostId).SendAsync("disconnect");
             } else {
-                Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} Connection not found {ServerId}");
+                Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} Connection not found {HostNumber}");
             }
         }
 
@@ -105,39 +105,39 @@ namespace Server.Hubs {
 
             var _Id = Context.ConnectionId;
             bool isHost = false;
-            string _StringId = null;
+            string _HostNumber = null;
 
-            foreach (var _cc in Program.CurrentServer.Connections) {
-                if (_cc.Value.HostId == _Id) {
+            foreach (var _Connection in Program.CurrentServer.Connections) {
+                if (_Connection.Value.HostId == _Id) {
                     isHost = true;
-                    _StringId = _cc.Key;
+                    _HostNumber = _Connection.Key;
                     break;
                 }
                 else {
-                    foreach (var ccc in _cc.Value.CliendIds) {
-                        if (ccc == _Id) {
+                    foreach (var _Client in _Connection.Value.CliendIds) {
+                        if (_Client == _Id) {
                             isHost = false;
-                            _StringId = _cc.Key;
+                            _HostNumber = _Connection.Key;
                             break;
                         }
                     }
                 }
             }
 
-            if (_StringId != null) {
+            if (_HostNumber != null) {
                 if (isHost) {
-                    foreach (var _ClientId in Program.CurrentServer.Connections[_StringId].CliendIds) {
-                        await Clients.Client(_ClientId).SendAsync("messageRelayed", _StringId, "Host disconnected.");
+                    foreach (var _ClientId in Program.CurrentServer.Connections[_HostNumber].CliendIds) {
+                        await Clients.Client(_ClientId).SendAsync("messageRelayed", _HostNumber, "Host disconnected.");
                         await Clients.Client(_ClientId).SendAsync("disconnect");
-                        Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} Client OFF {_ClientId} {_StringId}");
+                        Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} Client OFF {_ClientId} {_HostNumber}");
                     }
-                    Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} Host OFF {_Id} {_StringId}");
-                    Program.CurrentServer.Connections.Remove(_StringId);
+                    Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} Host OFF {_Id} {_HostNumber}");
+                    Program.CurrentServer.Connections.Remove(_HostNumber);
 
                 } else {
-                    await Clients.Client(Program.CurrentServer.Connections[_StringId].HostId).SendAsync("messageRelayed", _StringId, "Client disconnected.");
-                    Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} Client OFF {_Id} {_StringId}");
-                    Program.CurrentServer.Connections[_StringId].CliendIds.Remove(_Id);
+                    await Clients.Client(Program.CurrentServer.Connections[_HostNumber].HostId).SendAsync("messageRelayed", _HostNumber, "Client disconnected.");
+                    Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} Client OFF {_Id} {_HostNumber}");
+                    Program.CurrentServer.Connections[_HostNumber].CliendIds.Remove(_Id);
                 }
             }
             await base.OnDisconnectedAsync(error);
