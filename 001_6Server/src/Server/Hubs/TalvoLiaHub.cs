@@ -52,7 +52,7 @@ namespace Server.Hubs {
                     await Clients.Client(Program.CurrentServer.Connections[Id].HostId).SendAsync("messageRelayed", Id, callerId, 0, message);
             }
             if (Program.CurrentServer.Verbose)
-                Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} {Id} {"N"} {message}");
+                Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} {Id} N {message}");
         }
 
         public async Task startAsHost(string ConnectionNumber) {
@@ -78,7 +78,7 @@ namespace Server.Hubs {
 
                 await Groups.AddToGroupAsync(Id, HostNumber);
                 await Clients.Client(Id).SendAsync("startedAsClient", HostNumber);
-                await Clients.Client(Program.CurrentServer.Connections[HostNumber].HostId.ToString()).SendAsync("messageRelayed", HostNumber, "Client connected.");
+                await Clients.Client(Program.CurrentServer.Connections[HostNumber].HostId).SendAsync("messageRelayed", HostNumber, "Client connected.");
                 Program.CurrentServer.WriteToConsole($"{DateTime.Now.ToString("yyyy/MM/dd-HH:mm")} Client ON {Id} {HostNumber}");
             } else {
                 await Clients.Client(Id).SendAsync("messageRelayed", HostNumber, "Host Unavailable.");
