@@ -125,6 +125,9 @@ public class DeploymentTests
         Assert.Equal("event_1_summary.json", _File.GetProperty("name").GetString());
         Assert.Contains(_File.GetProperty("eventData").EnumerateArray(), _D => _D.GetProperty("description").GetString() == "Sample Volume" && _D.GetProperty("value").GetString() == "300");
         Assert.Equal(4, _File.GetProperty("extraData").EnumerateArray().Single(_E => _E.GetProperty("description").GetString() == "Pumping Data").GetProperty("data").GetArrayLength());
+        Assert.True(_Session.Next("ReadOffload").GetBoolean());
+        // read again from what the Host keeps: delivered and answered as a success
+        Assert.True(_Session.Ask("ReadOffload:[true]", "ReadOffload").GetBoolean());
 
         JsonElement _Details = _Session.Ask("DownloadEventDetails:[1]", "EventDetailsRead").GetProperty("offload").GetProperty("files")[0].GetProperty("extraData");
         Assert.Equal(new[] { "Water Flush Details", "Sample Details" }, Texts(_Details, "description"));

@@ -83,6 +83,10 @@ public class DeviceTests
         Assert.DoesNotContain("/notes.json", Paths(_Formatted));
         Assert.Contains("/config/device_definition.json", Paths(_Formatted));
         Assert.True(_Session.Next("FormatCard", 60000).GetBoolean());
+
+        // an instrument that no longer answers: the read fails and the tree read before is not given again
+        Assert.True(_Session.Device!.Stop());
+        Assert.False(_Session.Ask("ReadCardItems", "ReadCardItems", 90000).GetBoolean());
     }
 
     private static IEnumerable<string?> Paths(JsonElement _CardItem) => _CardItem.GetProperty("paths").EnumerateArray().Select(_P => _P.GetString());

@@ -116,6 +116,8 @@ public class FirmwareQcTests
         await using var _Session = await DeviceTests.Connected();
         using var _Server = UpdateServer(_Session, out string _Folder);
         Publish(_Folder, "PPS", "2.6.0", "1.2.3", badCoreTag: true);
+        // the version list names the package with spaces around it
+        File.WriteAllText(Path.Combine(_Folder, "firmwareinfo.txt"), " PPS_2.6.0_1.2.3.upd \n");
 
         Assert.True(_Session.Ask("firmwareupdatecheck", "firmwareupdatecheck").GetBoolean());
         string _Run = Run(_Session, "firmwareupdatedownload", "firmwareupdatedownload:true");

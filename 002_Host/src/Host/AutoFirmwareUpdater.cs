@@ -83,7 +83,7 @@ namespace Host
                 bool _DownloadDone;
                 string webServerURL = Settings.FirmwareUpdateURL + $"{FirmwareInfoDictionary[deviceId.Acronym].LatestFirmwareFileName}?NoCache=" + Guid.NewGuid();
 
-                WebClient webClient = new WebClient();
+                using WebClient webClient = new WebClient();
                 _DownloadDone = false;
 
                 int MillisecondsClientTimeout = 10000;
@@ -198,7 +198,7 @@ namespace Host
                 while ((line = reader.ReadLine()) != null)
                 {
                     lineCount++;
-                    string fileName = line;
+                    string fileName = line.Trim();
                     // Match the filename to the regex to parse the device name, firmware version and supervisor version
                     Match match = Regex.Match(line.Trim(), pattern);
 

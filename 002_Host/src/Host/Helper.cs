@@ -54,6 +54,8 @@ namespace Host
                                     _CurrentPlatform = Platforms.Linux;
                                 else if (_sbCheckArchitecture.ToString().Contains("aarch64"))
                                     _CurrentPlatform = Platforms.LinuxArm;
+                                else
+                                    _CurrentPlatform = Platforms.Linux;
                             }
                             break;
                         case PlatformID.MacOSX:
@@ -267,7 +269,7 @@ namespace Host
                 WindowStyle = ProcessWindowStyle.Hidden
             };
 
-            var process = new Process
+            using var process = new Process
             {
                 StartInfo = start,
                 EnableRaisingEvents = true

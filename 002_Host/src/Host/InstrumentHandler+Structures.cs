@@ -173,7 +173,7 @@ namespace Host
                     {
                         (L.IsPrep ? "Prep" : "Deployment"),
                         L.MessageType.ToString(),
-                        $"\"{L.Message}\"",
+                        $"\"{L.Message.Replace("\"", "\"\"")}\"",
                         L.Time.ToString("M/d/yyyy HH:mm:ss")
                     }));
                 }
@@ -209,11 +209,18 @@ namespace Host
                 {
                     if (_EventData.Description.ToLower().Contains(t))
                     {
-                        TimeSpan span = TimeSpan.FromSeconds(Convert.ToDouble(_EventData.Value, System.Globalization.CultureInfo.InvariantCulture));
-                        int hrs = Convert.ToInt32(Math.Truncate(span.TotalHours));
-                        int mins = span.Minutes;
-                        int secs = span.Seconds;
-                        _EventData.Value = String.Format("{0:00}:{1:00}:{2:00}", hrs, mins, secs);
+                        try
+                        {
+                            TimeSpan span = TimeSpan.FromSeconds(Convert.ToDouble(_EventData.Value, System.Globalization.CultureInfo.InvariantCulture));
+                            int hrs = Convert.ToInt32(Math.Truncate(span.TotalHours));
+                            int mins = span.Minutes;
+                            int secs = span.Seconds;
+                            _EventData.Value = String.Format("{0:00}:{1:00}:{2:00}", hrs, mins, secs);
+                        }
+                        catch
+                        {
+                            // leave value unchanged
+                        }
                         break;
                     }
                 }

@@ -67,7 +67,7 @@ namespace Host
                 {
                     // Get device definition and notify user on how firmware upload will proceed or abort if not allowed.
                     ReadDeviceDefinition(false, true, false);
-                    bool DifferentFamily = NewCoreType != DeviceDefinition.DeviceId.Acronym;
+                    bool DifferentFamily = NewCoreType != DeviceDefinition?.DeviceId.Acronym;
 
                     if (!NoChecks && DeviceDefinition != null && NewCoreType != DeviceDefinition.DeviceId.Acronym)
                     {

@@ -262,7 +262,7 @@ namespace Host
 			if (v != null)
 			{
 				Helper.Log("cache read - [system_flush ?]");
-				ValveStatusRead?.Invoke(this, new ValveStatusEventArgs() { ValveStatus = ValveStatus });
+				SystemFlushStatusRead?.Invoke(this, new SystemFlushStatusEventArgs() { SystemFlushStatus = SystemFlushStatus });
 			}
 			else
 			{

@@ -40,12 +40,13 @@ namespace Host
 
                     StatusUpdated?.Invoke(this, new StatusEventArgs() { StatusType = StatusEventArgs.Types.Start });
                     StatusUpdated?.Invoke(this, new StatusEventArgs() { StatusType = StatusEventArgs.Types.Report, Message = "Reading event details." });
-                    DownloadEventDetails(eventDetails, clientID);
+                    result = DownloadEventDetails(eventDetails, clientID);
                 }
                 else
                 {                    
                     Helper.Log($@"cache read - [dir r j {deploymentDataPath}]");
                     OffloadRead?.Invoke(this, new OffloadEventArgs() { Offload = Offload });
+                    result = true;
                 }
             }
             else
@@ -459,6 +460,7 @@ namespace Host
             {
                 Helper.Log($@"cache read - [dir r j /deployment_data_archive]");
                 OffloadDatasetsRead?.Invoke(this, new OffloadDatasetsEventArgs() { Datasets = OffloadDatasets });
+                result = true;
             }
             else
             {

@@ -197,8 +197,8 @@ namespace Host
             bool success = false;
             if (useCache && embCardRoot != null)
                 Helper.Log("cache read - [dir r j]");
-            else if (TryGetJsonResponseFromDevice("dir r j", out JsonElement JDir))
-                embCardRoot = JDir;
+            else
+                embCardRoot = TryGetJsonResponseFromDevice("dir r j", out JsonElement JDir) ? JDir : null;
 
             if (embCardRoot != null)
             {

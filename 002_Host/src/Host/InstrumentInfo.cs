@@ -241,7 +241,7 @@ namespace Host
 
             public bool Equals([AllowNull] DeviceDefinitionInfo other)
             {
-                Boolean Ret = true;
+                Boolean Ret = other != null;
 
                 
 

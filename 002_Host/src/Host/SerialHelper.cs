@@ -563,7 +563,7 @@ namespace Host {
 				byte[] _Data = new byte[stream.Length];
 				stream.Flush();
 				stream.Seek(0, SeekOrigin.Begin);
-				stream.Read(_Data, 0, _Data.Length);
+				stream.ReadExactly(_Data, 0, _Data.Length);
 				var _Communicator = new XModemCommunicator();
 				var _Port = new SerialPort(_PortName, _BaudRate);
 				_Communicator.Port = _Port;

@@ -16,10 +16,9 @@ namespace Host {
 		private static Dictionary<string, string> Storage = new Dictionary<string, string>();
 
 		private static void Persist() {
-			while (Interlocked.Read(ref _FileAccessBusy) == 1) {
+			while (Interlocked.CompareExchange(ref _FileAccessBusy, 1, 0) == 1) {
 				Thread.Sleep(100);
 			}
-			Interlocked.Exchange(ref _FileAccessBusy, 1);
 			try {
 				if (!Directory.Exists(Path.GetDirectoryName(FilePath))) {
 					Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
@@ -44,11 +43,10 @@ namespace Host {
 				Persist();
 			}
 
-			while (Interlocked.Read(ref _FileAccessBusy) == 1) {
+			while (Interlocked.CompareExchange(ref _FileAccessBusy, 1, 0) == 1) {
 				Thread.Sleep(100);
 			}
 
-			Interlocked.Exchange(ref _FileAccessBusy, 1);
 			try {
 				using (StreamReader _Stream = new StreamReader(FilePath)) {
 					while (!_Stream.EndOfStream) {
