@@ -32,12 +32,16 @@ namespace Launcher {
 								_CheckArchitecture.Start();
 								_CheckArchitecture.BeginOutputReadLine();
 								_CheckArchitecture.WaitForExit();
+								_CheckArchitecture.Dispose();
 
 								if (_sbCheckArchitecture.ToString().Contains("x86_64")) {
 									_CurrentPlatform = Platforms.Linux;
 								}
 								else if (_sbCheckArchitecture.ToString().Contains("aarch64")) {
 									_CurrentPlatform = Platforms.LinuxArm;
+								}
+								else {
+									_CurrentPlatform = Platforms.Linux;
 								}
 							}
 							break;

@@ -730,6 +730,7 @@ namespace Launcher
                     _WebClient.CancelAsync();
                     _Success = false;
                 }
+                _WebClient.Dispose();
                 e.Result = new object[] { "Download", _Success, _File, _Md5 };
             }
             else if (string.Compare(_Mode, "Prepare") == 0)
