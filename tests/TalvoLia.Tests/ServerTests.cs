@@ -14,6 +14,21 @@ public class ServerTests
         string _Number = RelayClient.WaitFor(_Host.Calls, "startedAsHost:").Split(':')[1];
         Assert.Matches("^[0-9]+$", _Number);
 
+        // a host that asks for a number in use is started under another one
+        await using var _Second = new RelayClient(_Port);
+        await _Second.Connection.InvokeAsync("startAsHost", _Number);
+        Assert.NotEqual("startedAsHost:" + _Number, RelayClient.WaitFor(_Second.Calls, "startedAsHost:"));
+
+        // a page on this machine may join; an origin that is no URI (a sandboxed or local page sends "null") is refused, not failed
+        using var _Http = new HttpClient();
+        foreach (var (_Origin, _Allowed) in new[] { ("http://localhost:8080", true), ("null", false) })
+        {
+            var _Request = new HttpRequestMessage(HttpMethod.Post, $"http://127.0.0.1:{_Port}/talvoLiaHub/negotiate?negotiateVersion=1");
+            _Request.Headers.Add("Origin", _Origin);
+            var _Response = await _Http.SendAsync(_Request);
+            Assert.Equal((200, _Allowed), ((int)_Response.StatusCode, _Response.Headers.Contains("Access-Control-Allow-Origin")));
+        }
+
         await using var _Client = new RelayClient(_Port);
         await _Client.Connection.InvokeAsync("startAsClient", _Number);
         RelayClient.WaitFor(_Client.Calls, "startedAsClient:" + _Number);

@@ -24,7 +24,7 @@ public partial class Program {
         _Builder.WebHost.UseUrls($"http://0.0.0.0:{_Port}");
         _Builder.Services.AddSignalR(_Options => _Options.MaximumReceiveMessageSize = null);
         _Builder.Services.AddCors(_Options => _Options.AddDefaultPolicy(_Policy => _Policy
-            .SetIsOriginAllowed(_Origin => new Uri(_Origin).IsLoopback)
+            .SetIsOriginAllowed(_Origin => Uri.TryCreate(_Origin, UriKind.Absolute, out Uri _Uri) && _Uri.IsLoopback)
             .AllowAnyHeader().AllowAnyMethod().AllowCredentials()));
 
         var _App = _Builder.Build();

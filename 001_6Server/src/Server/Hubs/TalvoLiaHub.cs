@@ -58,7 +58,7 @@ namespace Server.Hubs {
         public async Task startAsHost(string ConnectionNumber) {
             using var _Lock = await LockConnections();
             var Id = Context.ConnectionId;
-            string _HostNumber = string.IsNullOrEmpty(ConnectionNumber) ? Program.CurrentServer.GenerateId() : ConnectionNumber;
+            string _HostNumber = string.IsNullOrEmpty(ConnectionNumber) || Program.CurrentServer.Connections.ContainsKey(ConnectionNumber) ? Program.CurrentServer.GenerateId() : ConnectionNumber;
             if (Program.CurrentServer.Connections == null)
                 Program.CurrentServer.Connections = new Dictionary<string, ConnectionInfo>();
             Program.CurrentServer.Connections.Add(_HostNumber, new ConnectionInfo { HostId = Id, CliendIds = new List<string>() } );
