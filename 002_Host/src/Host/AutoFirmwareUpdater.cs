@@ -200,7 +200,7 @@ namespace Host
                     lineCount++;
                     string fileName = line.Trim();
                     // Match the filename to the regex to parse the device name, firmware version and supervisor version
-                    Match match = Regex.Match(line.Trim(), pattern);
+                    Match match = Regex.Match(fileName, pattern);
 
                     if (match.Success)
                     {
